@@ -1,0 +1,8 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using ZalraDex.Stores;
+using Windows.Foundation;
+using Windows.UI;
+
+namespace ZalraDex.Components;

@@ -1,0 +1,3 @@
+namespace ZalraDex.Pages.About;
+
+internal sealed record AboutShellProps(bool Embedded = false);

@@ -1,0 +1,342 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Microsoft.UI;
+using Microsoft.UI.Input;
+using Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Core;
+using Microsoft.UI.Reactor.Lifecycle;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Web.WebView2.Core;
+using QRCoder;
+using ZalraDex.App.Backend;
+using ZalraDex.App.Bridge;
+using ZalraDex.App.Services;
+using ZalraDex.App.Services.Logging;
+using ZalraDex.Components;
+using ZalraDex.Components.A11y;
+using ZalraDex.Components.Buttons;
+using ZalraDex.Components.Dialogs;
+using ZalraDex.Components.Display;
+using ZalraDex.Eventing;
+using ZalraDex.Localization;
+using ZalraDex.Logging;
+using ZalraDex.Logging.Services;
+using ZalraDex.Models;
+using ZalraDex.Navigation;
+using ZalraDex.Pages.GroupList;
+using ZalraDex.Pages.NetView;
+using ZalraDex.Reactive;
+using ZalraDex.Services;
+using ZalraDex.Stores;
+using ZalraDex.Stores.WorkerQueue;
+using ZalraDex.Theming;
+using ZalraDex.Tunnel.VbClient;
+using ZalraDex.Ui;
+using VF14 = ZalraDex.Theming.Fluent14;
+using VF15 = ZalraDex.Theming.Fluent15;
+
+namespace ZalraDex.Pages.DnetList
+{
+    /// <summary>
+    /// 节点页（组内节点列表），用 Reactor 直接从 C# 构建 WinUI 界面。
+    /// </summary>
+    internal sealed partial class DnetListPage : Component<DnetListProps>
+    {
+        private sealed partial class tv
+        {
+            internal Element RenderUserFilterOption((string Name, string Role, bool Online) user)
+            {
+                bool selected = ety.selectedUsers.Contains(user.Name);
+                string initial = string.IsNullOrEmpty(user.Name) ? "U" : char.ToUpperInvariant(user.Name[0]).ToString();
+                var (badgeBackground, badgeForeground) = DnetListRows.GetUserBadgeColors(user.Name, userList);
+
+                Element avatar = Factories.Grid(
+                    new[] { GridSize.Px(20) },
+                    new[] { GridSize.Px(20) },
+                    new Element[]
+                    {
+                        Factories.Border(
+                                Factories.TextBlock(initial).FontSize(10).Bold()
+                                    .Foreground(badgeForeground)
+                                    .HAlign(HorizontalAlignment.Center)
+                                    .VAlign(VerticalAlignment.Center))
+                            .Width(20)
+                            .Height(20)
+                            .CornerRadius(10)
+                            .Background(badgeBackground)
+                            .Grid(0, 0, 1, 1),
+                        Factories.When(user.Online, () => Factories.Border(Factories.Empty())
+                            .Width(8)
+                            .Height(8)
+                            .CornerRadius(4)
+                            .Background(Col.Of(Green500))
+                            .BorderBrush(Col.Of("#FFFFFF"))
+                            .BorderThickness(2)
+                            .HAlign(HorizontalAlignment.Right)
+                            .VAlign(VerticalAlignment.Bottom)
+                            .Margin(0, 0, -3, -4)
+                            .Grid(0, 0, 1, 1)),
+                    });
+
+                Element nameText = Factories.TextBlock(user.Name).FontSize(12)
+                    .Foreground(selected ? Sky700 : Slate700)
+                    .VAlign(VerticalAlignment.Center);
+
+                return Factories.Border(
+                        Factories.Grid(
+                            new[] { GridSize.Star(1), GridSize.Auto },
+                            new[] { GridSize.Auto },
+                            new Element[]
+                            {
+                                Factories.HStack(8, new Element[] { avatar, nameText }).Grid(0, 0, 1, 1),
+                                axr(user.Role, DnetListRows.GetUserRoleSeverity(user.Role), null, null, 12, null)
+                                    .Grid(0, 1, 1, 1)
+                                    .VAlign(VerticalAlignment.Center),
+                            }))
+                    .Background(selected ? Sky50Light : "Transparent")
+                    .CornerRadius(6)
+                    .Padding(10, 6, 10, 6)
+                    .Margin(4)
+                    .OnPointerPressed((_, e) =>
+                    {
+                        e.Handled = true;
+                        ety.setSelectedUsers.Invoke(selected
+                            ? ety.selectedUsers.Where(x => x != user.Name).ToList()
+                            : ety.selectedUsers.Append(user.Name).ToList());
+                    });
+            }
+
+            internal Element RenderRow(DnetRow r, int i)
+            {
+                return eut(r, i);
+            }
+
+            internal Element RenderOsDropdown()
+            {
+                return osDropdown.Grid(0, 0, 2, 1);
+            }
+
+            internal Element RenderRoleDropdown()
+            {
+                return roleDropdown.Grid(0, 0, 2, 1);
+            }
+
+            internal Element RenderUsersFilterDropdown()
+            {
+                return usersFilterDropdown.Grid(0, 0, 2, 1);
+            }
+
+            internal Element RenderLinkFilterDropdown()
+            {
+                return linkFilterDropdown.Grid(0, 0, 2, 1);
+            }
+
+            internal Element RenderRowMenu(DnetRow row)
+            {
+                GroupNode node = row.Node;
+                bool isCreator = string.Equals(node.CreatedBy, me, StringComparison.Ordinal);
+                string lookupKey = GetContainerLookupKey(node);
+                string os = (node.Os ?? string.Empty).ToLowerInvariant();
+                bool isWindows = os == "windows";
+
+                var items = new List<Element>
+                {
+                    ety.eqz("pi--clock", I18n.T("dnetList.contextMenu.ping"), true, null,
+                        () => OpenPingTerminal(string.IsNullOrWhiteSpace(node.IpAddress) ? node.Ip : node.IpAddress)),
+                };
+
+                if (isWindows)
+                {
+                    items.Add(ety.eqz("pi--desktop", I18n.T("dnetList.contextMenu.openRemoteDesktop"),
+                        !string.IsNullOrEmpty(lookupKey),
+                        I18n.T("dnetList.contextMenu.reason.missingRemoteDesktopKey"),
+                        () => OpenNodeRemoteDesktop(lookupKey)));
+                }
+
+                items.AddRange(new Element[]
+                {
+                    ety.eqz("mdi--pencil", I18n.T("dnetList.contextMenu.editMemo"), true, null, () => ety.epo(node)),
+                    ety.eqz("pi--info-circle", I18n.T("dnetList.contextMenu.nodeDetails"), true, null, () =>
+                    {
+                        ety.setDrawerTarget.Invoke(row.Node);
+                        ety.setShowTopology.Invoke(false);
+                    }),
+                    ety.eqz("pi--copy", I18n.T("dnetList.contextMenu.copyNodeId"), true, null, () => CopyText(node.IdText)),
+                    ety.eqz("pi--copy", I18n.T("dnetList.contextMenu.copyNodeIp"), true, null, () => CopyText(node.IpAddress)),
+                });
+
+                if (node.IsP2p)
+                {
+                    StackElement label = Factories.HStack(6, new Element[]
+                    {
+                        Factories.TextBlock("\uE945")
+                            .FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets")
+                            .FontSize(12)
+                            .Foreground(toggleConnect ? Slate600 : Slate400)
+                            .VAlign(VerticalAlignment.Center),
+                        Factories.TextBlock(I18n.T("dnetList.contextMenu.utpFastTunnel"))
+                            .FontSize(12)
+                            .Foreground(toggleConnect ? Slate600 : Slate400)
+                            .VAlign(VerticalAlignment.Center),
+                    });
+
+                    bool utpOn = ety.utpOn;
+                    BorderElement toggle = Factories.Border(
+                            Factories.Border(Factories.Empty())
+                                .Width(10)
+                                .Height(10)
+                                .CornerRadius(5)
+                                .Background(Col.Of("#FFFFFF"))
+                                .HAlign(utpOn ? HorizontalAlignment.Right : HorizontalAlignment.Left)
+                                .Margin(2, 2, 2, 2))
+                        .Width(30)
+                        .Height(16)
+                        .CornerRadius(8)
+                        .Background(utpOn ? Col.Of("#075985") : Col.Of("#CBD5E1"))
+                        .VAlign(VerticalAlignment.Center);
+
+                    ButtonElement utpButton = Factories.Button(
+                            Factories.Grid(
+                                new[] { GridSize.Star(1), GridSize.Auto },
+                                new[] { GridSize.Auto },
+                                new Element[]
+                                {
+                                    label.Grid(0, 0, 1, 1),
+                                    toggle.Grid(0, 1, 1, 1),
+                                }),
+                            () => ety.setUtpOn.Invoke(!utpOn))
+                        .Background("Transparent")
+                        .Padding(8, 3, 8, 3)
+                        .CornerRadius(0)
+                        .HorizontalAlignment(HorizontalAlignment.Stretch)
+                        .HorizontalContentAlignment(HorizontalAlignment.Left)
+                        .Resources(r => r.Set("ButtonBackgroundPointerOver", Col.Of("#F1F5F9")))
+                        .Set(b => b.BorderThickness = new Thickness(0))
+                        .OnPointerEntered((s, _) => SetMenuHoverBackground(s, true))
+                        .OnPointerExited((s, _) => SetMenuHoverBackground(s, false));
+
+                    if (!toggleConnect)
+                    {
+                        utpButton = utpButton.ToolTip(I18n.T("dnetList.contextMenu.reason.connectedExit"));
+                    }
+
+                    items.Add(utpButton);
+                }
+
+                items.Add(Factories.Border(Factories.Empty())
+                    .Background(Line200)
+                    .Height(1)
+                    .Margin(6, 3, 6, 3));
+
+                bool canExit = !toggleConnect && (isCreator || isAdmin);
+                items.Add(ety.eqz("pi--sign-out", I18n.T("dnetList.contextMenu.exitGroup"), canExit,
+                    toggleConnect
+                        ? I18n.T("dnetList.contextMenu.reason.connectedExit")
+                        : I18n.T("dnetList.contextMenu.reason.permissionDeniedExit"),
+                    () => ety.era(node)));
+
+                return Factories.Border(Factories.VStack(0, items.ToArray()))
+                    .Background(Col.Of("#FFFFFF"))
+                    .CornerRadius(8)
+                    .BorderBrush(Line200)
+                    .BorderThickness(1)
+                    .Width(RowMenuWidth);
+            }
+
+            internal Element RenderEditIpDialog()
+            {
+                string nodeId = currentNodeId ?? string.Empty;
+                Action onClose = ety.enj ??= () => ety.setIpOpen.Invoke(false);
+                Action onDone = ety.enk ??= () => ety.setIpOpen.Invoke(false);
+                return Factories.Component<EditIpDialog, EditIpProps>(new EditIpProps(nodeId, onClose, onDone))
+                    .Grid(0, 0, 1, 1);
+            }
+
+            internal Element RenderMemberListDialog()
+            {
+                Action onClose = ety.eno ??= ety.erk;
+                Action onChanged = ety.enp ??= ety.erl;
+                return Factories.Component<MemberListDialog, MemberListProps>(
+                        new MemberListProps(ety.groupId, ety.group, me, role, isAdmin, onClose, onChanged))
+                    .Grid(0, 0, 1, 1);
+            }
+
+            internal Element RenderManageModal()
+            {
+                string groupName = ety.group?.NameText ?? ety.ela.Props.GroupName;
+                Action onClose = ety.enq ??= () => ety.setManageOpen.Invoke(false);
+                Action onChanged = ety.enr ??= () => ety.eoa();
+                return Factories.Component<NodeUserManageModal, NodeUserManageProps>(
+                        new NodeUserManageProps(ety.groupId, groupName, isAdmin, me, currentNodeId, onClose, onChanged))
+                    .Grid(0, 0, 1, 1);
+            }
+
+            internal Element RenderRestartingMask()
+            {
+                return DnetUi.RestartingMask(uiState.AppRestartMessage).Grid(0, 0, 1, 1);
+            }
+
+            internal Element RenderRowMenuLayer()
+            {
+                MemoElement menu = Factories.Memo(etz ??= RenderRowMenuContent, new object[]
+                {
+                    ety.rowMenu.Value.Item1,
+                    ety.rowMenu.Value.Item2,
+                    ety.rowMenu.Value.Item3,
+                    toggleConnect,
+                    ety.utpOn,
+                    ThemeService.Version,
+                });
+                Action onDismiss = ety.ens ??= ety.ero;
+                return VPopover.Layer(menu, onDismiss, HorizontalAlignment.Left, VerticalAlignment.Top,
+                    ety.rowMenu.Value.Item3, 0, ety.rowMenu.Value.Item2, 0, "row-menu");
+            }
+
+            internal Element RenderRowMenuContent(RenderContext ctx)
+            {
+                ReactiveHooks.UseTheme(ctx);
+                return RenderRowMenu(ety.rowMenu.Value.Item1);
+            }
+
+            internal Element RenderNpingModal()
+            {
+                List<GroupNode> snapshot = nodes.ToList();
+                Action onClose = ety.ent ??= () => ety.setNpingOpen.Invoke(false);
+                return Factories.Component<NpingModal, NpingModalProps>(new NpingModalProps(snapshot, onClose));
+            }
+
+            internal Element RenderFirstJoinModal()
+            {
+                string groupName = ety.group?.NameText ?? ety.ela.Props.GroupName;
+                Func<Task> onConfirm = ety.enx ??= ety.ert;
+                Func<Task> onConnect = eub ??= evj;
+                Action onCancel = euc ??= ClearConnectionLoading;
+                Action onDismiss = ety.eny ??= ety.eru;
+                return Factories.Component<FirstJoinConnectModal, FirstJoinConnectModalProps>(
+                        new FirstJoinConnectModalProps(groupName, true, onConfirm, onConnect, onCancel, onDismiss))
+                    .Grid(0, 0, 1, 1);
+            }
+
+            internal bool IsCurrentNode(GroupNode n)
+            {
+                return string.Equals(n.FeatureobjIdText, currentNodeId, StringComparison.Ordinal);
+            }
+
+            internal void ClearConnectionLoading()
+            {
+                if (!string.IsNullOrEmpty(groupHash))
+                {
+                    Connections.SetConnectionLoading(groupHash, false);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,1 @@
+namespace ZalraDex.Services.Api;

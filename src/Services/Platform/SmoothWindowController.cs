@@ -1,0 +1,3 @@
+using ZalraDex.Services.Platform;
+
+internal delegate nint WndProcDelegate(nint hWnd, uint msg, nint wParam, nint lParam);

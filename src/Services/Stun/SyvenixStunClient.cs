@@ -1,0 +1,3 @@
+using System.Net.Sockets;
+
+namespace ZalraDex.Services.Stun;

@@ -1,0 +1,5 @@
+using ZalraDex.Models;
+
+namespace ZalraDex.Pages.Home;
+
+internal sealed record GroupAnchor(GroupItem? Item, double X, double Y);

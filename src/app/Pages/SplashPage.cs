@@ -1,0 +1,3 @@
+namespace ZalraDex.Pages.Splash;
+
+internal sealed record SplashProps(System.Action OnFinished);

@@ -1,0 +1,6 @@
+namespace ZalraDex.Pages.About;
+
+internal sealed class AboutShellProps
+{
+    public bool Embedded { get; init; }
+}
