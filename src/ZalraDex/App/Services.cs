@@ -1,0 +1,24 @@
+using ZalraDex.Localization;
+using ZalraDex.Services;
+using ZalraDex.Services.Api;
+using ZalraDex.Services.Logging;
+using ZalraDex.Services.Storage;
+using ZalraDex.Stores;
+
+namespace ZalraDex.App;
+
+/// <summary>Composition root: every shared service, built once in dependency order.</summary>
+public static class Services
+{
+    public static LogService Log { get; } = new();
+    public static SettingsStore Settings { get; } = new();
+    public static ToastStore Toasts { get; } = new();
+    public static ConfirmStore Confirm { get; } = new();
+    public static UIStateStore UIState { get; } = new();
+    public static PageCacheStore PageCache { get; } = new();
+    public static VaultService Vault { get; } = new();
+    public static ApiClient Api { get; } = new(Settings.Current.ApiBaseUrl, Vault.GetApiKey, () => I18n.Language);
+    public static AuthApi AuthApi { get; } = new(Api);
+    public static UserStore Users { get; } = new();
+    public static MachineIdService MachineId { get; } = new();
+}
