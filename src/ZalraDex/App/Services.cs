@@ -21,4 +21,20 @@ public static class Services
     public static AuthApi AuthApi { get; } = new(Api);
     public static UserStore Users { get; } = new();
     public static MachineIdService MachineId { get; } = new();
+    // issue 4
+
+    // issue 5
+
+    // issue 6
+
+    // issue 7
+
+    // issue 8
+
+    // issue 9
+
+    // issue 10
+
+    // issue 11
+
 }
