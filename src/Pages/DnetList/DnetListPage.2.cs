@@ -30,7 +30,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             view.uiState = ctx.UseStore(App.Services.UIState);
             view.me = user.UserName ?? string.Empty;
             view.nodes = group?.Nodes ?? new List<GroupNode>();
-            var currentUser = group?.Users.FirstOrDefault(u => string.Equals(u.Username, view.me, StringComparison.Ordinal));
+            var currentUser = group?.Users.FirstOrDefault(u => string.Equals(u.UserName, view.me, StringComparison.Ordinal));
             view.role = !string.IsNullOrWhiteSpace(currentUser?.Role)
                 ? currentUser.Role.Trim().ToLowerInvariant()
                 : string.Equals(group?.CreatedBy, view.me, StringComparison.Ordinal) ? "owner" : "user";
@@ -56,7 +56,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             }
             else if (view.machineId != null)
             {
-                var byMachine = view.nodes.FirstOrDefault(n => string.Equals(n.MachineId, view.machineId, StringComparison.Ordinal));
+                var byMachine = view.nodes.FirstOrDefault(n => string.Equals(n.EffectiveMac, view.machineId, StringComparison.Ordinal));
                 view.currentNodeId = byMachine?.FeatureobjIdText;
             }
             view.groupHash = string.IsNullOrEmpty(page.Props.GroupHash) ? (group?.GroupHash ?? string.Empty) : page.Props.GroupHash;
@@ -70,7 +70,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
 
             // 当前机器尚无节点且分组未在连接/恢复中：需要先加入
             bool machineHasNoNode = view.machineId != null && !view.nodes.Any(n =>
-                string.Equals(n.MachineId, view.machineId, StringComparison.Ordinal));
+                string.Equals(n.EffectiveMac, view.machineId, StringComparison.Ordinal));
             var connStates = conn.States;
             bool notJoined = machineHasNoNode && !conn.ConnectList.Contains(view.groupHash) &&
                 (!connStates.TryGetValue(view.groupHash, out var gs) || (!gs.Loading && !gs.Connecting));
@@ -106,20 +106,20 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             var effectiveNodes = DnetListRows.MergeDelayed(view.nodes, pollingStore.DelayedList);
             view.tableRows = DnetListRows.BuildRows(effectiveNodes, view.toggleConnect, view.userIp);
             var filteredRows = DnetListRows.FilterRowsByRole(view.tableRows, filterRoleCode).ToList();
-            int onlineCount = filteredRows.Count(r => r.Node.IsOnline);
+            int onlineCount = filteredRows.Count(r => r.Node.RoleNormalized == "OVC" || r.Node.ConnetStatus == "online");
             int offlineCount = filteredRows.Count - onlineCount;
 
             var filtered = DnetListRows.BuildFilteredRows(view.tableRows, filterRoleCode, showOnline,
                 selectedOsCode, keyword, selectedUsers, view.userList);
             IReadOnlyList<DnetRow> sortedRows = sortField switch
             {
-                "peer" => sortAsc ? filtered.OrderBy(r => r.Node.IpSortValue).ToList() : filtered.OrderByDescending(r => r.Node.IpSortValue).ToList(),
-                "latency" => sortAsc ? filtered.OrderBy(r => r.Latency < 0 ? 9999 : r.Latency).ToList() : filtered.OrderByDescending(r => r.Latency < 0 ? 9999 : r.Latency).ToList(),
+                "peer" => sortAsc ? filtered.OrderBy(r => r.VirtualIpSort).ToList() : filtered.OrderByDescending(r => r.VirtualIpSort).ToList(),
+                "latency" => sortAsc ? filtered.OrderBy(r => r.LatencySort < 0 ? 9999 : r.LatencySort).ToList() : filtered.OrderByDescending(r => r.LatencySort < 0 ? 9999 : r.LatencySort).ToList(),
                 _ => filtered
             };
             if (selectedLinkStatuses.Count > 0)
             {
-                sortedRows = sortedRows.Where(r => selectedLinkStatuses.Contains(r.RelayStatus)).ToList();
+                sortedRows = sortedRows.Where(r => selectedLinkStatuses.Contains(r.LinkStatus.ToString().ToLowerInvariant())).ToList();
             }
 
             // 操作系统下拉选项
@@ -146,7 +146,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             };
 
             var memberFilterOptions = view.userList
-                .Where(u => !string.IsNullOrWhiteSpace(u.Username))
+                .Where(u => !string.IsNullOrWhiteSpace(u.UserName))
                 .Select(view.ToMemberOption)
                 .OrderByDescending(u => u.Item3)
                 .ThenBy(u => u.Item1, StringComparer.Ordinal)
@@ -169,17 +169,13 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             }
             foreach (var u in selectedUsers)
             {
-                var chip = new UserChipScope();
-                chip.view = view;
-                chip.u = u;
-                activeFilters.Add((chip.u, chip.Remove));
+                var chip = new UserChipScope { scope = view, user = u };
+                activeFilters.Add((chip.user, chip.Remove));
             }
             foreach (var ls in selectedLinkStatuses)
             {
-                var chip = new LinkChipScope();
-                chip.view = view;
-                chip.ls = ls;
-                activeFilters.Add((LinkStatusLabel(chip.ls), chip.Remove));
+                var chip = new LinkStatusChipScope { scope = view, linkStatus = ls };
+                activeFilters.Add((LinkText(chip.linkStatus), chip.Remove));
             }
 
             bool hasActiveFilters = !showOnline || selectedOsCode != "all" || filterRoleCode != "Client" || !string.IsNullOrWhiteSpace(keyword) || selectedUsers.Count > 0 || selectedLinkStatuses.Count > 0;
@@ -216,7 +212,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             Element monitorBadge = HStack(8,
                     monitorDot,
                     TextBlock(view.light ? "轻量监控" : "实时监控").FontSize(12).SemiBold().Foreground(view.light ? Sky800 : Emerald700Text).VAlign(VerticalAlignment.Center),
-                    When(view.light, LightModeHint))
+                    When(view.light, RestoreButton))
                 .Background(view.light ? Sky50Light : Emerald50Bg)
                 .BorderBrush(view.light ? Sky200Badge : Emerald200Border)
                 .BorderThickness(1).CornerRadius(6).Padding(10, 0, 10, 0).Height(32)
@@ -239,7 +235,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 .HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Center)
                 .OnPointerEntered(OnNetEntered)
                 .OnPointerExited(OnNetExited)
-                .OnPointerPressed(OnNetStatusPressed)
+                .OnPointerPressed(OnNetPressed)
                 .ToolTip(I18n.T("dnetList.networkStatus"));
 
             Element connectDot = !view.toggleConnect
@@ -256,8 +252,8 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             Element ipBlock = HStack(8,
                 TextBlock(view.displayIp).FontSize(18).Bold().Foreground(Sky800).OnPointerPressed(OnIpPressed).VAlign(VerticalAlignment.Center),
                 ipIcon).VAlign(VerticalAlignment.Center);
-            Element ipConflictTip = When(view.uiState.IpConflict, IpConflictTip);
-            Element joinPrompt = When(notJoined, JoinPrompt);
+            Element ipConflictTip = When(view.uiState.IpConflict, IpConflictBadge);
+            Element joinPrompt = When(notJoined, JoinNowButton);
             Element errorTip = When(showNotJoinedTip, view.NotJoinedTip);
             Element connectingHint = When(machineBlockingConnect, ConnectingHint);
 
@@ -274,7 +270,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                         TextBlock("\uE9D9").FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets").FontSize(12).Foreground(Slate500).VAlign(VerticalAlignment.Center),
                         TextBlock("Nping").FontSize(12).Foreground(Slate500).VAlign(VerticalAlignment.Center)
                     ).VAlign(VerticalAlignment.Center),
-                    ToggleNping)
+                    OpenNping)
                 .Padding(10, 5, 10, 5).CornerRadius(6)
                 .Background(Col.Of("#FFFFFF")).BorderBrush(Gray200Border).BorderThickness(1)
                 .AutomationName("nping-badge")
@@ -320,7 +316,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 : I18n.T("dnetList.osAll");
             Element osFilter = Border(
                     HStack(6,
-                        OsIcon(selectedOsCode, Sky800),
+                        VNodeIcon(selectedOsCode, Sky800),
                         TextBlock(osLabel).FontSize(13).Foreground(Sky800).VAlign(VerticalAlignment.Center),
                         TextBlock("\uE70D").FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets").FontSize(10).Foreground(Slate500).VAlign(VerticalAlignment.Center)
                     ).HAlign(HorizontalAlignment.Left))
@@ -341,14 +337,14 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 .Background(Col.Of("#FFFFFF")).BorderBrush(Gray200Border).BorderThickness(1)
                 .OnPointerPressed(ToggleRoleMenu);
 
-            Element searchBox = VInput.Element(new VInputOptions(keyword, SetKeyword, I18n.T("dnetList.searchPlaceholder"),
+            Element searchBox = VInput.Element(new VInputOptions(keyword, OnKeywordChanged, I18n.T("dnetList.searchPlaceholder"),
                     "\uE721", null, 24, 11, 30, 0, 12, false, false, null))
                 .Width(190).VAlign(VerticalAlignment.Center);
-            Element onlineSegments = HStack(0, Seg(true, onlineCount, true), Seg(false, offlineCount, false)).VAlign(VerticalAlignment.Center);
+            Element onlineSegments = HStack(0, OnlineSegment(true, onlineCount, true), OnlineSegment(false, offlineCount, false)).VAlign(VerticalAlignment.Center);
 
-            Element membersButton = VButton.Default(I18n.T("dnetList.groupMembers"), ToggleMembers,
+            Element membersButton = VButton.Default(I18n.T("dnetList.groupMembers"), OpenMembers,
                 new VButtonOptions("\uE716", null, 28, null, null, 12, false, null, null, null, null, null, false, 1, null, true));
-            Element manageButton = VButton.Default(I18n.T("dnetList.manageNodesUsers"), ToggleManage,
+            Element manageButton = VButton.Default(I18n.T("dnetList.manageNodesUsers"), OpenManage,
                 new VButtonOptions("\uE77B", null, 28, null, null, 12, false, null, null, null, null, null, false, 1, null, true));
             Element refreshButton = Border(
                     TextBlock("\uE72C").FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets").FontSize(11).Foreground(Slate600)
@@ -356,7 +352,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 .Width(28).Height(28).CornerRadius(14)
                 .Background(Col.Of("#FFFFFF")).BorderBrush(Gray200Border).BorderThickness(1)
                 .ToolTip(I18n.T("dnetList.empty.refresh"))
-                .OnPointerPressed(OnRefreshPressed);
+                .OnPointerPressed(OnActivityPressed);
 
             Element toolbar = Grid(new[] { GridSize.Star(1), GridSize.Auto }, new[] { GridSize.Auto },
                 [
@@ -376,12 +372,12 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
 
             var chips = new List<Element>(activeFilters.Count + 1) { onlineChip };
             foreach (var (label, clear) in activeFilters)
-                chips.Add(FilterChip(label, clear));
+                chips.Add(Chip(label, clear));
             Element chipRow = chips.Count > 1
                 ? HStack(4, chips.ToArray())
                 : HStack(4, onlineChip,
                     TextBlock(I18n.T("dnetList.filterSummary.allClients")).FontSize(13).Foreground(Slate400).VAlign(VerticalAlignment.Center));
-            Element resetButton = When(hasActiveFilters, ResetFiltersButton);
+            Element resetButton = When(hasActiveFilters, ResetButton);
 
             Element compactToggle = Border(
                     HStack(6,
@@ -396,7 +392,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                     ).HAlign(HorizontalAlignment.Left))
                 .CornerRadius(6).Padding(6, 0, 6, 0).Height(28)
                 .ToolTip(I18n.T("dnetList.filterSummary.compactTip"), PlacementMode.Top)
-                .OnPointerPressed(ToggleCompact);
+                .OnPointerPressed(ToggleCompactMode);
 
             Element summaryBar = Grid(new[] { GridSize.Star(1), GridSize.Auto }, new[] { GridSize.Auto },
                 [
@@ -419,19 +415,19 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             Element tableHeader = Grid(view.tableCols, new[] { GridSize.Px(40) },
                 [
                     SortHeader(I18n.T("dnetList.peer"), "peer", 0),
-                    HeaderCell(I18n.T("dnetList.description"), 1),
-                    HeaderCell(I18n.T("dnetList.locationCol"), 2),
-                    FilterHeaderCell(I18n.T("dnetList.owner"), 3, usersFilterOpen, ToggleUsersFilter, I18n.T("dnetList.roleExplanation")),
-                    HeaderCell(I18n.T("dnetList.status"), 4),
-                    FilterHeaderCell(I18n.T("dnetList.link"), 5, linkFilterOpen, ToggleLinkFilter, null),
+                    HCell(I18n.T("dnetList.description"), 1),
+                    HCell(I18n.T("dnetList.locationCol"), 2),
+                    HSortCell(I18n.T("dnetList.owner"), 3, usersFilterOpen, ToggleUsersFilter, I18n.T("dnetList.roleExplanation")),
+                    HCell(I18n.T("dnetList.status"), 4),
+                    HSortCell(I18n.T("dnetList.link"), 5, linkFilterOpen, ToggleLinkFilter, null),
                     SortHeader(I18n.T("dnetList.latency"), "latency", 6),
-                    HeaderCell(I18n.T("dnetList.action"), 7)
+                    HCell(I18n.T("dnetList.action"), 7)
                 ])
                 .Background(Col.Of("#FFFFFF")).BorderBrush(Line200).BorderThickness(0, 0, 0, 1);
 
             // ============= 下拉弹层 =============
             view.usersFilterDropdown = VPopover.Layer(
-                Border(VStack(0, memberFilterOptions.Select(view.MemberFilterRow).ToArray()))
+                Border(VStack(0, memberFilterOptions.Select(view.RenderUserFilterOption).ToArray()))
                     .Background(Col.Of("#FFFFFF")).CornerRadius(8).BorderBrush(Line200).BorderThickness(1).Width(384).Padding(4),
                 CloseUsersFilter, HorizontalAlignment.Left, VerticalAlignment.Top, 132, 0, RowMenuHeight, 0, "users-filter-dropdown");
 
@@ -460,7 +456,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                                 .FontSize(11).Foreground(Col.Tt("#94A3B8"))
                         ).VAlign(VerticalAlignment.Center)
                     ).Grid(0, 0),
-                    When(selectedLinkStatuses.Count > 0, ClearLinkStatusesButton).Grid(0, 1)
+                    When(selectedLinkStatuses.Count > 0, RenderLinkFilterClear).Grid(0, 1)
                 ]);
             var linkFilterItems = new List<Element>
             {
@@ -482,48 +478,48 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             {
                 body = VStack(12,
                         TextBlock(errMsg).FontSize(13).Foreground("#EF4444").TextWrapping(TextWrapping.Wrap).HAlign(HorizontalAlignment.Center),
-                        VButton.Default(I18n.T("dnetList.retry"), Retry, null).HAlign(HorizontalAlignment.Center))
+                        VButton.Default(I18n.T("dnetList.retry"), RetryWithActivity, null).HAlign(HorizontalAlignment.Center))
                     .HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Center);
             }
             else if (sortedRows.Count > 0)
             {
                 var rows = new List<Element>(sortedRows.Count);
-                rows.AddRange(sortedRows.Select(view.BuildRow));
+                rows.AddRange(sortedRows.Select(view.RenderRow));
                 var scroller = VScroll.Viewer(VStack(0, rows.ToArray())).HorizontalScrollMode(Microsoft.UI.Xaml.Controls.ScrollMode.Disabled);
                 body = Grid(new[] { GridSize.Star(1) }, new[] { GridSize.Auto, GridSize.Star(1) },
                     [tableHeader.Grid(0, 0), scroller.Grid(1, 0)]);
             }
             else if (netDown)
             {
-                body = EmptyState(
+                body = VState(
                     TextBlock("\uE783").FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets").FontSize(36).Foreground("#EF4444"),
                     I18n.T("dnetList.empty.netError"),
                     I18n.T("dnetList.empty.netErrorDetail"),
                     I18n.T("dnetList.empty.refresh"),
-                    RefreshFromNetError);
+                    Reload);
             }
             else if (view.tableRows.Count == 0 & view.light && nextRefreshAt.HasValue)
             {
                 int secondsLeft = Math.Max(0, (int)Math.Ceiling((nextRefreshAt.Value - clockNow).TotalSeconds));
-                body = EmptyState(
+                body = VState(
                     TextBlock("\uE7B3").FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets").FontSize(36).Foreground(Sky500Dot),
                     I18n.T("dnetList.empty.lightTitle"),
                     string.Format(I18n.T("dnetList.empty.lightDetail"), secondsLeft),
                     I18n.T("dnetList.empty.restoreActive"),
-                    RestoreActiveMonitor);
+                    RestoreFromEmpty);
             }
             else if (view.tableRows.Count == 0)
             {
-                body = EmptyState(
+                body = VState(
                     Image(AssetUri("noData.png")).Width(96).Height(96),
                     I18n.T("dnetList.emptyText"),
                     I18n.T("dnetList.empty.emptyDetail"),
                     I18n.T("dnetList.empty.refresh"),
-                    RefreshFromEmpty);
+                    RefreshWithActivity);
             }
             else
             {
-                body = EmptyState(
+                body = VState(
                     TextBlock("\uE71E").FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets").FontSize(36).Foreground(Slate400),
                     I18n.T("dnetList.empty.noMatched"),
                     I18n.T("dnetList.empty.noMatchedDetail"),
@@ -532,11 +528,11 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             }
 
             view.osDropdown = VPopover.Layer(
-                Border(VStack(0, osOptions.Select(OsOption).ToArray()))
+                Border(VStack(0, osOptions.Select(OsMenuItemFor).ToArray()))
                     .Background(Col.Of("#FFFFFF")).CornerRadius(8).BorderBrush(Line200).BorderThickness(1).Width(160),
                 CloseOsMenu, HorizontalAlignment.Left, VerticalAlignment.Top, 60, 0, 24, 0, "os-dropdown");
             view.roleDropdown = VPopover.Layer(
-                Border(VStack(0, roleOptions.Select(RoleOption).ToArray()))
+                Border(VStack(0, roleOptions.Select(RoleMenuItem).ToArray()))
                     .Background(Col.Of("#FFFFFF")).CornerRadius(8).BorderBrush(Line200).BorderThickness(1).Width(180),
                 CloseRoleMenu, HorizontalAlignment.Left, VerticalAlignment.Top, 60, 0, 162, 0, "role-dropdown");
 
@@ -553,11 +549,11 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 ]);
             Element monitorPanel = !monitorCollapsed
                 ? Grid(new[] { GridSize.Star(1) }, new[] { GridSize.Star(1) },
-                        [monitorCards.Grid(0, 0), When(cardsHover, CardsHoverOverlay)])
-                    .OnPointerEntered(OnCardsEntered)
-                    .OnPointerExited(OnCardsExited)
+                        [monitorCards.Grid(0, 0), When(cardsHover, MonitorExpandedOverlay)])
+                    .OnPointerEntered(OnCardsPointerEntered)
+                    .OnPointerExited(OnCardsPointerExited)
                 : DnetMonitorCards.CollapsedBar(monitor.SnValue, duration,
-                    DnetListRows.FormatBytes(monitor.BytesTransmitted), DnetListRows.FormatBytes(monitor.BytesReceived), ExpandMonitor);
+                    DnetListRows.FormatBytes(monitor.BytesTransmitted), DnetListRows.FormatBytes(monitor.BytesReceived), ToggleMonitor);
 
             Element listCard = Border(
                     Grid(new[] { GridSize.Star(1) }, new[] { GridSize.Auto, GridSize.Auto, GridSize.Star(1) },
@@ -573,10 +569,10 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 [
                     listCard,
                     monitorPanel.Margin(0, 12, 0, 0).Grid(1, 0),
-                    When(osMenuOpen, view.OsDropdownLayer),
-                    When(roleMenuOpen, view.RoleDropdownLayer),
-                    When(usersFilterOpen, view.UsersFilterLayer),
-                    When(linkFilterOpen, view.LinkFilterLayer)
+                    When(osMenuOpen, view.RenderOsDropdown),
+                    When(roleMenuOpen, view.RenderRoleDropdown),
+                    When(usersFilterOpen, view.RenderUsersFilterDropdown),
+                    When(linkFilterOpen, view.RenderLinkFilterDropdown)
                 ])
                 .Background(Col.Of("#F3F4F6")).Padding(12);
 
@@ -587,15 +583,15 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             Element overlays = Grid(new[] { GridSize.Star(1) }, new[] { GridSize.Star(1) },
                 [
                     When(memoTarget.HasValue, MemoDialog),
-                    When(ipOpen, view.IpDialog),
+                    When(ipOpen, view.RenderEditIpDialog),
                     When(roleTarget != null, RoleDialog),
-                    When(membersOpen && group != null, view.MembersDialog),
-                    When(manageOpen, view.ManageDialog),
-                    When(view.uiState.AppRestarting, view.RestartingOverlay),
-                    When(rowMenu.HasValue, view.RowMenu),
-                    When(npingOpen, view.NpingDialog),
-                    When(drawerTarget != null, NodeDrawer),
-                    When(firstJoinOpen, view.FirstJoinDialog)
+                    When(membersOpen && group != null, view.RenderMemberListDialog),
+                    When(manageOpen, view.RenderManageModal),
+                    When(view.uiState.AppRestarting, view.RenderRestartingMask),
+                    When(rowMenu.HasValue, view.RenderRowMenuLayer),
+                    When(npingOpen, view.RenderNpingModal),
+                    When(drawerTarget != null, DetailsDrawer),
+                    When(firstJoinOpen, view.RenderFirstJoinModal)
                 ]);
 
             return Grid(new[] { GridSize.Star(1) }, new[] { GridSize.Star(1) },

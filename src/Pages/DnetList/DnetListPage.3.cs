@@ -15,7 +15,7 @@ namespace ZalraDex.Pages.DnetList;
 
 internal sealed partial class DnetListPage : Component<DnetListProps>
 {
-    private sealed partial class ViewScope
+    private sealed partial class RenderScope
     {
         internal bool MatchesLinkStatus(DnetRow r)
         {
@@ -223,7 +223,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
 
         internal Element OnlineSegment(bool online, int count, bool first)
         {
-            var segment = new SegmentScope { Scope = this, online = online };
+            var segment = new OnlineChipScope { filters = this, online = online };
             return Border(HStack(6,
                             Border(Empty())
                                 .Width(6)
@@ -248,7 +248,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 .CornerRadius(first ? 6 : 0, first ? 0 : 6, first ? 0 : 6, first ? 6 : 0)
                 .Padding(8, 3, 8, 3)
                 .AutomationName(online ? "segment-online" : "segment-offline")
-                .OnPointerPressed(segment.OnPressed);
+                .OnPointerPressed(segment.OnPointerPressed);
         }
 
         internal void OpenMembers()
@@ -315,7 +315,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
 
         internal Element SortHeader(string text, string field, int col)
         {
-            var header = new SortHeaderScope { Scope = this, field = field };
+            var header = new FieldHeaderScope { scope = this, field = field };
             bool active = sortField == field;
             string glyph = active ? (sortAsc ? "\uE70E" : "\uE70D") : "\uE74A";
             return HStack(4,
@@ -354,7 +354,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
         internal Element LinkStatusOption((string, string, string, string, string) o)
         {
             bool selected = selectedLinkStatuses.Contains(o.Item1);
-            string label = LinkStatusLabel(o.Item1);
+            string label = LinkText(o.Item1);
             string description = o.Item1 switch
             {
                 "direct" => I18n.T("dnetList.linkDescDirect"),

@@ -11,14 +11,12 @@ using Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Reactor.Routing;
 using Microsoft.UI.Reactor.Widgets;
 using System.Runtime.InteropServices;
-using ZalraDex.Controls;
-using ZalraDex.Infrastructure;
 
 namespace ZalraDex.Pages.DnetList;
 
 internal sealed partial class DnetListPage : Component<DnetListProps>
 {
-    private sealed partial class AppState
+    private sealed partial class RenderScope
     {
         internal void Cleanup()
         {
@@ -58,7 +56,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
         internal void OnWindowStateChanged(object sender, WindowState e)
         {
             if (ela._disposed) return;
-            if (string.Equals(App.Services.Window.MainWindow?.State.ToString(), "Minimized", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(e.ToString(), "Minimized", StringComparison.OrdinalIgnoreCase))
                 EnterLightMode("window-minimized");
         }
 

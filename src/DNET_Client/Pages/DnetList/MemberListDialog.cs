@@ -12,7 +12,7 @@ using ZalraDex.Components;
 using ZalraDex.Localization;
 using ZalraDex.Models;
 using ZalraDex.Theming;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using static Microsoft.UI.Reactor.Factories;
 using static Microsoft.UI.Reactor.GridExtensions;
 
@@ -42,9 +42,9 @@ internal sealed class MemberListDialog : Component<MemberListProps>
             try
             {
                 if (kind == "set")
-                    await Home.SetGroupAdminAsync(Props.GroupId, row.UserId);
+                    await App.Services.Home.SetGroupAdminAsync(Props.GroupId, row.UserId);
                 else
-                    await Home.UnsetGroupAdminAsync(Props.GroupId, row.UserId);
+                    await App.Services.Home.UnsetGroupAdminAsync(Props.GroupId, row.UserId);
                 setExpanded(null);
                 Props.OnChanged();
             }

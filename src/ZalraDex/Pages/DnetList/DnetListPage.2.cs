@@ -7,7 +7,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
 using Windows.Foundation;
 using static Microsoft.UI.Reactor.Factories;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Components;
 using ZalraDex.Localization;
 using ZalraDex.Models;
@@ -17,7 +17,7 @@ namespace ZalraDex.Pages.DnetList;
 
 internal sealed partial class DnetListPage
 {
-    private sealed partial class tv
+    private sealed partial class RenderState
     {
         internal Element eut(DnetRow row, int rowIndex)
         {
@@ -31,18 +31,18 @@ internal sealed partial class DnetListPage
             string addrVariant = isOvc | linked ? "info" : "secondary";
             string addr = n.NodeAddress;
 
-            Element addrTag = axr(addr, addrVariant, null, null, 12, null);
+            Element addrTag = HeaderText(addr, addrVariant, null, null, 12, null);
             Element addrCell = n.IsContainerNode
                 ? Grid([GridSize.Star(1)], [GridSize.Star(1)],
                 [
                     addrTag.Grid(0, 0, 1, 1),
-                    axt().HAlign(HorizontalAlignment.Right).VAlign(VerticalAlignment.Top).Margin(0, -7, -12, 0).Grid(0, 0, 1, 1)
+                    ContainerVirtualNodeIcon().HAlign(HorizontalAlignment.Right).VAlign(VerticalAlignment.Top).Margin(0, -7, -12, 0).Grid(0, 0, 1, 1)
                 ])
                 : addrTag;
 
             Element nameCell = HStack(6,
             [
-                axs(DnetListRows.GetOsKind(n), osColor),
+                VNodeIcon(DnetListRows.GetOsKind(n), osColor),
                 addrCell,
                 When(n.KcpEnabled && (isOvc || n.ConnetStatus == "online"), () =>
                     Factories.Component<PulseGlyph, PulseGlyphProps>(new PulseGlyphProps("\uE945", 12, Amber500Icon, 0.6, 1000))
@@ -72,7 +72,7 @@ internal sealed partial class DnetListPage
                         .OnPointerPressed((_, e) =>
                         {
                             e.Handled = true;
-                            ety.epo(n);
+                            ety.EditMemo(n);
                         }))
                     .Background(Slate100)
                     .CornerRadius(4)
@@ -88,7 +88,7 @@ internal sealed partial class DnetListPage
                         .OnPointerPressed((_, e) =>
                         {
                             e.Handled = true;
-                            ety.epo(n);
+                            ety.EditMemo(n);
                         }))
             ]).VAlign(VerticalAlignment.Center);
 
@@ -203,8 +203,8 @@ internal sealed partial class DnetListPage
                     locationCell.Grid(0, 2, 1, 1),
                     ownerCell.Grid(0, 3, 1, 1),
                     statusCell.Grid(0, 4, 1, 1),
-                    eur(row).Grid(0, 5, 1, 1),
-                    eus(row).Grid(0, 6, 1, 1),
+                    BuildLinkCell(row).Grid(0, 5, 1, 1),
+                    BuildDelayCell(row).Grid(0, 6, 1, 1),
                     menuCell.Grid(0, 7, 1, 1)
                 ])
                 .Background(selected ? RowSelected : hovered ? RowHover : rowIndex % 2 == 1 ? Col.Of("#F8FAFC") : Col.Of("#FFFFFF"))

@@ -10,9 +10,10 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Components;
 using ZalraDex.Models;
+using ZalraDex.Services;
 using ZalraDex.Theming;
 using Windows.Networking.Connectivity;
 using GridLength = Microsoft.UI.Xaml.GridLength;
@@ -182,33 +183,82 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
         // 连接组网的阶段文案；空 = 未进行中。
         var (connectStage, setConnectStage) = UseState<string?>(null);
         long.TryParse(Props.GroupId, out var groupId);
+        var scope = new RenderScope
+        {
+            page = this, groupId = groupId,
+            group = group, setGroup = setGroup, loading = loading, setLoading = setLoading, errMsg = errMsg, setErrMsg = setErrMsg,
+            memoTarget = memoTarget, setMemoTarget = setMemoTarget, ipOpen = ipOpen, setIpOpen = setIpOpen,
+            roleTarget = roleTarget, setRoleTarget = setRoleTarget, membersOpen = membersOpen, setMembersOpen = setMembersOpen,
+            manageOpen = manageOpen, setManageOpen = setManageOpen, monitorMode = monitorMode, setMonitorMode = setMonitorMode,
+            monitorReason = monitorReason, setMonitorReason = setMonitorReason, lastRefreshAt = lastRefreshAt, setLastRefreshAt = setLastRefreshAt,
+            nextRefreshAt = nextRefreshAt, setNextRefreshAt = setNextRefreshAt, clockNow = clockNow, ipHover = ipHover,
+            backHover = backHover, setBackHover = setBackHover, netHover = netHover, setNetHover = setNetHover,
+            netDown = netDown, setNetDown = setNetDown, restoreHover = restoreHover, setRestoreHover = setRestoreHover,
+            filterRoleCode = filterRoleCode, setFilterRoleCode = setFilterRoleCode, showOnline = showOnline, setShowOnlineRaw = setShowOnlineRaw,
+            selectedOsCode = selectedOsCode, setSelectedOsCode = setSelectedOsCode, keyword = keyword, setKeyword = setKeyword,
+            selectedUsers = selectedUsers, setSelectedUsers = setSelectedUsers, hoveredRowId = hoveredRowId, setHoveredRowId = setHoveredRowId,
+            selectedRowId = selectedRowId, setSelectedRowId = setSelectedRowId, rowMenu = rowMenu, setRowMenu = setRowMenu,
+            npingOpen = npingOpen, setNpingOpen = setNpingOpen, utpOn = utpOn, setUtpOn = setUtpOn,
+            sortField = sortField, setSortField = setSortField, sortAsc = sortAsc, setSortAsc = setSortAsc,
+            osMenuOpen = osMenuOpen, setOsMenuOpen = setOsMenuOpen, roleMenuOpen = roleMenuOpen, setRoleMenuOpen = setRoleMenuOpen,
+            compactMode = compactMode, setCompactMode = setCompactMode, usersFilterOpen = usersFilterOpen, setUsersFilterOpen = setUsersFilterOpen,
+            linkFilterOpen = linkFilterOpen, setLinkFilterOpen = setLinkFilterOpen,
+            selectedLinkStatuses = selectedLinkStatuses, setSelectedLinkStatuses = setSelectedLinkStatuses,
+            monitorCollapsed = monitorCollapsed, setMonitorCollapsed = setMonitorCollapsed, cardsHover = cardsHover, setCardsHover = setCardsHover,
+            drawerTarget = drawerTarget, setDrawerTarget = setDrawerTarget, showTopology = showTopology, setShowTopology = setShowTopology,
+            firstJoinOpen = firstJoinOpen, setFirstJoinOpen = setFirstJoinOpen, connectStage = connectStage, setConnectStage = setConnectStage,
+        };
+        Func<RenderContext, Element> render = scope.Build;
 
         UseEffect(() =>
         {
+            _restoreActiveAction = scope.EnterActiveMode;
+            _touchActivity = scope.TouchActivity;
+            _ = scope.load();
+            var dq = UiDispatcher;
+            if (dq is null) return scope.Cleanup;   // no UI thread (WinUI not running): no timers, no watches
+            Task SessionLoadData(ReactorWindow? _) => scope.SilentRefreshAsync();
+            void OnBlurTimerTick(DispatcherQueueTimer t, object a) { t.Stop(); scope.EnterLightMode("window-blur"); }
+            var watch = new NetworkWatchScope { dq = dq, scope = scope };
+            void RefreshNetworkState() => watch.CheckNetwork();
+            ZalraDex.Services.Edge.PowerEventService.Start();
+
             // 进入详情后监听窗口焦点
             var win = _window ?? Apps.ActiveWindow;
             if (win is not null)
             {
-                _blurTimer = AppServices.DispatcherQueue?.CreateTimer();
+                _window = win;
+                win.Activated += scope.OnWindowActivated;
+                win.Deactivated += scope.OnWindowDeactivated;
+                win.StateChanged += scope.OnWindowStateChanged;
+                _blurTimer = UiDispatcher?.CreateTimer();
                 if (_blurTimer is not null)
                 {
-                    _blurTimer.Interval = TimeSpan.FromSeconds(1);
+                    _blurTimer.Interval = DnetListMonitor.BlurLightDelay;
                     _blurTimer.Tick += OnBlurTimerTick;
-                    _blurTimer.Start();
                 }
             }
+            _idleTimer = dq.CreateTimer();
+            _idleTimer.Interval = DnetListMonitor.IdleTimeout;
+            _idleTimer.IsRepeating = false;
+            _idleTimer.Tick += (_, _) => scope.EnterLightMode("idle-timeout");
+            _idleTimer.Start();
+            _netTimer = dq.CreateTimer();
+            _netTimer.Interval = TimeSpan.FromSeconds(1);
+            _netTimer.Tick += watch.OnNetTimerTick;
+            _netTimer.Start();
 
-            _refreshTimer = AppServices.DispatcherQueue?.CreateTimer();
+            _refreshTimer = UiDispatcher?.CreateTimer();
             if (_refreshTimer is not null)
             {
-                _refreshTimer.Interval = TimeSpan.FromSeconds(89);
+                _refreshTimer.Interval = TimeSpan.FromMilliseconds(DnetListMonitor.RefreshActiveMs);
                 _refreshTimer.IsRepeating = false;   // 单次, 每次 tick 后手动续期
                 _refreshTimer.Tick += async (_, _) =>
                 {
                     try
                     {
                         // ---- monitorMode gate (active 才实跑) ----
-                        if (monitorMode != "active") { _refreshTimer?.Start(); return; }
+                        if (_monitorMode != "active") { _refreshTimer?.Start(); return; }
 
                         await SessionLoadData(null);
 
@@ -220,14 +270,14 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                     }
                     finally
                     {
-                        setNextRefreshAt(DateTime.Now.AddSeconds(89));
+                        setNextRefreshAt(DateTime.Now.Add(_refreshTimer!.Interval));
                         _refreshTimer?.Start();
                     }
                 };
                 _refreshTimer.Start();
             }
 
-            _clockTimer = AppServices.DispatcherQueue?.CreateTimer();
+            _clockTimer = UiDispatcher?.CreateTimer();
             if (_clockTimer is not null)
             {
                 _clockTimer.Interval = TimeSpan.FromSeconds(1);
@@ -236,7 +286,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             }
             _netHandler = (_, _) =>
             {
-                _ = AppServices.DispatcherQueue?.TryEnqueue(() =>
+                _ = UiDispatcher?.TryEnqueue(() =>
                 {
                     RefreshNetworkState();
                     var target = _window ?? Apps.ActiveWindow;
@@ -245,7 +295,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 });
             };
             NetworkInformation.NetworkStatusChanged += _netHandler;
-            return null;
+            return scope.Cleanup;
         }, Array.Empty<object?>());
 
         return Factories.Memo(render, new object?[] {

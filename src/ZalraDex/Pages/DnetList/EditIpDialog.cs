@@ -90,7 +90,7 @@ internal sealed class EditIpDialog : Component<EditIpProps>
                     ]),
                 When(mode == "custom", () => VStack(8,
                     [
-                        VInput.Element(new VInputOptions(ip, setIp, I18n.T("editIPDialog.ipPlaceholder"), AutomationId: "edit-ip-input")),
+                        VInput.Element(new VInputOptions(ip, setIp, I18n.T("editIPDialog.ipPlaceholder"), AutomationName: "edit-ip-input")),
                         TextBlock(I18n.T("editIPDialog.ipHint")).FontSize(11).Foreground(Col.Tt("#94A3B8")).TextWrapping(TextWrapping.Wrap),
                     ])),
                 When(error is not null, () => TextBlock(error!)
@@ -130,7 +130,7 @@ internal sealed class EditIpDialog : Component<EditIpProps>
     private static bool IsValidIp(string ip)
     {
         if (string.IsNullOrWhiteSpace(ip)) return false;
-        if (!Regex.IsMatch(ip, @"^(10\.|172\.(1[6-9]|2\d|3[01])\.|192\.168\.)(\d{1,3}\.){2}\d{1,3}$"))
+        if (!Regex.IsMatch(ip, @"^(10(\.\d{1,3}){3}|172\.(1[6-9]|2\d|3[01])(\.\d{1,3}){2}|192\.168(\.\d{1,3}){2})$"))
             return false;
         return ip.Split('.').All(s => int.TryParse(s, out var v) && v <= 255);
     }

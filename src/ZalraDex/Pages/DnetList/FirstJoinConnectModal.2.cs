@@ -12,7 +12,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using ZalraDex.Apps.Dnet;
 using ZalraDex.Components;
 using ZalraDex.Localization;
 using ZalraDex.Reactive;
@@ -259,8 +258,8 @@ internal sealed class FirstJoinConnectModal : Component<FirstJoinConnectModalPro
         var gsz = dcols.ToArray();
         var rsz = drows.ToArray();
         var gridChildren = new List<Element>();
-        gridChildren.AddRange(dcells.Select((e, i) => e.Grid(i, 0, 1, drows.Count)));
-        gridChildren.AddRange(drows2.Select((e, j) => e.Grid(0, j, dcols.Count, 1)));
+        gridChildren.AddRange(dcells.Select((e, i) => e.Grid(0, i, drows.Count, 1)));
+        gridChildren.AddRange(drows2.Select((e, j) => e.Grid(j, 0, 1, dcols.Count)));
 
         var dots = Factories.Grid(gsz, rsz, gridChildren.ToArray());
 
@@ -663,8 +662,8 @@ internal sealed class FirstJoinConnectModal : Component<FirstJoinConnectModalPro
 
     private static Element TonalBtn(string label, string glyph, Action onClick, bool loading = false) =>
         ZalraDex.Components.VButton.Tonal(label, onClick, new VButtonOptions(
-            Glyph: glyph,
+            Icon: glyph,
             Height: 28,
             FontSize: 12,
-            Disabled: loading));
+            IsEnabled: !loading));
 }

@@ -72,7 +72,7 @@ internal sealed class NodeDetailsDrawer
                FgSlate(lastOnline)));
 
         // ── tab panels ──
-        var linkStatus = DnetListRows.GetLinkStatus(n, true);
+        var linkStatus = DnetListRows.GetLinkStatus(n, true, App.Services.Users.Current.Ip ?? string.Empty);
         var linkChip = linkStatus switch
         {
             DnetLinkStatus.Direct => Chip(I18n.T("dnetList.linkDirect"), "#DCFCE7", "#15803D"),

@@ -9,7 +9,7 @@ namespace ZalraDex.Pages.DnetList;
 
 internal sealed partial class DnetListPage : Component<DnetListProps>
 {
-    private sealed partial class ConnectScope
+    private sealed partial class RenderState
     {
         public async Task ConnectAsync()
         {
@@ -29,25 +29,25 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             var tcs = new TaskCompletionSource();
             await ZalraDex.App.Services.GroupConnection.StartConnectionAsync(
                 new StartConnectionOptions(
-                    groupHash:   groupHash,
-                    groupName:   state.group?.NameText ?? state.page.Props.GroupName,
-                    nodes:       nodeList,
-                    clientNode:  cur,
-                    localOnly:      false,
-                    resetSsoCache:  false,
-                    onConnected: () => { tcs.TrySetResult(); return Task.CompletedTask; },
-                    onFailed:    msg => tcs.TrySetResult()));
+                    DnetId:      groupHash,
+                    GroupName:   state.group?.NameText ?? state.page.Props.GroupName,
+                    Nodes:       nodeList,
+                    CurrentNode: cur,
+                    SkipDirectConnect:    false,
+                    SkipAddToConnectList: false,
+                    OnSuccess: () => { tcs.TrySetResult(); return Task.CompletedTask; },
+                    OnError:   msg => tcs.TrySetException(new Exception(msg))));
             await tcs.Task;
         }
     }
-    private sealed class UserChipScope { public string user; public ConnectScope scope; public void Remove() => scope.state.setSelectedUsers([..scope.state.selectedUsers.Where(x => x != user)]); }
-    private sealed class LinkStatusChipScope { public string linkStatus; public ConnectScope scope; public void Remove() => scope.state.setSelectedLinkStatuses([..scope.state.selectedLinkStatuses.Where(x => x != linkStatus)]); }
-    private sealed class ConnectionCallbacks { public ZalraDex.Stores.ConnectionStore connections; public ConnectScope scope;
+    private sealed class UserChipScope { public string user; public RenderState scope; public void Remove() => scope.state.setSelectedUsers([..scope.state.selectedUsers.Where(x => x != user)]); }
+    private sealed class LinkStatusChipScope { public string linkStatus; public RenderState scope; public void Remove() => scope.state.setSelectedLinkStatuses([..scope.state.selectedLinkStatuses.Where(x => x != linkStatus)]); }
+    private sealed class ConnectionCallbacks { public ZalraDex.Stores.ConnectionStore connections; public RenderState scope;
         public Task OnConnected() { connections.SetConnectionLoading(scope.groupHash, false); connections.SetConnectionError(scope.groupHash, null); scope.state.setConnectStage(null); return Task.CompletedTask; }
         public void OnFailed(string msg) { connections.SetConnectionLoading(scope.groupHash, false); scope.state.setConnectStage(null);
             connections.SetConnectionError(scope.groupHash, msg.Contains("已登记后台自动重试") ? msg : msg + "；服务端授权就绪后将自动重试连接，请稍候");
             ZalraDex.App.Services.Toasts.Error(msg, "连接失败", 8000, false); } }
-    private sealed class OnlineChipScope { public bool online; public FilterScope filters;
+    private sealed class OnlineChipScope { public bool online; public RenderScope filters;
         public void OnPointerPressed(object sender, PointerRoutedEventArgs e) { e.Handled = true; filters.SetOnlineFilter(online); }
     }
 }

@@ -88,7 +88,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             return Border(
                     HStack(8, new Element[]
                     {
-                        OsIcon(code == "all" ? "cloud" : code, selected ? Sky700 : Slate600),
+                        VNodeIcon(code == "all" ? "cloud" : code, selected ? Sky700 : Slate600),
                         TextBlock(name)
                             .FontSize(12)
                             .Foreground(selected ? Sky700 : Slate700)
@@ -407,63 +407,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
         internal void OnPressed(object sender, PointerRoutedEventArgs e)
         {
             e.Handled = true;
-            scope.toggleSort(field);
-        }
-    }
-
-    // ===================================================================
-    //  节点行：复制 IP / 编辑备注 / 归属判断
-    // ===================================================================
-    private sealed partial class NodeRowScope
-    {
-        public string addr;
-        public GroupNode n;
-        public string ownerName;
-        public ElementRef menuBtnRef;
-        public DnetRow row;
-        public string rowKey;
-        public ElementRef rowRef;
-        public NodeRowsScope rows;
-
-        internal Element CopyIpIcon()
-        {
-            return TextBlock("\uE8C8")
-                .FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets")
-                .FontSize(12)
-                .Foreground(Slate400)
-                .VAlign(VerticalAlignment.Center)
-                .ToolTip(I18n.T("dnetList.copyNodeIp"))
-                .OnPointerPressed((_, e) =>
-                {
-                    e.Handled = true;
-                    CopyText(addr);
-                });
-        }
-
-        internal void OnEditMemoPressed(object sender, PointerRoutedEventArgs e)
-        {
-            e.Handled = true;
-            rows.Scope.editMemo(n);
-        }
-
-        internal Element EditMemoIcon()
-        {
-            return TextBlock("\uE70F")
-                .FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets")
-                .FontSize(12)
-                .Foreground(Slate400)
-                .VAlign(VerticalAlignment.Center)
-                .ToolTip(I18n.T("dnetList.contextMenu.editMemo"))
-                .OnPointerPressed((_, e) =>
-                {
-                    e.Handled = true;
-                    rows.Scope.editMemo(n);
-                });
-        }
-
-        internal bool IsOwner(GroupUser u)
-        {
-            return u.UserName == ownerName && !string.IsNullOrEmpty(u.UserIdText);
+            scope.ToggleSort(field);
         }
     }
 }

@@ -16,32 +16,14 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
 using QRCoder;
-using ZalraDex.App.Backend;
-using ZalraDex.App.Bridge;
-using ZalraDex.App.Services;
-using ZalraDex.App.Services.Logging;
+using static ZalraDex.App.Services;
 using ZalraDex.Components;
-using ZalraDex.Components.A11y;
-using ZalraDex.Components.Buttons;
-using ZalraDex.Components.Dialogs;
-using ZalraDex.Components.Display;
-using ZalraDex.Eventing;
 using ZalraDex.Localization;
-using ZalraDex.Logging;
-using ZalraDex.Logging.Services;
 using ZalraDex.Models;
-using ZalraDex.Navigation;
-using ZalraDex.Pages.GroupList;
-using ZalraDex.Pages.NetView;
 using ZalraDex.Reactive;
 using ZalraDex.Services;
 using ZalraDex.Stores;
-using ZalraDex.Stores.WorkerQueue;
 using ZalraDex.Theming;
-using ZalraDex.Tunnel.VbClient;
-using ZalraDex.Ui;
-using VF14 = ZalraDex.Theming.Fluent14;
-using VF15 = ZalraDex.Theming.Fluent15;
 
 namespace ZalraDex.Pages.DnetList
 {
@@ -50,7 +32,7 @@ namespace ZalraDex.Pages.DnetList
     /// </summary>
     internal sealed partial class DnetListPage : Component<DnetListProps>
     {
-        private sealed partial class tv
+        private sealed partial class RenderState
         {
             internal Element RenderUserFilterOption((string Name, string Role, bool Online) user)
             {
@@ -97,7 +79,7 @@ namespace ZalraDex.Pages.DnetList
                             new Element[]
                             {
                                 Factories.HStack(8, new Element[] { avatar, nameText }).Grid(0, 0, 1, 1),
-                                axr(user.Role, DnetListRows.GetUserRoleSeverity(user.Role), null, null, 12, null)
+                                HeaderText(user.Role, DnetListRows.GetUserRoleSeverity(user.Role), null, null, 12, null)
                                     .Grid(0, 1, 1, 1)
                                     .VAlign(VerticalAlignment.Center),
                             }))
@@ -149,13 +131,13 @@ namespace ZalraDex.Pages.DnetList
 
                 var items = new List<Element>
                 {
-                    ety.eqz("pi--clock", I18n.T("dnetList.contextMenu.ping"), true, null,
+                    ety.RowMenuItem("pi--clock", I18n.T("dnetList.contextMenu.ping"), true, null,
                         () => OpenPingTerminal(string.IsNullOrWhiteSpace(node.IpAddress) ? node.Ip : node.IpAddress)),
                 };
 
                 if (isWindows)
                 {
-                    items.Add(ety.eqz("pi--desktop", I18n.T("dnetList.contextMenu.openRemoteDesktop"),
+                    items.Add(ety.RowMenuItem("pi--desktop", I18n.T("dnetList.contextMenu.openRemoteDesktop"),
                         !string.IsNullOrEmpty(lookupKey),
                         I18n.T("dnetList.contextMenu.reason.missingRemoteDesktopKey"),
                         () => OpenNodeRemoteDesktop(lookupKey)));
@@ -163,14 +145,14 @@ namespace ZalraDex.Pages.DnetList
 
                 items.AddRange(new Element[]
                 {
-                    ety.eqz("mdi--pencil", I18n.T("dnetList.contextMenu.editMemo"), true, null, () => ety.epo(node)),
-                    ety.eqz("pi--info-circle", I18n.T("dnetList.contextMenu.nodeDetails"), true, null, () =>
+                    ety.RowMenuItem("mdi--pencil", I18n.T("dnetList.contextMenu.editMemo"), true, null, () => ety.EditMemo(node)),
+                    ety.RowMenuItem("pi--info-circle", I18n.T("dnetList.contextMenu.nodeDetails"), true, null, () =>
                     {
                         ety.setDrawerTarget.Invoke(row.Node);
                         ety.setShowTopology.Invoke(false);
                     }),
-                    ety.eqz("pi--copy", I18n.T("dnetList.contextMenu.copyNodeId"), true, null, () => CopyText(node.IdText)),
-                    ety.eqz("pi--copy", I18n.T("dnetList.contextMenu.copyNodeIp"), true, null, () => CopyText(node.IpAddress)),
+                    ety.RowMenuItem("pi--copy", I18n.T("dnetList.contextMenu.copyNodeId"), true, null, () => CopyText(node.IdText)),
+                    ety.RowMenuItem("pi--copy", I18n.T("dnetList.contextMenu.copyNodeIp"), true, null, () => CopyText(node.IpAddress)),
                 });
 
                 if (node.IsP2p)
@@ -237,11 +219,11 @@ namespace ZalraDex.Pages.DnetList
                     .Margin(6, 3, 6, 3));
 
                 bool canExit = !toggleConnect && (isCreator || isAdmin);
-                items.Add(ety.eqz("pi--sign-out", I18n.T("dnetList.contextMenu.exitGroup"), canExit,
+                items.Add(ety.RowMenuItem("pi--sign-out", I18n.T("dnetList.contextMenu.exitGroup"), canExit,
                     toggleConnect
                         ? I18n.T("dnetList.contextMenu.reason.connectedExit")
                         : I18n.T("dnetList.contextMenu.reason.permissionDeniedExit"),
-                    () => ety.era(node)));
+                    () => ety.ConfirmQuitNode(node)));
 
                 return Factories.Border(Factories.VStack(0, items.ToArray()))
                     .Background(Col.Of("#FFFFFF"))
@@ -254,16 +236,16 @@ namespace ZalraDex.Pages.DnetList
             internal Element RenderEditIpDialog()
             {
                 string nodeId = currentNodeId ?? string.Empty;
-                Action onClose = ety.enj ??= () => ety.setIpOpen.Invoke(false);
-                Action onDone = ety.enk ??= () => ety.setIpOpen.Invoke(false);
+                Action onClose = () => ety.setIpOpen.Invoke(false);
+                Action onDone = () => ety.setIpOpen.Invoke(false);
                 return Factories.Component<EditIpDialog, EditIpProps>(new EditIpProps(nodeId, onClose, onDone))
                     .Grid(0, 0, 1, 1);
             }
 
             internal Element RenderMemberListDialog()
             {
-                Action onClose = ety.eno ??= ety.erk;
-                Action onChanged = ety.enp ??= ety.erl;
+                Action onClose = ety.CloseMembers;
+                Action onChanged = ety.OnMembersChanged;
                 return Factories.Component<MemberListDialog, MemberListProps>(
                         new MemberListProps(ety.groupId, ety.group, me, role, isAdmin, onClose, onChanged))
                     .Grid(0, 0, 1, 1);
@@ -272,8 +254,8 @@ namespace ZalraDex.Pages.DnetList
             internal Element RenderManageModal()
             {
                 string groupName = ety.group?.NameText ?? ety.ela.Props.GroupName;
-                Action onClose = ety.enq ??= () => ety.setManageOpen.Invoke(false);
-                Action onChanged = ety.enr ??= () => ety.eoa();
+                Action onClose = () => ety.setManageOpen.Invoke(false);
+                Action onChanged = () => ety.load();
                 return Factories.Component<NodeUserManageModal, NodeUserManageProps>(
                         new NodeUserManageProps(ety.groupId, groupName, isAdmin, me, currentNodeId, onClose, onChanged))
                     .Grid(0, 0, 1, 1);
@@ -286,7 +268,7 @@ namespace ZalraDex.Pages.DnetList
 
             internal Element RenderRowMenuLayer()
             {
-                MemoElement menu = Factories.Memo(etz ??= RenderRowMenuContent, new object[]
+                MemoElement menu = Factories.Memo(RenderRowMenuContent, new object[]
                 {
                     ety.rowMenu.Value.Item1,
                     ety.rowMenu.Value.Item2,
@@ -295,7 +277,7 @@ namespace ZalraDex.Pages.DnetList
                     ety.utpOn,
                     ThemeService.Version,
                 });
-                Action onDismiss = ety.ens ??= ety.ero;
+                Action onDismiss = ety.CloseRowMenu;
                 return VPopover.Layer(menu, onDismiss, HorizontalAlignment.Left, VerticalAlignment.Top,
                     ety.rowMenu.Value.Item3, 0, ety.rowMenu.Value.Item2, 0, "row-menu");
             }
@@ -309,17 +291,17 @@ namespace ZalraDex.Pages.DnetList
             internal Element RenderNpingModal()
             {
                 List<GroupNode> snapshot = nodes.ToList();
-                Action onClose = ety.ent ??= () => ety.setNpingOpen.Invoke(false);
+                Action onClose = () => ety.setNpingOpen.Invoke(false);
                 return Factories.Component<NpingModal, NpingModalProps>(new NpingModalProps(snapshot, onClose));
             }
 
             internal Element RenderFirstJoinModal()
             {
                 string groupName = ety.group?.NameText ?? ety.ela.Props.GroupName;
-                Func<Task> onConfirm = ety.enx ??= ety.ert;
-                Func<Task> onConnect = eub ??= evj;
-                Action onCancel = euc ??= ClearConnectionLoading;
-                Action onDismiss = ety.eny ??= ety.eru;
+                Func<Task> onConfirm = ety.JoinCurrentClientAsync;
+                Func<Task> onConnect = ConnectAsync;
+                Action onCancel = ClearConnectionLoading;
+                Action onDismiss = ety.CloseFirstJoin;
                 return Factories.Component<FirstJoinConnectModal, FirstJoinConnectModalProps>(
                         new FirstJoinConnectModalProps(groupName, true, onConfirm, onConnect, onCancel, onDismiss))
                     .Grid(0, 0, 1, 1);
