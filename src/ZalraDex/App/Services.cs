@@ -22,6 +22,9 @@ public static class Services
     public static UserStore Users { get; } = new();
     public static MachineIdService MachineId { get; } = new();
     // issue 4
+    public static HomeApi Home { get; } = new(Api);
+    public static ContainerApi Containers { get; } = new();
+    public static EdgeUpdateApi EdgeUpdate { get; } = new(Api);
 
     // issue 5
 

@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading.Tasks;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 
 namespace ZalraDex.Services.Api;
 
