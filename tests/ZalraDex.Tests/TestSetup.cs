@@ -1,6 +1,8 @@
 using System.Runtime.CompilerServices;
 using ZalraDex.Reactive;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZalraDex.Tests;
 
 internal static class TestSetup
