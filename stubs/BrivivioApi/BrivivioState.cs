@@ -81,13 +81,18 @@ public sealed class BrivivioState
     long _next = 1000;
 
     public static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-    public long NextId() => ++_next;
+    public long NextId() => Interlocked.Increment(ref _next);
 
     /// <summary>Adds an account with its default group "&lt;name&gt;_group".</summary>
     public void AddUser(string name, string password)
     {
         lock (Lock)
         {
+            if (Users.TryGetValue(name, out var known))
+            {
+                known.Password = password;
+                return;
+            }
             Users[name] = new User { Id = NextId(), Name = name, Password = password };
             CreateGroup(name, name + "_group", "", "");
         }

@@ -4,6 +4,7 @@ using ZalraDex.Services.Api;
 
 namespace ZalraDex.Tests;
 
+[Collection(BrivivioStub.AppRoot)]
 public sealed class ApiTests
 {
     private static BrivivioStub Stub => BrivivioStub.Shared;
@@ -71,11 +72,12 @@ public sealed class ApiTests
         var edge = new EdgeUpdateApi(stub.Client());
         var remote = (await edge.CheckAsync("0.0.1")).Latest!;
         var path = Path.Combine(AppContext.BaseDirectory, "Engine", "edge.exe");
+        var before = File.Exists(path) ? File.ReadAllBytes(path) : null;
         try
         {
             var bad = await Assert.ThrowsAsync<EdgeUpdateException>(() => edge.InstallAsync(remote with { Md5 = new string('0', 32) }, _ => { }, (_, _) => { }));
             Assert.Equal("about.edgeChecksumFailed", bad.Message);
-            Assert.False(File.Exists(path));
+            Assert.Equal(before, File.Exists(path) ? File.ReadAllBytes(path) : null);
 
             var stages = new List<EdgeInstallStage>();
             await edge.InstallAsync(remote, stages.Add, (_, _) => { });
@@ -84,7 +86,8 @@ public sealed class ApiTests
         }
         finally
         {
-            File.Delete(path);
+            if (before is null) File.Delete(path); else File.WriteAllBytes(path, before);
+            File.Delete(path + ".old");
         }
     }
 

@@ -22,6 +22,7 @@ internal sealed class BrivivioStub : IAsyncDisposable
         Url = BrivivioServer.Addresses(app).First();
     }
 
+    public const string AppRoot = "App root pointed at a stand-in";
     public static BrivivioStub Shared => _shared.Value;
     public BrivivioState State { get; }
     public string Url { get; }
@@ -45,10 +46,11 @@ internal sealed class BrivivioStub : IAsyncDisposable
         return (Client(login.ApiKey), login);
     }
 
-    /// <summary>Points the root (Settings.ApiBaseUrl and App.Services.Api) at this stand-in.</summary>
+    /// <summary>Points the root (Settings.ApiBaseUrl in memory, App.Services.Api) at this stand-in. The root is shared:
+    /// tests that call this go in <c>[Collection(BrivivioStub.AppRoot)]</c>.</summary>
     public void PointApp()
     {
-        App.Services.Settings.Update(s => s.ApiBaseUrl = Url);
+        App.Services.Settings.Current.ApiBaseUrl = Url;
         App.Services.Api.SetBaseUrl(Url);
     }
 
