@@ -17,6 +17,7 @@ using ZalraDex.Services;
 using ZalraDex.Theming;
 using Windows.Networking.Connectivity;
 using GridLength = Microsoft.UI.Xaml.GridLength;
+using GroupItem = ZalraDex.Models.GroupItem;
 using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
 using ZalraDex.Localization;
 
@@ -284,7 +285,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 _clockTimer.Tick += (_, _) => setClockNow(DateTime.Now);
                 _clockTimer.Start();
             }
-            _netHandler = (_, _) =>
+            _netHandler = _ =>
             {
                 _ = UiDispatcher?.TryEnqueue(() =>
                 {

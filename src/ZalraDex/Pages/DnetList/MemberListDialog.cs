@@ -51,7 +51,7 @@ internal sealed class EditUserRoleDialog : Component<EditUserRoleProps>
             {
                 var userId = Props.User.UserIdText
                     ?? throw new InvalidOperationException("缺少用户 ID");
-                var action = selected == "admin" ? HomeNetworkService.SetAdminAsync : HomeNetworkService.SetUserAsync;
+                Func<long, string, CancellationToken, Task> action = selected == "admin" ? HomeNetworkService.SetAdminAsync : HomeNetworkService.SetUserAsync;
                 await action(Props.GroupId, userId, CancellationToken.None);
                 Props.OnSaved();
             }

@@ -5,24 +5,16 @@ using Microsoft.UI.Reactor.Elements;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
 using ZalraDex.Localization;
-using ZalraDex.Leaks;
 using ZalraDex.Models;
-using ZalraDex.Monitoring;
 using ZalraDex.Services;
 using ZalraDex.Theming;
-using ZalraDex.Helpers;
-using ZalraDex.Menus;
 using ZalraDex.Stores;
-using ZalraDex.Pages.SendBrivivio;
 using WinRT;
-using VMode = ZalraDex.Services.BrivivioModeManager.Mode;
 using static Microsoft.UI.Reactor.Factories;
 using static Microsoft.UI.Reactor.GridExtensions;
 using static Microsoft.UI.Reactor.ElementExtensions;
-using static ZalraDex.Theming.Tokens;
 using ZalraDex.App;
 using ZalraDex.Components;
-using ZalraDex.Controls;
 
 namespace ZalraDex.Pages.DnetList;
 
