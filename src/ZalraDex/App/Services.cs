@@ -26,6 +26,8 @@ public static class Services
     // issue 5
 
     // issue 6
+    public static EventLogService EventLog { get; } = new();
+    public static ZalraDex.Services.Diagnostics.MemoryMonitorService MemoryMonitor { get; } = new();
 
     // issue 7
 
