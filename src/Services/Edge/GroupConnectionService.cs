@@ -1,7 +1,7 @@
 using System.Linq;
 using ZalraDex.Models;
 using ZalraDex.Stores;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Services.Diagnostics;
 
 namespace ZalraDex.Services.Edge;

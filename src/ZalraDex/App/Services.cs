@@ -24,6 +24,14 @@ public static class Services
     // issue 4
 
     // issue 5
+    public static EdgeRuntimeStore EdgeRuntime { get; } = new();
+    public static ConnectionStore Connections { get; } = new();
+    public static PollingStore Polling { get; } = new();
+    public static NetworkQualityStore NetworkQuality { get; } = new();
+    public static VpnWarningStore VpnWarning { get; } = new();
+    public static HeartbeatService Heartbeat { get; } = new(Api);
+    public static ZalraDex.Services.Edge.NodeListPollerService NodeListPoller { get; } = new(Polling);
+    public static BrivivioWsService Ws { get; } = new(Log);
 
     // issue 6
     public static EventLogService EventLog { get; } = new();

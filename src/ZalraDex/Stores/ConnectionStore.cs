@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Services;
 using ZalraDex.Services.Storage;
 

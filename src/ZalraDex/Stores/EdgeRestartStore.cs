@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Services.Diagnostics;
 
 namespace ZalraDex.Stores;

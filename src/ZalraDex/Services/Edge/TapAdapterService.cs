@@ -1,4 +1,4 @@
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using static ZalraDex.Services.Diagnostics.DiagnosticsService;
 
 namespace ZalraDex.Services.Edge;
