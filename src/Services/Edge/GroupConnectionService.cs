@@ -229,7 +229,7 @@ public sealed class GroupConnectionService
         ZalraDex.App.Services.EdgeRuntime.MarkStarting();
         try
         {
-            EdgeLauncher.StartEdge(cfg.NodeName ?? cfg.NodeId);
+            EdgeLauncher.StartEdge(string.IsNullOrEmpty(cfg.NodeName) ? cfg.NodeId : cfg.NodeName);
             ZalraDex.App.Services.EdgeRuntime.MarkRunning(BootstrapDnetId);
         }
         catch (Exception ex)
@@ -495,8 +495,9 @@ public sealed class GroupConnectionService
                 return System.Threading.Tasks.Task.CompletedTask; // 冷却中跳过
             }
             _lastAutoConnectTime = DateTime.UtcNow;
-            _autoConnectTask = RunAutoConnectAsync(silent);
-            return _autoConnectTask;
+            var task = RunAutoConnectAsync(silent);
+            _autoConnectTask = task.IsCompleted ? null : task; // 同步完成时其 finally 已先行清空
+            return task;
         }
     }
 
@@ -1035,7 +1036,7 @@ public sealed class GroupConnectionService
         {
             ZalraDex.App.Services.EdgeRuntime.MarkIdle();
             ZalraDex.App.Services.EdgeRuntime.MarkStarting();
-            EdgeLauncher.StartEdge(DnetConfigStore.Load().NodeId);
+            EdgeLauncher.StartEdge(DnetConfigStore.Load().NodeName);
             ZalraDex.App.Services.EdgeRuntime.MarkRunning(BootstrapDnetId);
         }
         catch (Exception ex)
@@ -1084,7 +1085,7 @@ public sealed class GroupConnectionService
                     var (connected, _) = GroupRpc.GroupIsConnected(dnetId);
                     if (connected)
                     {
-                        ReconnectDiagnosticsService.Complete("group_rejoin", "skipped", $"组已连接，跳过", groupId: dnetId);
+                        ReconnectDiagnosticsService.Complete("group_rejoin", "skipped", $"组已连接，跳过", group: dnetId);
                         // 组在重启后仍在网：连接起始时间为 0 则补设，已非 0 则保留现值。
                         if (ZalraDex.App.Services.Polling.Current.InfoData.StartTime == 0)
                         {
@@ -1094,7 +1095,7 @@ public sealed class GroupConnectionService
                     }
                     await ConnectGroupAsync(dnetId, ovcAddr);
                     ZalraDex.App.Services.Log.Info($"[edge-resync] 组 {dnetId} 已重连");
-                    ReconnectDiagnosticsService.Complete("group_rejoin", "ok", $"组 {dnetId} 已重连", groupId: dnetId);
+                    ReconnectDiagnosticsService.Complete("group_rejoin", "ok", $"组 {dnetId} 已重连", group: dnetId);
                     EventLog.Log("flow", $"组 {dnetId} 已重连");
                 }
                 catch (Exception ex)

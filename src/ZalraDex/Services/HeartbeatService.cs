@@ -35,7 +35,7 @@ public sealed class HeartbeatService
         {
             var reply = await _api.PostAsync<JsonElement>("api/brivivio/node/heartbeat", new
             {
-                mac = App.Services.MachineId.GetMachineId(),
+                nodeId = App.Services.MachineId.GetMachineId(),
                 groupIds = App.Services.Connections.Current.ConnectList.ToArray(),
             });
             Replied?.Invoke(reply);

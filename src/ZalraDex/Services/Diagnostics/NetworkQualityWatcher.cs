@@ -36,27 +36,32 @@ public sealed class NetworkQualityWatcher
                     continue;
                 }
 
-                if (JsonUdp.ProbeMgmtPort(5644, TimeSpan.FromMilliseconds(ProbeTimeoutMs)))
-                {
-                    probeFails = 0;
-                    if (weak)
-                    {
-                        weak = false;
-                        Post(ui, () => NetworkQuality.ShowOnline(null));
-                    }
-                }
-                else
-                {
-                    probeFails = Math.Min(probeFails + 1, 99);
-                    var local = probeFails;
-                    if (!weak && local < WeakThreshold) continue;
-                    weak = true;
-                    Post(ui, () => NetworkQuality.ShowWeak(null, local, DisplayThreshold));
-                }
+                OnProbe(ui, JsonUdp.ProbeMgmtPort(5644, TimeSpan.FromMilliseconds(ProbeTimeoutMs)), ref probeFails, ref weak);
             }
             catch
             {
             }
+        }
+    }
+
+    internal static void OnProbe(SynchronizationContext? ui, bool ok, ref int probeFails, ref bool weak)
+    {
+        if (ok)
+        {
+            probeFails = 0;
+            if (weak)
+            {
+                weak = false;
+                Post(ui, () => NetworkQuality.ShowOnline(null));
+            }
+        }
+        else
+        {
+            probeFails = Math.Min(probeFails + 1, 99);
+            var local = probeFails;
+            if (!weak && local < WeakThreshold) return;
+            weak = true;
+            Post(ui, () => NetworkQuality.ShowWeak(null, local, DisplayThreshold));
         }
     }
 

@@ -29,14 +29,14 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             var tcs = new TaskCompletionSource();
             await ZalraDex.App.Services.GroupConnection.StartConnectionAsync(
                 new StartConnectionOptions(
-                    groupHash:   groupHash,
-                    groupName:   state.group?.NameText ?? state.page.Props.GroupName,
-                    nodes:       nodeList,
-                    clientNode:  cur,
-                    localOnly:      false,
-                    resetSsoCache:  false,
-                    onConnected: () => { tcs.TrySetResult(); return Task.CompletedTask; },
-                    onFailed:    msg => tcs.TrySetResult()));
+                    DnetId:      groupHash,
+                    GroupName:   state.group?.NameText ?? state.page.Props.GroupName,
+                    Nodes:       nodeList,
+                    CurrentNode: cur,
+                    SkipDirectConnect:    false,
+                    SkipAddToConnectList: false,
+                    OnSuccess:   () => { tcs.TrySetResult(); return Task.CompletedTask; },
+                    OnError:     msg => tcs.TrySetResult()));
             await tcs.Task;
         }
     }
