@@ -4,8 +4,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using ZalraDex.App.Models;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Services.Edge;
 
 // cloudPlatform 真调 /api/brivivio/api-state。
@@ -69,7 +68,7 @@ public static class DiagnosticsService
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            var state = await Api.GetAsync<Dictionary<string, string>>("/api/brivivio/api-state", null, cts.Token);
+            var state = await App.Services.Api.GetAsync<Dictionary<string, string>>("/api/brivivio/api-state", null, cts.Token);
             var ok = state?.Values.Count(v => v == "ok") ?? 0;
             var detail = state == null ? "" : string.Join(";", state.Select(kv => kv.Key + "=" + kv.Value));
             return state is { Count: > 0 } && ok == state.Count

@@ -1,4 +1,4 @@
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Services.Edge;
 
 // 监听 edge.exe 进程：启动/崩溃事件 + 崩溃后自动重启 + 无响应判定。
@@ -82,7 +82,7 @@ public sealed class EdgeMonitorService
             }
             catch (Exception ex)
             {
-                try { Log.Warn("[edge-monitor] 轮询异常: " + ex.Message); } catch { }
+                try { App.Services.Log.Warn("[edge-monitor] 轮询异常: " + ex.Message); } catch { }
             }
             await Task.Delay(15000);
         }
@@ -159,7 +159,7 @@ public sealed class EdgeMonitorService
             }
             catch (Exception ex)
             {
-                try { Log.Error(ex, "[edge-monitor] 自动重启失败"); } catch { }
+                try { App.Services.Log.Error(ex, "[edge-monitor] 自动重启失败"); } catch { }
             }
         });
     }
@@ -174,7 +174,7 @@ public sealed class EdgeMonitorService
         }
         catch (Exception ex)
         {
-            try { Log.Warn("[edge-monitor] 熔断蒙层通知失败: " + ex.Message); } catch { }
+            try { App.Services.Log.Warn("[edge-monitor] 熔断蒙层通知失败: " + ex.Message); } catch { }
         }
     }
 

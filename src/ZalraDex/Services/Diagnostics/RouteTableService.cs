@@ -25,7 +25,7 @@ public static class RouteTableService
             {
                 var parts = raw.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length < 5) continue;
-                if (!int.TryParse(parts[4], out var metric)) continue;
+                if (!int.TryParse(parts[4], out var metric) || !System.Net.IPAddress.TryParse(parts[0], out _)) continue;
 
                 list.Add(new RouteEntry(list.Count + 1, parts[0], parts[1], parts[2], parts[3], metric));
             }
