@@ -106,6 +106,10 @@ internal sealed class SettingsShell : Component
         4 => "ArpTable",
         5 => "NpingConfig",
         6 => "EngineSettings",
+        7 => "TincConfig",
+        8 => "NinfoConfig",
+        9 => "ReconnectDiag",
+        10 => "EdgeMonitor",
         _ => "GeneralSetup",
     };
 
@@ -147,6 +151,10 @@ internal sealed class SettingsShell : Component
         ("settingPageTitle.leftTitle.ArpTable", "\uE730"),
         ("settingPageTitle.leftTitle.NpingConfig", "\uE774"),
         ("settingPageTitle.leftTitle.EngineSettings", "\uE968"),
+        ("settingPageTitle.leftTitle.TincConfig", "\uE8A5"),
+        ("settingPageTitle.leftTitle.NinfoConfig", "\uE946"),
+        ("settingPageTitle.leftTitle.ReconnectDiag", "\uE72C"),
+        ("settingPageTitle.leftTitle.EdgeMonitor", "\uE9D9"),
     };
 
     private static IEnumerable<Element> NavItem(string i18nKey, string glyph, bool active, Action onClick)
@@ -183,6 +191,10 @@ internal sealed class SettingsShell : Component
         4 => Component<ArpPage>(),
         5 => Component<NpingPage>(),
         6 => Component<EngineSettingsPage>(),
+        7 => Component<TincConfigPage>(),
+        8 => Component<NinfoPage>(),
+        9 => Component<ReconnectPage>(),
+        10 => Component<EdgeMonitorPage>(),
         _ => Component<GeneralSettingsPage>(),
     };
 
