@@ -7,7 +7,7 @@ using ZalraDex.Theming;
 using ZalraDex.Localization;
 using ZalraDex.Components;
 using ZalraDex.Services.Edge;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using static Microsoft.UI.Reactor.Factories;
 
 namespace ZalraDex.Pages.Settings
@@ -62,7 +62,7 @@ namespace ZalraDex.Pages.Settings
                                             }
                                             catch (Exception ex)
                                             {
-                                                Log.Error(ex, "[settings] tinc 配置保存失败");
+                                                App.Services.Log.Error(ex, "[settings] tinc 配置保存失败");
                                                 ShowToast(ex.Message, true);
                                             }
                                         })
@@ -123,15 +123,14 @@ namespace ZalraDex.Pages.Settings
                             new[] { "n2n" },
                             _config.NetEngine == "n2n" ? 0 : -1,
                             i => { if (i >= 0) SetValue(key, "n2n"); },
-                            widthPx: 140))
+                            MinWidth: 140))
                         .HAlign(HorizontalAlignment.Stretch)
                     : key is "privkey" or "pubkey" ? VInput.Element(new VInputOptions(
                             Value(key),
                             v => SetValue(key, v),
-                            id: $"tinc-{key}",
-                            height: 84,
-                            radiusPx: 14,
-                            paddingVDip: 12))
+                            "",
+                            AutomationName: $"tinc-{key}",
+                            Height: 84))
                         .HAlign(HorizontalAlignment.Stretch)
                     : key is "rpc_passwd" ? Component<VPassword, VPasswordProps>(new VPasswordProps(
                             Value(key),
@@ -147,7 +146,8 @@ namespace ZalraDex.Pages.Settings
                     : VInput.Element(new VInputOptions(
                             Value(key),
                             v => SetValue(key, v),
-                            id: $"tinc-{key}"))
+                            "",
+                            AutomationName: $"tinc-{key}"))
                         .HAlign(HorizontalAlignment.Stretch);
 
             var content = HasCopy(key)
@@ -199,7 +199,7 @@ namespace ZalraDex.Pages.Settings
             }
             catch (Exception ex)
             {
-                Log.Error(ex, "[settings] tinc 配置复制失败");
+                App.Services.Log.Error(ex, "[settings] tinc 配置复制失败");
             }
         }
 

@@ -6,7 +6,7 @@ using System.Net;
 using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Xaml;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Components;
 using ZalraDex.Models;
 using ZalraDex.Pages.Settings;
@@ -84,7 +84,7 @@ internal sealed class NpingModal : Component<NpingModalProps>
                                 new VButtonOptions(null, null, 32, null, null, null, false, null, null, null, null, null, false, 1, "nping-start", selected.Count > 0))
                             .Grid(0, 2)
                     }).Padding(16, 10, 16, 12),
-                Props.OnClose, new VDialogOptions(Width: 520, AutomationId: "nping-dialog")),
+                Props.OnClose, new VDialogOptions(Width: 520, AutomationName: "nping-dialog")),
             Props.OnClose, "nping-mask");
     }
 

@@ -7,7 +7,6 @@ using Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.Win32;
-using ZalraDex.App.Services;
 using ZalraDex.Components;
 using ZalraDex.Models;
 using ZalraDex.Reactive;
@@ -54,7 +53,7 @@ internal sealed class GeneralSettingsPage : Component
                     using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
                     using var resp = await client.GetAsync(cleaned + "/api/brivivio/version-manage");
                     if (resp.IsSuccessStatusCode)
-                        ZalraDex.App.Services.Toasts.Success("服务器API已保存，连接正常", duration: 2000);
+                        ZalraDex.App.Services.Toasts.Success("服务器API已保存，连接正常", life: 2000);
                     else
                         ZalraDex.App.Services.Toasts.Warn($"已保存，但服务器返回 HTTP {(int)resp.StatusCode}，请检查地址", "保存提示", 6000);
                 }
@@ -100,11 +99,11 @@ internal sealed class GeneralSettingsPage : Component
                     children: new[]
                     {
                         VInput.Element(new VInputOptions(
-                            value: apiInput,
-                            onValueChanged: setApiInput,
-                            placeholder: "https://api.service.example",
-                            height: 32,
-                            padding: 12))
+                            Value: apiInput,
+                            OnChange: setApiInput,
+                            Placeholder: "https://api.service.example",
+                            Height: 32,
+                            LeadingPadding: 12))
                             .HAlign(HorizontalAlignment.Stretch).Grid(0, columnSpan: 1),
                         VButton.Primary(
                             I18n.T("save"),

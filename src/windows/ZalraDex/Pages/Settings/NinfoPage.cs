@@ -2,7 +2,6 @@ using System;
 using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Xaml;
-using ZalraDex.App.Services;
 using ZalraDex.Components;
 using ZalraDex.Reactive;
 using ZalraDex.Services;
