@@ -1161,6 +1161,7 @@ public sealed class GroupConnectionService
         node.Sockaddr = node.ExtraString("sockaddr");
         node.Subnet = node.ExtraString("subnet");
         node.BillingStatus = node.ExtraString("billingStatus");
+        if (node.Extra == null) return node; // 无扩展字段
         if (node.Extra.TryGetValue("port", out var port))
         {
             node.Port = port;

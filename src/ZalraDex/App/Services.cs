@@ -35,6 +35,12 @@ public static class Services
     public static HeartbeatService Heartbeat { get; } = new(Api);
     public static ZalraDex.Services.Edge.NodeListPollerService NodeListPoller { get; } = new(Polling);
     public static BrivivioWsService Ws { get; } = new(Log);
+    public static SessionStore Session { get; } = new(AuthApi, Users, Vault, MachineId);
+    public static ZalraDex.Services.Diagnostics.EdgeMonitorService EdgeMonitor { get; } = new();
+    public static ZalraDex.Services.Edge.GroupConnectionService GroupConnection { get; } = new();
+    public static ZalraDex.Services.Diagnostics.NetworkQualityWatcher NetworkQualityWatcher { get; } = new();
+    public static EdgeRestartStore EdgeRestart { get; } = new();
+    public static NetworkRecoveryStore NetworkRecovery { get; } = new();
 
     // issue 6
     public static EventLogService EventLog { get; } = new();
