@@ -1,5 +1,8 @@
+using System.Text.Json;
 using EdgeStub;
+using ZalraDex.Models;
 using ZalraDex.Services;
+using ZalraDex.Services.Diagnostics;
 using ZalraDex.Services.Edge;
 using ZalraDex.Stores;
 
@@ -13,6 +16,103 @@ public sealed class EdgeTests
         edge.Start();
         GroupRpc.Port = edge.Port;
         return edge;
+    }
+
+    [Fact]
+    public async Task ConnectingAGroupJoinsItOnTheEdgeAndDisconnectingDropsIt()
+    {
+        BrivivioStub.Shared.PointApp();
+        var groups = App.Services.GroupConnection;
+        var nodes = new List<GroupNode> { new() { Role = "OVC", Ip = "198.51.100.7", Port = JsonSerializer.SerializeToElement(7654) } };
+        var (succeeded, error) = (false, (string?)null);
+        var options = new StartConnectionOptions("grp-1", "Group 1", nodes,
+            OnSuccess: () => { succeeded = true; return Task.CompletedTask; }, OnError: e => error = e);
+
+        using (StartEdge())
+        {
+            await groups.StartConnectionAsync(options);
+            Assert.Null(error);
+            Assert.True(succeeded);
+            Assert.Equal((true, (string?)null), GroupRpc.GroupIsConnected("grp-1"));
+            Assert.Equal("198.51.100.7:7654", GroupRpc.FindCommunityRow("grp-1")!["supernode"]!.GetValue<string>());
+            Assert.Contains("grp-1", App.Services.Connections.Current.ConnectList);
+            Assert.Equal("198.51.100.7:7654", EdgeContextFiles.LoadGroupEndpoints()["grp-1"]);
+
+            await groups.DisconnectGroupAsync("grp-1");
+            Assert.DoesNotContain("grp-1", App.Services.Connections.Current.ConnectList);
+            Assert.DoesNotContain("grp-1", EdgeContextFiles.LoadConnectedGroups());
+            Assert.False(GroupRpc.GroupIsConnected("grp-1").Connected);
+        }
+
+        // No edge answering: the group is left to the background retry, and the caller hears so.
+        groups.StopRecoveryTimer();
+        await groups.StartConnectionAsync(options with { DnetId = "grp-2" });
+        Assert.Contains("已登记后台自动重试", error);
+        Assert.DoesNotContain("grp-2", App.Services.Connections.Current.ConnectList);
+        groups.StopRecoveryTimer();
+    }
+
+    [Fact]
+    public void ServerPushedDisconnectReachesTheDispatcher()
+    {
+        using var edge = StartEdge();
+        var got = new TaskCompletionSource<string>();
+        Action<string> onDisconnect = c => got.TrySetResult(c);
+        EdgeEventDispatcher.RemoteDisconnectRequested += onDisconnect;
+        try
+        {
+            UdpEventService.Reset();
+            UdpEventService.EnsureDebugSubscription();
+            for (var i = 0; i < 50 && !got.Task.IsCompleted; i++)
+            {
+                edge.Publish("disconnect", "grp-9");
+                got.Task.Wait(100);
+            }
+            Assert.Equal("grp-9", got.Task.Result);
+        }
+        finally
+        {
+            EdgeEventDispatcher.RemoteDisconnectRequested -= onDisconnect;
+            UdpEventService.Reset();
+        }
+    }
+
+    [Fact]
+    public void NetworkQualityGoesWeakAfterTwoMissedProbesAndBackOnline()
+    {
+        var quality = App.Services.NetworkQuality;
+        quality.Hide();
+        var (fails, weak) = (0, false);
+        int port;
+        using (var edge = StartEdge()) port = edge.Port;
+
+        NetworkQualityWatcher.OnProbe(null, JsonUdp.ProbeMgmtPort(port), ref fails, ref weak);
+        Assert.Equal(NetworkQualityPhase.Hidden, quality.Current.Phase);
+        NetworkQualityWatcher.OnProbe(null, JsonUdp.ProbeMgmtPort(port), ref fails, ref weak);
+        Assert.Equal((NetworkQualityPhase.Weak, 2, 3), (quality.Current.Phase, quality.Current.Consecutive, quality.Current.Threshold));
+
+        using (StartEdge(port))
+            NetworkQualityWatcher.OnProbe(null, JsonUdp.ProbeMgmtPort(port), ref fails, ref weak);
+        Assert.Equal(NetworkQualityPhase.Online, quality.Current.Phase);
+    }
+
+    [Fact]
+    public void EdgeRuntimeMovesOnlyAlongAllowedTransitions()
+    {
+        var runtime = new EdgeRuntimeStore();
+        var seen = new List<EdgeStatus>();
+        runtime.StateChanged += s => seen.Add(s.Status);
+
+        runtime.MarkRunning("x");
+        runtime.MarkError("boom", "start_failed");
+        runtime.MarkStarting();
+        runtime.MarkRunning(N2nConfig.BootstrapCommunity);
+        runtime.MarkStarting();
+        runtime.MarkError("lost", "restart_failed");
+
+        Assert.Equal([EdgeStatus.Starting, EdgeStatus.Running, EdgeStatus.Error], seen);
+        Assert.Equal((N2nConfig.BootstrapCommunity, "restart_failed", "lost"),
+            (runtime.Snapshot().NodeId, runtime.Snapshot().Phase, runtime.Snapshot().LastError));
     }
 
     [Fact]
