@@ -35,8 +35,8 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                     CurrentNode: cur,
                     SkipDirectConnect:    false,
                     SkipAddToConnectList: false,
-                    OnSuccess: () => { tcs.TrySetResult(); return Task.CompletedTask; },
-                    OnError:   msg => tcs.TrySetException(new Exception(msg))));
+                    OnSuccess:   () => { tcs.TrySetResult(); return Task.CompletedTask; },
+                    OnError:     msg => tcs.TrySetException(new Exception(msg))));
             await tcs.Task;
         }
     }
