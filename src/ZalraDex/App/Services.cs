@@ -34,6 +34,7 @@ public static class Services
     // issue 9
 
     // issue 10
+    public static BillingStore Billing { get; } = new(new BillingApi(Api));
 
     // issue 11
 

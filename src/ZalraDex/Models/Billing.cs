@@ -267,12 +267,24 @@ public sealed class PaymentOrder
     public string PayUrl { get; init; } = string.Empty;
     public string QrCode { get; init; } = string.Empty;
     public bool Paid { get; init; }
+
+    /// <summary>`success` means the call went through, never that the order is paid.</summary>
+    public static PaymentOrder FromJson(JsonElement e) => e.ValueKind != JsonValueKind.Object ? new PaymentOrder { Success = false } : new PaymentOrder
+    {
+        Success = BillingJson.Pick(e, "success") is null || BillingJson.Flag(e, "success"),
+        Message = BillingJson.Str(e, "message", "msg"),
+        OrderNo = BillingJson.Str(e, "orderNo", "order_no", "outTradeNo", "out_trade_no"),
+        PayUrl = BillingJson.Str(e, "payUrl", "pay_url", "codeUrl", "code_url", "qrCode"),
+        QrCode = BillingJson.Str(e, "qrCode", "codeUrl", "code_url"),
+        Paid = BillingJson.Flag(e, "paid", "isPaid", "paySuccess")
+               || OrderQueryResult.PaidStatuses.Contains(BillingJson.Str(e, "status", "payStatus", "orderStatus", "tradeStatus", "tradeState", "state").ToUpperInvariant())
+    };
 }
 
 /// <summary>订单查询结果：paid 来自支付标志或白名单成功状态；status 为转大写后的状态值。</summary>
 public sealed record OrderQueryResult(bool Paid, string Status)
 {
-    private static readonly HashSet<string> PaidStatuses = new(StringComparer.Ordinal)
+    internal static readonly HashSet<string> PaidStatuses = new(StringComparer.Ordinal)
     {
         "ACTIVE", "PAID", "PAYED", "SUCCESS", "TRADE_SUCCESS", "FINISHED", "COMPLETED"
     };

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Models;
 using ZalraDex.Services.Api;
 
@@ -31,6 +31,9 @@ public sealed partial class BillingStore : Store<BillingState>
     }
 
     public BillingState S => State;
+
+    /// <summary>The titlebar tag shows only once the server's billing data is in.</summary>
+    public bool ShouldShowTitlebarTag => State.HasRemoteBillingState;
 
     public long CurrentUtcSeconds
     {
