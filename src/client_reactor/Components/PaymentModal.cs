@@ -10,9 +10,9 @@ using Microsoft.UI.Xaml.Media;
 using ZalraDex.Models;
 using ZalraDex.Theming;
 using static Microsoft.UI.Reactor.Factories;
-using static ZalraDex.App;
 
 namespace ZalraDex.Components;
+using Services = ZalraDex.App.Services;
 
 /// <summary>充值页：充值下单 + 核销码查看 + 兑换码管理。</summary>
 internal sealed partial class PaymentModal : Component
@@ -134,10 +134,12 @@ internal sealed partial class PaymentModal : Component
         }, Array.Empty<object>());
 
         // 最后一维是主题版本，换肤时保证重新渲染。
-        return Memo(rc => RenderUncached(),
+        return Memo(rc => RenderUncached(rc, new View(activeTab, quantity, payError, paymentMessage, payQrVisible, qrPath,
+                orderNo, checking, paymentPaid, codeFilter, daysFilter, selectedCodes, manualEntries, manualInput,
+                lookupLoading, lookupError, redeemFeedback)),
             activeTab, quantity, payError, paymentMessage, payQrVisible, qrPath, orderNo, checking, paymentPaid,
             codeFilter, daysFilter, selectedCodes, manualEntries, manualInput, lookupLoading, lookupError,
-            copiedCode, redeemFeedback, ThemeService.Version);
+            copiedCode, redeemFeedback, ThemeService.Version, Services.Billing.Version);
     }
 
     // ---------- 生命周期副作用 ----------
@@ -378,7 +380,7 @@ internal sealed partial class PaymentModal : Component
             var selected = IsAlreadySelected(code);
             var error = selected ? "该兑换码已从左侧库存选择" : string.Empty;
             var id = Guid.NewGuid().ToString("N");
-            merged.Add(new ManualCodeEntry(id, code, 0, true, error));
+            merged.Add(new ManualCodeEntry(id, code, 0, error.Length == 0, error));
             if (error.Length == 0) toLookup.Add((id, code));
         }
         if (merged.Count == entries.Count) return;       // 没有新增
