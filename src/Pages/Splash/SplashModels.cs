@@ -9,4 +9,4 @@ using ZalraDex.Services.Update;
 namespace ZalraDex.Pages.Splash;
 
 internal enum CheckStatus { Pending, Running, Completed, Error }
-internal enum SplashPhase { Confirming, Running, Done }
+internal enum SplashPhase { Confirming, Running, Done, Pending = Confirming }

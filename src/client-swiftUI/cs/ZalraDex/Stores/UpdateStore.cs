@@ -262,7 +262,7 @@ public sealed class UpdateStore : Store<UpdateState>
                 I18n.T("updateDialog.companyLanOnline"),
                 ConfirmTone.Warn,
                 onConfirm: async () => { _ = DownloadAsync(); },
-                onCancel: () => Log.Info("[update] 用户取消更新下载（未连接公司局域网组）")
+                onClose: () => Log.Info("[update] 用户取消更新下载（未连接公司局域网组）")
             );
             return false;
         }
