@@ -55,5 +55,7 @@ public static class Services
     // issue 10
 
     // issue 11
+    public static UpdateStore Updates { get; } = new(new UpdateApi());
+    public static ZalraDex.Services.Platform.WindowService Window { get; } = new();
 
 }

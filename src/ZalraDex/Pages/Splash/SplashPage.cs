@@ -195,7 +195,7 @@ internal sealed class SplashPage : Component<SplashProps>
 
     void EndStep(int idx, CheckStatus status, string detail) => SetTask(idx, status, detail, string.Empty);
 
-    static async Task<(CheckStatus, string)> CheckCloudAsync()
+    internal static async Task<(CheckStatus, string)> CheckCloudAsync()
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
         try
@@ -298,6 +298,7 @@ internal sealed class SplashPage : Component<SplashProps>
             SetTask(3, CheckStatus.Error, ex.Message, string.Empty);
         }
         _work = _work with { InstallingAdapter = false, AdapterState = ok ? "ok" : "missing" };
+        _installBusy = false;
         Push();
         await Task.Delay(4000);
         if (_finished) return;

@@ -14,6 +14,7 @@ using ZalraDex.Services.Edge;
 using ZalraDex.Services.Storage;
 using ZalraDex.Theming;
 using static ZalraDex.App.Services;
+using Log = ZalraDex.Services.Edge.Log;
 
 namespace ZalraDex.Stores;
 
@@ -410,9 +411,9 @@ public sealed class UpdateStore : Store<UpdateState>
         _ = PerformCheckAsync(reason: "focus", cooldownMinutes: FocusCooldownMin);
     }
 
-    private async Task PerformScheduledCheckAsync()
+    internal async Task PerformScheduledCheckAsync(DateTimeOffset? now = null)
     {
-        var (isReleaseWindow, slotId, slotKey) = CurrentBeijingSchedule();
+        var (isReleaseWindow, slotId, slotKey) = CurrentBeijingSchedule(now ?? DateTimeOffset.UtcNow);
         if (isReleaseWindow)
         {
             await PerformCheckAsync(reason: ReleaseWindowId, cooldownMinutes: ReleaseWindowCooldownMin);
@@ -454,11 +455,11 @@ public sealed class UpdateStore : Store<UpdateState>
         (9.5, 10.5), (13.5, 14.5), (16.5, 17.5), (20.5, 21.5),
     };
 
-    private static (bool IsReleaseWindow, string? SlotId, string DateKey) CurrentBeijingSchedule()
+    private static (bool IsReleaseWindow, string? SlotId, string DateKey) CurrentBeijingSchedule(DateTimeOffset now)
     {
         try
         {
-            var bj = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow,
+            var bj = TimeZoneInfo.ConvertTime(now,
                 TimeZoneInfo.FindSystemTimeZoneById("China Standard Time"));
             var dateKey = bj.ToString("yyyy-MM-dd");
             var min = bj.Hour * 60 + bj.Minute;

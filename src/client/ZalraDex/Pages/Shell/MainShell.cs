@@ -551,6 +551,7 @@ internal sealed class MainShell : Component
                         AfterExpand(() =>
                         {
                             nav.Reset(AppRoute.Home.Instance);
+                            TheServices.Heartbeat.Start();
                             TheServices.GroupConnection.InitAutoConnectAsync(true);
                         });
                         return;
