@@ -127,7 +127,7 @@ internal sealed class EditIpDialog : Component<EditIpProps>
         , Props.OnClose, "edit-ip-mask");
     }
 
-    private static bool IsValidIp(string ip)
+    internal static bool IsValidIp(string ip)
     {
         if (string.IsNullOrWhiteSpace(ip)) return false;
         if (!Regex.IsMatch(ip, @"^(10(\.\d{1,3}){3}|172\.(1[6-9]|2\d|3[01])(\.\d{1,3}){2}|192\.168(\.\d{1,3}){2})$"))
