@@ -43,7 +43,7 @@ public static class VDialog
                         VButton.Ghost("\uE8BB", onClose, new VButtonOptions(
                             FontSize: 13,
                             Foreground: "#64748B",
-                            Automation: "dialog-close"))
+                            AutomationName: "dialog-close"))
                     ).Grid(row: 0, column: 1))
                 .Padding(20, 12, 12, 10));
         var card = Factories.Border(
@@ -84,10 +84,10 @@ public static class VDialog
         string? cancelAutomation = null, string? primaryAutomation = null)
     {
         var cancel = VButton.Secondary(cancelText, onCancel,
-            new VButtonOptions(Automation: cancelAutomation));
+            new VButtonOptions(AutomationName: cancelAutomation));
         var primary = VButton.Primary(primaryText, onPrimary,
-            new VButtonOptions(Loading: primaryLoading, Enabled: primaryEnabled,
-                Automation: primaryAutomation));
+            new VButtonOptions(Loading: primaryLoading, IsEnabled: primaryEnabled,
+                AutomationName: primaryAutomation));
         return Factories.HStack(8, cancel, primary).HAlign(HorizontalAlignment.Right);
     }
 }

@@ -137,14 +137,15 @@ internal sealed class PingDot : Component<PingDotProps>
         double from,
         double to,
         Duration duration,
-        bool ease = true)
+        bool ease = true,
+        bool repeat = true)
     {
         var a = new DoubleAnimation
         {
             From = from,
             To = to,
             Duration = duration,
-            RepeatBehavior = RepeatBehavior.Forever,
+            RepeatBehavior = repeat ? RepeatBehavior.Forever : new RepeatBehavior(1),
         };
         if (ease)
             a.EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut };

@@ -30,8 +30,8 @@ public sealed class VPassword : Component<VPasswordProps>
                 .FontSize(Props.FontSize).CornerRadius(6).Grid(0, 0),
             VIcon.Glyph("\uE72E", Props.FontSize, Slate400).HAlign(HorizontalAlignment.Left).VAlign(VerticalAlignment.Center).Margin(12, 0, 0, 0).Grid(0, 0),
             VButton.Ghost(show ? "\uE890" : "\uE7B3", () => setShow(!show),
-                    new VButtonOptions(Size: 32, IconSize: 32, Radius: 4, Foreground: Slate500,
-                        AutomationId: "password-toggle"))
+                    new VButtonOptions(Height: 32, Width: 32, FontSize: 32, CornerRadius: 4, Foreground: Slate500,
+                        AutomationName: "password-toggle"))
                 .HAlign(HorizontalAlignment.Right).VAlign(VerticalAlignment.Center).Margin(0, 0, 6, 0).Grid(0, 0)), invalid: false);
         return field.AutomationName(Props.AutomationName ?? Props.Placeholder);
     }

@@ -13,11 +13,10 @@ namespace ZalraDex.Components;
 public static class VScroll
 {
     /// <summary>创建垂直滚动的 ScrollViewer 元素。</summary>
-    public static ScrollViewerElement Viewer(Element child) => Factories.ScrollViewer(child) with
+    public static ScrollViewerElement Viewer(Element child) => (Factories.ScrollViewer(child) with
     {
         VerticalScrollMode = ScrollMode.Enabled,
         VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-        HorizontalScrollMode = ScrollMode.Disabled,
         HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-    };
+    }).HorizontalScrollMode(ScrollMode.Disabled);
 }
