@@ -1,3 +1,4 @@
+using System.Text;
 using ZalraDex.Services.Diagnostics;
 using ZalraDex.Services.Logging;
 
@@ -5,6 +6,97 @@ namespace ZalraDex.Tests;
 
 public sealed class DiagnosticsTests
 {
+    private static readonly string Bin = Path.Combine(Path.GetTempPath(), "zalradex-bin-" + Environment.ProcessId);
+
+    static DiagnosticsTests()
+    {
+        Directory.CreateDirectory(Bin);
+        Environment.SetEnvironmentVariable("PATH", Bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+    }
+
+    /// <summary>Answers a Windows command: a script first on PATH prints its sample output and keeps its arguments.</summary>
+    private static string Answer(string command, string output, int exitCode = 0, int codePage = 65001)
+    {
+        var script = Path.Combine(Bin, command);
+        File.WriteAllBytes(script + ".out", Encoding.GetEncoding(codePage).GetBytes(output));
+        File.WriteAllText(script, $"#!/bin/sh\nprintf '%s\\n' \"$*\" > \"$0.args\"\ncat \"$0.out\"\nexit {exitCode}\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return script + ".args";
+    }
+
+    [Fact]
+    public async Task PingLatencyComesFromTheReplyAndAFailedPingIsAnError()
+    {
+        var args = Answer("ping", "Pinging 203.0.113.10 with 32 bytes of data:\r\nReply from 203.0.113.10: bytes=32 time<1ms TTL=57\r\n");
+        var ok = await DiagnosticsService.CheckAsync("ovcStatus");
+        Assert.Equal(new DiagnosticItem("ovcStatus", "ok", "目标IP: 203.0.113.10, 延迟: 1ms"), ok);
+        Assert.Equal("-n 1 -w 3000 203.0.113.10", File.ReadAllText(args).Trim());
+
+        Answer("ping", "Request timed out.\r\n", exitCode: 1);
+        var failed = await DiagnosticsService.CheckAsync("ovcStatus");
+        Assert.Equal("error", failed.Status);
+        Assert.StartsWith("Error: Cannot ping 203.0.113.10", failed.Detail);
+    }
+
+    [Fact]
+    public async Task NetshAdapterRuleReadsTheN2nLine()
+    {
+        const string header = "Admin State    State          Type             Interface Name\r\n" +
+                              "-------------------------------------------------------------------------\r\n" +
+                              "Enabled        Connected      Dedicated        Ethernet\r\n";
+        Answer("netsh", header + "Disabled       Disconnected   Dedicated        n2n\r\n");
+        Assert.Equal("n2n 虚拟网卡已安装但处于禁用状态，请在设备管理器或网络适配器中启用后重试", (await DiagnosticsService.CheckAsync("virtualadapter")).Detail);
+
+        var args = Answer("netsh", "管理员状态     状态           类型             接口名称\r\n已启用         已连接         专用             n2n\r\n", codePage: 936);
+        Assert.Equal(new DiagnosticItem("virtualadapter", "ok", "n2n 虚拟网卡已安装并启用"), await DiagnosticsService.CheckAsync("virtualadapter"));
+        Assert.Equal("interface show interface", File.ReadAllText(args).Trim());
+
+        Answer("netsh", header);
+        Assert.Equal("error", (await DiagnosticsService.CheckAsync("virtualadapter")).Status);
+    }
+
+    [Fact]
+    public async Task TasklistRuleFindsTheEdgePid()
+    {
+        Answer("tasklist", "\"edge.exe\",\"4242\",\"Console\",\"1\",\"12,345 K\"\r\n");
+        Assert.Equal(new DiagnosticItem("edgeProcess", "ok", "正在运行，pid:4242，Uptime:unknown"), await DiagnosticsService.CheckAsync("edgeProcess"));
+
+        Answer("tasklist", "INFO: No tasks are running which match the specified criteria.\r\n");
+        Assert.Equal(new DiagnosticItem("edgeProcess", "error", "未运行"), await DiagnosticsService.CheckAsync("edgeProcess"));
+    }
+
+    [Fact]
+    public async Task RoutePrintParserKeepsOnlyRouteLines()
+    {
+        var args = Answer("route", """
+            ===========================================================================
+            Interface List
+             16...0a 00 27 00 00 10 ......VirtualBox Host-Only Ethernet Adapter
+              1...........................Software Loopback Interface 1
+            ===========================================================================
+
+            IPv4 Route Table
+            ===========================================================================
+            Active Routes:
+            Network Destination        Netmask          Gateway       Interface  Metric
+                      0.0.0.0          0.0.0.0      192.168.1.1    192.168.1.20     25
+                     10.8.0.0    255.255.255.0         On-link         10.8.0.7    257
+            ===========================================================================
+            Persistent Routes:
+              Network Address          Netmask  Gateway Address  Metric
+                      0.0.0.0          0.0.0.0      192.168.1.1  Default
+            """.Replace("\n", "\r\n"));
+
+        var routes = await RouteTableService.GetRoutesAsync();
+
+        Assert.Equal(new[]
+        {
+            new RouteEntry(1, "0.0.0.0", "0.0.0.0", "192.168.1.1", "192.168.1.20", 25),
+            new RouteEntry(2, "10.8.0.0", "255.255.255.0", "On-link", "10.8.0.7", 257),
+        }, routes);
+        Assert.Equal("print -4", File.ReadAllText(args).Trim());
+    }
     [Fact]
     public void EventLogReadsNewestFirstAndTrimsPastItsLimit()
     {
