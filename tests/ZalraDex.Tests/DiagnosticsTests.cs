@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Text;
+using ZalraDex.Services.Edge;
 using ZalraDex.Services.Diagnostics;
 using ZalraDex.Services.Logging;
 
@@ -130,5 +132,32 @@ public sealed class DiagnosticsTests
         Assert.Equal(("failed", "b down", "timeout"), (steps[1].Status, steps[1].Message, steps[1].Error));
         Assert.NotNull(steps[1].ElapsedMs);
         Assert.True(changes >= 3);
+    }
+
+    [Fact]
+    public async Task EdgeMonitorReportsACrashWhenTheEdgeStandInGoesAway()
+    {
+        var monitor = App.Services.EdgeMonitor;
+        using var edge = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "edge"), "--port 0")
+            { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        try
+        {
+            while (!EdgeProcessManager.IsEdgeRunning()) await Task.Delay(50);
+            monitor.StartListening();
+            monitor.SetUserStopFlag();
+            await Task.Delay(2000);
+            edge.Kill();
+            edge.WaitForExit();
+
+            for (var i = 0; i < 250 && monitor.Events[0].Type != "edge_process_crashed"; i++) await Task.Delay(100);
+
+            Assert.Equal(("edge_process_crashed", "Edge 进程已退出（用户主动停止）"), (monitor.Events[0].Type, monitor.Events[0].Message));
+            Assert.Contains(App.Services.EventLog.ReadLogs(), e => e is { Type: "edge", Message: "检测到 Edge 进程崩溃" });
+        }
+        finally
+        {
+            monitor.StopListening();
+            if (!edge.HasExited) edge.Kill();
+        }
     }
 }
