@@ -279,8 +279,8 @@ internal sealed class EventPage : Component
     private static Element iconButton(string glyph, bool enabled = true, System.Action? onClick = null, bool doubled = false)
     {
         Element icon = doubled
-            ? HStack(0, Icon(FontIcon(glyph, size: 12)), Icon(FontIcon(glyph, size: 12)))
-            : Icon(FontIcon(glyph, size: 12));
+            ? HStack(0, Icon(FontIcon(glyph, fontSize: 12)), Icon(FontIcon(glyph, fontSize: 12)))
+            : Icon(FontIcon(glyph, fontSize: 12));
         return Button(icon, onClick)
             .Padding(4, 4, 4, 4)
             .MinWidth(32)

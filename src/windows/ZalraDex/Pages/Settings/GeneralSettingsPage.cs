@@ -104,7 +104,7 @@ internal sealed class GeneralSettingsPage : Component
                             Placeholder: "https://api.service.example",
                             Height: 32,
                             LeadingPadding: 12))
-                            .HAlign(HorizontalAlignment.Stretch).Grid(0, columnSpan: 1),
+                            .HAlign(HorizontalAlignment.Stretch).Grid(0, colSpan: 1),
                         VButton.Primary(
                             I18n.T("save"),
                             onClick: () => _ = SaveApiAsync(),
