@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BrivivioApi;
 using EdgeStub;
 using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
@@ -15,7 +16,7 @@ public sealed class DnetListTests
 {
     private static BrivivioStub Stub => BrivivioStub.Shared;
 
-    private static string? Name(Element e) => e.Modifiers.GetValueOrDefault("AutomationName") as string;
+    public DnetListTests() => Theming.ThemeService.SetTheme("light");
 
     private static async Task Until(Func<bool> done)
     {
@@ -41,20 +42,29 @@ public sealed class DnetListTests
         }
     }
 
-    private static ReactorHost Mount(BrivivioState.Group g) =>
-        new(Factories.Component<DnetListPage, DnetListProps>(new DnetListProps(g.Id.ToString(), g.Name, g.GroupId, () => { })));
+    private static async Task<GroupItem> LoadAsync(DnetListPage.RenderScope scope)
+    {
+        GroupItem? loaded = null;
+        string? error = null;
+        scope.setGroup = g => loaded = g;
+        scope.setErrMsg = e => error = e;
+        scope.setLoading = _ => { };
+        scope.setLastRefreshAt = _ => { };
+        await scope.load();
+        Assert.Null(error);
+        return loaded!;
+    }
 
+    // The page's render builds WinUI text weights and brushes (monitor cards), so its jobs run through its closures.
     [Fact]
     public async Task PageLoadsTheGroupAndListsItsClientNodesAsRows()
     {
-        var (group, clientId, ovcId) = await SignedInGroupAsync();
-        var host = Mount(group);
-        try
-        {
-            await Until(() => host.Elements.Any(e => Name(e) == "row-menu-" + clientId));
-            Assert.DoesNotContain(host.Elements, e => Name(e) == "row-menu-" + ovcId); // the role filter starts on Client
-        }
-        finally { host.Unmount(); }
+        var (group, clientId, _) = await SignedInGroupAsync();
+        var loaded = await LoadAsync(new DnetListPage.RenderScope { page = new DnetListPage(), groupId = group.Id });
+
+        // The filters the page starts with: role Client, online nodes, every OS, no keyword, no user.
+        var rows = DnetListRows.BuildFilteredRows(DnetListRows.BuildRows(loaded.Nodes, false, ""), "Client", true, "all", "", [], loaded.Users);
+        Assert.Equal([clientId.ToString()], rows.Select(r => r.Node.IdText));
     }
 
     [Fact]
@@ -64,21 +74,20 @@ public sealed class DnetListTests
         using var edge = new EdgeStubServer(0, N2nConfig.MgmKey, N2nConfig.BootstrapCommunity);
         edge.Start();
         GroupRpc.Port = edge.Port;
-        var host = Mount(group);
-        try
-        {
-            await Until(() => host.Elements.Any(e => Name(e) == "row-menu-" + clientId));
-            var connect = host.Elements.OfType<ButtonElement>().First(b => Name(b) == "main-connect-button");
-            connect.OnClick!();
-            await Until(() => App.Services.Connections.Current.ConnectList.Contains(group.GroupId));
-            Assert.True(GroupRpc.GroupIsConnected(group.GroupId).Connected);
-            await Until(() => host.Elements.OfType<TextBlockElement>().Any(t => t.Text == Localization.I18n.T("dnetList.disconnect")));
-        }
-        finally
-        {
-            host.Unmount();
-            await App.Services.GroupConnection.DisconnectGroupAsync(group.GroupId);
-        }
+        var scope = new DnetListPage.RenderScope { page = new DnetListPage(), groupId = group.Id };
+        var loaded = scope.group = await LoadAsync(scope);
+        string? stage = null;
+        scope.setConnectStage = s => stage = s;
+        var view = new DnetListPage.RenderState { scope = scope, groupHash = group.GroupId, nodes = loaded.Nodes, currentNodeId = clientId.ToString() };
+
+        view.ToggleConnect();
+        await Until(() => App.Services.Connections.Current.ConnectList.Contains(group.GroupId) && stage is null);
+        Assert.True(GroupRpc.GroupIsConnected(group.GroupId).Connected);
+
+        view.toggleConnect = true;
+        view.ToggleConnect();
+        await Until(() => !App.Services.Connections.Current.ConnectList.Contains(group.GroupId) && stage is null);
+        Assert.False(GroupRpc.GroupIsConnected(group.GroupId).Connected);
     }
 
     private static GroupNode Node(string role, string os, string status, string owner, string ip, string? memo = null) =>

@@ -15,7 +15,7 @@ namespace ZalraDex.Pages.DnetList;
 
 internal sealed partial class DnetListPage : Component<DnetListProps>
 {
-    private sealed partial class RenderScope
+    internal sealed partial class RenderScope
     {
         internal bool MatchesLinkStatus(DnetRow r)
         {

@@ -52,11 +52,8 @@ public static class Services
     private static Microsoft.UI.Dispatching.DispatcherQueue? _uiDispatcher;
     /// <summary>The UI thread's queue, taken by the first caller on that thread (null where WinUI does not run).</summary>
     public static Microsoft.UI.Dispatching.DispatcherQueue? UiDispatcher => _uiDispatcher ??= UiThreadQueue();
-    private static Microsoft.UI.Dispatching.DispatcherQueue? UiThreadQueue()
-    {
-        try { return Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread(); }
-        catch (Exception) { return null; }
-    }
+    private static Microsoft.UI.Dispatching.DispatcherQueue? UiThreadQueue() =>
+        OperatingSystem.IsWindows() ? Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread() : null;
 
     // issue 9
 

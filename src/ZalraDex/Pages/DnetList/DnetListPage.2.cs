@@ -17,7 +17,7 @@ namespace ZalraDex.Pages.DnetList;
 
 internal sealed partial class DnetListPage
 {
-    private sealed partial class RenderState
+    internal sealed partial class RenderState
     {
         internal Element eut(DnetRow row, int rowIndex)
         {

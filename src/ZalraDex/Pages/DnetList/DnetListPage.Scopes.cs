@@ -19,7 +19,7 @@ namespace ZalraDex.Pages.DnetList;
 /// </summary>
 internal sealed partial class DnetListPage
 {
-    private sealed partial class RenderScope
+    internal sealed partial class RenderScope
     {
         public required DnetListPage page;
         internal DnetListPage ela => page;
@@ -116,7 +116,7 @@ internal sealed partial class DnetListPage
         internal Task QuitAsync() => App.Services.Home.QuitNodeAsync(Owner.groupId, Node.IdText ?? string.Empty);
     }
 
-    private sealed partial class RenderState
+    internal sealed partial class RenderState
     {
         public RenderScope scope = null!;
         internal RenderScope ety => scope;

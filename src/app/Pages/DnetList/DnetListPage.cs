@@ -9,7 +9,7 @@ namespace ZalraDex.Pages.DnetList;
 
 internal sealed partial class DnetListPage : Component<DnetListProps>
 {
-    private sealed partial class RenderState
+    internal sealed partial class RenderState
     {
         public async Task ConnectAsync()
         {

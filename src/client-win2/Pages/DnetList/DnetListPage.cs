@@ -23,7 +23,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
     // ===================================================================
     //  页面渲染作用域：筛选菜单 / 行菜单 / 弹窗 / 加载
     // ===================================================================
-    private sealed partial class RenderScope
+    internal sealed partial class RenderScope
     {
         // ---- 链路状态过滤：清除按钮 ----
         internal Element LinkFilterClearChip()

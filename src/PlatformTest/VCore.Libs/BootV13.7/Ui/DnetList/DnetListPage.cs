@@ -32,7 +32,7 @@ namespace ZalraDex.Pages.DnetList
     /// </summary>
     internal sealed partial class DnetListPage : Component<DnetListProps>
     {
-        private sealed partial class RenderState
+        internal sealed partial class RenderState
         {
             internal Element RenderUserFilterOption((string Name, string Role, bool Online) user)
             {
