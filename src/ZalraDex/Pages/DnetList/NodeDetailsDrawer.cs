@@ -77,7 +77,8 @@ internal sealed class NodeDetailsDrawer
         {
             DnetLinkStatus.Direct => Chip(I18n.T("dnetList.linkDirect"), "#DCFCE7", "#15803D"),
             DnetLinkStatus.Relay  => Chip(I18n.T("dnetList.linkRelay") , "#E0F2FE", "#0369A1"),
-            _                     => Chip(I18n.T("dnetList.timeOut")  , "#FEE2E2", "#B91C1C"),
+            DnetLinkStatus.Timeout => Chip(I18n.T("dnetList.timeOut")  , "#FEE2E2", "#B91C1C"),
+            _                     => Chip(DnetListPage.LinkText(linkStatus.ToString().ToLowerInvariant()), "#F1F5F9", "#334155"),
         };
         var pathTab = VStack(0,
             KVRow(I18n.T("dnetList.link"), linkChip),

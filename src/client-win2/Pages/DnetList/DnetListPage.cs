@@ -72,7 +72,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
 
         internal void RestoreFromEmpty()
         {
-            ela._restoreActiveAction?.Invoke("empty-restore");
+            ela._restoreActiveAction?.Invoke("empty-state-restore");
         }
 
         internal void RetryWithActivity()
