@@ -1,10 +1,15 @@
 using System.Text.Json;
 using EdgeStub;
+using Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Core;
+using Microsoft.UI.Reactor.Hosting;
+using ZalraDex.Components;
 using ZalraDex.Models;
 using ZalraDex.Services;
 using ZalraDex.Services.Diagnostics;
 using ZalraDex.Services.Edge;
 using ZalraDex.Stores;
+using ZalraDex.Theming;
 
 namespace ZalraDex.Tests;
 
@@ -94,6 +99,22 @@ public sealed class EdgeTests
         using (StartEdge(port))
             NetworkQualityWatcher.OnProbe(null, JsonUdp.ProbeMgmtPort(port), ref fails, ref weak);
         Assert.Equal(NetworkQualityPhase.Online, quality.Current.Phase);
+    }
+
+    [Fact]
+    public void QualityToastShowsOnlyWhileTheStoreShowsIt()
+    {
+        ThemeService.SetTheme("light"); // the system theme is read from the Windows registry
+        var quality = App.Services.NetworkQuality;
+        quality.Hide();
+        var host = new ReactorHost(Factories.Component<NetworkQualityToast>());
+        Assert.DoesNotContain(host.Elements, e => e is TextBlockElement);
+
+        quality.ShowWeak(null, 2, 3);
+        Assert.Contains(host.Elements, e => e is TextBlockElement { Text: "管理端口响应慢：2/3" });
+        quality.Hide();
+        Assert.DoesNotContain(host.Elements, e => e is TextBlockElement);
+        host.Unmount();
     }
 
     [Fact]

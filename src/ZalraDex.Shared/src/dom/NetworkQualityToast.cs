@@ -35,7 +35,7 @@ internal sealed class NetworkQualityToast : Component
             return () => cts.Cancel();
         }, state.Phase);
 
-        if (state.Phase == NetworkQualityPhase.Idle)
+        if (state.Phase == NetworkQualityPhase.Hidden)
             return Empty();
 
         var progress = (state.Phase == NetworkQualityPhase.Weak && state.Consecutive > 0 && state.Threshold > 0)

@@ -44,7 +44,7 @@ internal sealed class EdgeRestartOverlay : Component
             var processRunning = edge.Status == EdgeStatus.Running && EdgeProcessManager.IsEdgeRunning();
             var isError = edge.Status == EdgeStatus.Error;
             var isCompleted = restart.Steps.Any(s => s.Phase == "completed" && s.Status == "ok");
-            var isDone = processRunning || edge.Status is EdgeStatus.Stopped || isCompleted;
+            var isDone = processRunning || edge.Status is EdgeStatus.Idle || isCompleted;
 
             var visible = restart.Steps.TakeLast(6).ToList();
             var latest = visible.Count > 0 ? visible[^1] : null;
