@@ -32,9 +32,8 @@ internal sealed class VpnWarningToast : Component
             if (!state.Visible) { return () => { }; }
             var b = dotRef.Current; if (b == null) { return () => { }; }
             var anim = PingDot.MakeAnim(b, "Opacity", 1.0, 0.5,
-                new Microsoft.UI.Xaml.Duration(TimeSpan.FromMilliseconds(2000)));
+                new Microsoft.UI.Xaml.Duration(TimeSpan.FromMilliseconds(2000)), repeat: false);
             anim.AutoReverse = true;
-            anim.RepeatBehavior = new Microsoft.UI.Xaml.Media.Animation.RepeatBehavior(1);
             var sb = new Microsoft.UI.Xaml.Media.Animation.Storyboard();
             sb.Children.Add(anim); sb.Begin();
             return () => sb.Stop();
