@@ -58,6 +58,19 @@ public sealed class EdgeTests
     }
 
     [Fact]
+    public async Task HeartbeatReportsTheNodeAndTakesItsBillingState()
+    {
+        await using var server = await BrivivioStub.StartAsync();
+        var (api, _) = await server.SignInAsync(machineId: App.Services.MachineId.GetMachineId());
+        App.Services.Billing.ApplyHeartbeatPayload(JsonSerializer.SerializeToElement(new { billingStatus = "ACTIVE", expireTime = 0 }));
+
+        await new HeartbeatService(api).SendNowAsync();
+
+        Assert.Equal("EXPIRED", App.Services.Billing.State.Status);
+        Assert.True(App.Services.Billing.State.ExpireTime > 0);
+    }
+
+    [Fact]
     public void ServerPushedDisconnectReachesTheDispatcher()
     {
         using var edge = StartEdge();

@@ -3,7 +3,7 @@ using ZalraDex.Services.Api;
 
 namespace ZalraDex.Services;
 
-/// <summary>The node heartbeat: tells the server this node and its connected groups, every minute and on demand.</summary>
+/// <summary>The node heartbeat: tells the server this node and its connected groups, every minute and on demand; the answer is the node's billing state.</summary>
 public sealed class HeartbeatService
 {
     private static readonly TimeSpan Interval = TimeSpan.FromMinutes(1);
@@ -38,14 +38,11 @@ public sealed class HeartbeatService
                 nodeId = App.Services.MachineId.GetMachineId(),
                 groupIds = App.Services.Connections.Current.ConnectList.ToArray(),
             });
-            Replied?.Invoke(reply);
+            App.Services.Billing.ApplyHeartbeatPayload(reply);
         }
         catch (Exception ex)
         {
             App.Services.Log.Warn("[heartbeat] 心跳上报失败: " + ex.Message);
         }
     }
-
-    /// <summary>The server's answer (the node's billing state).</summary>
-    public event Action<JsonElement>? Replied;
 }
