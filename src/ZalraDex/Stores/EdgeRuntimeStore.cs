@@ -31,7 +31,9 @@ public sealed class EdgeRuntimeStore
         lock (_gate)
         {
             if (!allowed(_snapshot.Status)) return;
-            snap = _snapshot = next(_snapshot);
+            snap = next(_snapshot);
+            if (snap == _snapshot) return;
+            _snapshot = snap;
         }
         StateChanged?.Invoke(snap);
     }
