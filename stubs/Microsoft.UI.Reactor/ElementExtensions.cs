@@ -36,8 +36,8 @@ public static partial class ElementExtensions
     public static T FontSize<T>(this T e, double value) where T : Element => W(e, nameof(FontSize), value);
     public static T FontWeight<T>(this T e, global::Windows.UI.Text.FontWeight value) where T : Element => W(e, nameof(FontWeight), value);
     public static T FontFamily<T>(this T e, string value) where T : Element => W(e, nameof(FontFamily), value);
-    public static T Bold<T>(this T e) where T : Element => W(e, nameof(FontWeight), (ushort)700);
-    public static T SemiBold<T>(this T e) where T : Element => W(e, nameof(FontWeight), (ushort)600);
+    public static T Bold<T>(this T e) where T : Element => e.FontWeight(new global::Windows.UI.Text.FontWeight { Weight = 700 });
+    public static T SemiBold<T>(this T e) where T : Element => e.FontWeight(new global::Windows.UI.Text.FontWeight { Weight = 600 });
     public static T TextWrapping<T>(this T e, TextWrapping value) where T : Element => W(e, nameof(TextWrapping), value);
     public static T TextTrimming<T>(this T e, TextTrimming value) where T : Element => W(e, nameof(TextTrimming), value);
     public static T TextAlignment<T>(this T e, TextAlignment value) where T : Element => W(e, nameof(TextAlignment), value);

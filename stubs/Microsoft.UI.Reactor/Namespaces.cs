@@ -4,7 +4,6 @@ namespace Microsoft.UI.Reactor.Elements { internal static class NamespaceMarker 
 namespace Microsoft.UI.Reactor.Input { internal static class NamespaceMarker { } }
 namespace Microsoft.UI.Reactor.Widgets { internal static class NamespaceMarker { } }
 namespace Microsoft.UI.Reactor.Routing { internal static class NamespaceMarker { } }
-namespace Microsoft.UI.Reactor.Navigation { internal static class NamespaceMarker { } }
 namespace Microsoft.UI.Reactor.Lifecycle { internal static class NamespaceMarker { } }
 namespace Microsoft.UI.Reactor.Bindings { internal static class NamespaceMarker { } }
 namespace Microsoft.UI.Reactor
