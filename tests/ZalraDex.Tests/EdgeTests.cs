@@ -9,7 +9,6 @@ using ZalraDex.Services;
 using ZalraDex.Services.Diagnostics;
 using ZalraDex.Services.Edge;
 using ZalraDex.Stores;
-using ZalraDex.Theming;
 
 namespace ZalraDex.Tests;
 
@@ -117,7 +116,6 @@ public sealed class EdgeTests
     [Fact]
     public void QualityToastShowsOnlyWhileTheStoreShowsIt()
     {
-        ThemeService.SetTheme("light"); // the system theme is read from the Windows registry
         var quality = App.Services.NetworkQuality;
         quality.Hide();
         var host = new ReactorHost(Factories.Component<NetworkQualityToast>());
