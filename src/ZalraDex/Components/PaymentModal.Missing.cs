@@ -21,18 +21,52 @@ internal sealed partial class PaymentModal : Component
         List<string> SelectedCodes, List<ManualCodeEntry> ManualEntries, string ManualInput, bool LookupLoading,
         string LookupError, (bool success, string text)? RedeemFeedback);
 
+    /// <summary>兑换码充值的计划：目标为所选设备；库存已选码、已确认的手动码与已查验的输入码各充一次。</summary>
+    internal sealed record RedeemPlan(RechargeDevice? Device, List<RedeemCode> Unused, List<RedeemCode> Selected,
+        List<(string Code, int Days)> Codes, int LookupDays, bool InputSelected, bool InputInvalid,
+        List<ManualCodeEntry> ManualValid, List<ManualCodeEntry> ManualErrors, bool ManualLoading, bool CanSubmit)
+    {
+        public int Days => Codes.Sum(c => c.Days);
+    }
+
+    internal RedeemPlan PlanRedeem(BillingState s, List<string> selectedCodes, List<ManualCodeEntry> manualEntries,
+        string manualInput, bool lookupLoading, string lookupError)
+    {
+        var device = s.RechargeDevices.FirstOrDefault(d => IsSelectedDevice(d, s));
+        var unusedCodes = s.RedeemCodes.Where(c => !c.Used).ToList();
+        var selItems = selectedCodes.Select(c => FindUnusedCode(unusedCodes, c)).OfType<RedeemCode>().ToList();
+        var input = manualInput.Trim();
+        var inputSelected = input.Length > 0 && selectedCodes.Any(c => MatchesManualInput(c, input));
+        var stockDays = input.Length == 0 ? 0 : FindUnusedCode(unusedCodes, input)?.Days ?? 0;
+        var lookupDays = Math.Max(0, _lookupDetailDays > 0 ? _lookupDetailDays : stockDays);
+        var manualValid = manualEntries.Where(e => !e.Loading && e.Error.Length == 0 && e.Days > 0).ToList();
+        var manualLoading = manualEntries.Any(e => e.Loading);
+        var manualErrors = manualEntries.Where(e => !e.Loading && e.Error.Length > 0).ToList();
+        var inputReady = input.Length > 0 && !inputSelected && lookupDays > 0 && lookupError.Length == 0 && !lookupLoading;
+        var inputInvalid = input.Length > 0 && !inputSelected && (lookupError.Length > 0 || lookupDays <= 0 && !lookupLoading);
+        var inputBlocking = input.Length > 0 && !inputSelected && !inputReady;
+        var draftExtra = inputReady && !manualValid.Any(e => MatchesManualInput(e, input));
+        var draftCode = _lookupDetailCode.Length > 0 ? _lookupDetailCode : input;
+        var codes = selItems.Select(c => (c.Code, c.Days))
+            .Concat(manualValid.Select(e => (e.Code, e.Days)))
+            .Concat(Enumerable.Repeat((draftCode, lookupDays), draftExtra ? 1 : 0)).ToList();
+        var canSubmit = device is not null && !s.RedeemingCode && !manualLoading && manualErrors.Count == 0 && !inputBlocking && codes.Count > 0;
+        return new RedeemPlan(device, unusedCodes, selItems, codes, lookupDays, inputSelected, inputInvalid,
+            manualValid, manualErrors, manualLoading, canSubmit);
+    }
+
     private Element RenderUncached(RenderContext rc, View v)
     {
         var s = rc.UseStore(Services.Billing);
         var isRedeemTab = v.ActiveTab == "redeem";
         var hasPayOrder = s.PaymentOrder?.PayUrl.Length > 0;
-        var device = s.RechargeDevices.FirstOrDefault(d => IsSelectedDevice(d, s));
+        var plan = PlanRedeem(s, v.SelectedCodes, v.ManualEntries, v.ManualInput, v.LookupLoading, v.LookupError);
         var displayPayError = v.PayError.Length > 0 ? v.PayError : s.PaymentError;
 
         var card = Border(VStack(0,
                 Hero(),
-                BuildPaySelectorBar(isRedeemTab, hasPayOrder, device, () => SelectTab("buy"), () => SelectTab("redeem")),
-                Border(isRedeemTab ? RedeemContent(s, v, device) : BuyContent(s, v, hasPayOrder))
+                BuildPaySelectorBar(isRedeemTab, hasPayOrder, plan.Device, () => SelectTab("buy"), () => SelectTab("redeem")),
+                Border(isRedeemTab ? RedeemContent(s, v, plan) : BuyContent(s, v, hasPayOrder))
                     .Background(Col.Of("#99F1F5F9")).Padding(14, 12, 14, 12),
                 When(displayPayError.Length > 0, () => ResultBox(false, displayPayError).Margin(12, 0, 12, 12))))
             .Background(Col.Of("#FFFFFF")).CornerRadius(8).MaxWidth(isRedeemTab ? 840 : 520).MaxHeight(680)
@@ -63,10 +97,9 @@ internal sealed partial class PaymentModal : Component
 
     // ---------- 兑换码充值 ----------
 
-    private Element RedeemContent(BillingState s, View v, RechargeDevice? device)
+    private Element RedeemContent(BillingState s, View v, RedeemPlan plan)
     {
         var codes = s.RedeemCodes;
-        var unusedCodes = codes.Where(c => !c.Used).ToList();
         var filtered = codes.Where(c => v.CodeFilter switch { "unused" => !c.Used, "used" => c.Used, _ => true })
             .Where(c => v.DaysFilter == 0 || c.Days == v.DaysFilter).ToList();
         var filters = new[]
@@ -90,8 +123,8 @@ internal sealed partial class PaymentModal : Component
                 RowItem("选择设备", s.RechargeDevicesError,
                     IconBtn("\uE72C", !s.RechargeDevicesLoading, () => _ = RefreshDevicesAsync()))
             }
-            .Concat(s.RechargeDevices.Select(d => DeviceRow(d, d.Id == device?.Id)))
-            .Append(device is null ? Empty() : DevicePanel(s, v, device, unusedCodes)).ToArray());
+            .Concat(s.RechargeDevices.Select(d => DeviceRow(d, d.Id == plan.Device?.Id)))
+            .Append(plan.Device is null ? Empty() : DevicePanel(s, v, plan, plan.Device)).ToArray());
 
         return VStack(10,
             RedeemStepLabel(),
@@ -113,35 +146,18 @@ internal sealed partial class PaymentModal : Component
     }
 
     /// <summary>所选设备的充值面板：手动兑换码、已选张数、预计到期与确认按钮。</summary>
-    private Element DevicePanel(BillingState s, View v, RechargeDevice d, List<RedeemCode> unusedCodes)
+    private Element DevicePanel(BillingState s, View v, RedeemPlan plan, RechargeDevice d)
     {
-        var selItems = v.SelectedCodes.Select(c => FindUnusedCode(unusedCodes, c)).OfType<RedeemCode>().ToList();
         var input = v.ManualInput.Trim();
-        var inputSelected = input.Length > 0 && v.SelectedCodes.Any(c => MatchesManualInput(c, input));
-        var stockDays = input.Length == 0 ? 0 : FindUnusedCode(unusedCodes, input)?.Days ?? 0;
-        var lookupDays = Math.Max(0, _lookupDetailDays > 0 ? _lookupDetailDays : stockDays);
-        var manualValid = v.ManualEntries.Where(e => !e.Loading && e.Error.Length == 0 && e.Days > 0).ToList();
-        var manualLoading = v.ManualEntries.Any(e => e.Loading);
-        var manualErrors = v.ManualEntries.Where(e => !e.Loading && e.Error.Length > 0).ToList();
-        var inputReady = input.Length > 0 && !inputSelected && lookupDays > 0 && v.LookupError.Length == 0 && !v.LookupLoading;
-        var inputInvalid = input.Length > 0 && !inputSelected && (v.LookupError.Length > 0 || lookupDays <= 0 && !v.LookupLoading);
-        var inputBlocking = input.Length > 0 && !inputSelected && !inputReady;
-        var draftExtra = inputReady && !manualValid.Any(e => MatchesManualInput(e, input));
-        var draftCode = _lookupDetailCode.Length > 0 ? _lookupDetailCode : input;
-
-        var toRedeem = selItems.Select(c => (c.Code, c.Days))
-            .Concat(manualValid.Select(e => (e.Code, e.Days)))
-            .Concat(Enumerable.Repeat((draftCode, lookupDays), draftExtra ? 1 : 0)).ToList();
-        var count = toRedeem.Count;
-        var days = toRedeem.Sum(c => c.Item2);
-        var canSubmit = !s.RedeemingCode && !manualLoading && manualErrors.Count == 0 && !inputBlocking && count > 0;
+        var (count, days, lookupDays, manualErrors, manualValid) = (plan.Codes.Count, plan.Days, plan.LookupDays, plan.ManualErrors, plan.ManualValid);
+        var canSubmit = plan.CanSubmit;
 
         var (line2, line2Color) = manualErrors.Count > 0
             ? (manualErrors.Count == 1 ? $"{manualErrors[0].Code}：{manualErrors[0].Error}"
                 : $"{manualErrors[0].Code} 等 {manualErrors.Count} 个兑换码：{manualErrors[0].Error}", Rose500)
-            : manualLoading || v.LookupLoading ? ("正在查询兑换码...", Col.Tt("#94A3B8"))
+            : plan.ManualLoading || v.LookupLoading ? ("正在查询兑换码...", Col.Tt("#94A3B8"))
             : input.Length == 0 && manualValid.Count > 0 ? ($"已确认 {manualValid.Count} 个手动兑换码 / {manualValid.Sum(e => e.Days)} 天", Emerald600)
-            : inputSelected ? ("该兑换码已从左侧库存选择", Emerald600)
+            : plan.InputSelected ? ("该兑换码已从左侧库存选择", Emerald600)
             : v.LookupError.Length > 0 ? (v.LookupError, Rose500)
             : lookupDays > 0 && input.Length > 0 ? ($"可增加 {lookupDays} 天权益", Emerald600)
             : (string.Empty, Col.Tt("#94A3B8"));
@@ -162,22 +178,22 @@ internal sealed partial class PaymentModal : Component
                 TextBox(v.ManualInput, OnManualInputChanged, "可手动输入兑换码，多个兑换码用逗号隔开")
                     .Height(38).Padding(10, 0, 10, 0).FontSize(12).CornerRadius(6)
                     .AutomationName("payment-manual-input")
-                    .Resources(res => ManualInputResources(res, inputInvalid)),
+                    .Resources(res => ManualInputResources(res, plan.InputInvalid)),
                 When(v.ManualEntries.Count > 0, () => ManualEntriesList(v.ManualEntries)),
-                TextBlock(selItems.Count == 0 ? "左侧 + / - 会自动选择库存兑换码，输入框可额外填入手动兑换码"
-                        : $"库存已选：{selItems.Count} 张 / {selItems.Sum(c => c.Days)} 天")
-                    .FontSize(10.5).Foreground(selItems.Count > 0 ? Sky700 : Col.Tt("#94A3B8"))
+                TextBlock(plan.Selected.Count == 0 ? "左侧 + / - 会自动选择库存兑换码，输入框可额外填入手动兑换码"
+                        : $"库存已选：{plan.Selected.Count} 张 / {plan.Selected.Sum(c => c.Days)} 天")
+                    .FontSize(10.5).Foreground(plan.Selected.Count > 0 ? Sky700 : Col.Tt("#94A3B8"))
                     .TextTrimming(TextTrimming.CharacterEllipsis).MaxLines(1),
                 When(line2.Length > 0, () => TextBlock(line2).FontSize(10.5).Foreground(line2Color)
                     .TextTrimming(TextTrimming.CharacterEllipsis).MaxLines(1)),
                 Grid([GridSize.Star(1), GridSize.Auto], [GridSize.Star(1)],
                     Border(VStack(6,
-                            RowItem("消耗张数", string.Empty, DaysStepper(selItems.Count, 0, Math.Max(1, unusedCodes.Count),
-                                n => SelectFirstUnusedCodes(unusedCodes, n), s.RedeemingCode || unusedCodes.Count == 0)),
+                            RowItem("消耗张数", string.Empty, DaysStepper(plan.Selected.Count, 0, Math.Max(1, plan.Unused.Count),
+                                n => SelectFirstUnusedCodes(plan.Unused, n), s.RedeemingCode || plan.Unused.Count == 0)),
                             preview))
                         .Background(Col.Of("#FFFFFF")).BorderBrush(Col.Of("#F1F5F9")).BorderThickness(1).CornerRadius(6)
                         .Padding(12, 8).Grid(0, 0, 1, 1),
-                    VButton.Primary("确认充值", () => _ = SubmitRedeemAsync(d, toRedeem, canSubmit),
+                    VButton.Primary("确认充值", () => _ = SubmitRedeemAsync(plan),
                             new VButtonOptions(Height: 32, CornerRadius: 6, SemiBold: true, Background: submitBg,
                                 HoverBackground: canSubmit ? Col.Of("#0284C7") : submitBg,
                                 PressedBackground: canSubmit ? Col.Of("#0369A1") : submitBg,
@@ -262,7 +278,7 @@ internal sealed partial class PaymentModal : Component
     // ---------- 三个动作 ----------
 
     /// <summary>创建支付宝订单，在浏览器打开支付页并轮询支付结果。</summary>
-    private async Task CreateAlipayOrderAndPollAsync(double totalPrice)
+    internal async Task CreateAlipayOrderAndPollAsync(double totalPrice)
     {
         if (Services.Billing.S.CreatingOrder) return;
         _setPayError(string.Empty);
@@ -311,11 +327,11 @@ internal sealed partial class PaymentModal : Component
     }
 
     /// <summary>把所选兑换码逐个充值到所选设备，同码只充一次。</summary>
-    private async Task SubmitRedeemAsync(RechargeDevice device, List<(string Code, int Days)> codes, bool canSubmit)
+    internal async Task SubmitRedeemAsync(RedeemPlan plan)
     {
-        if (!canSubmit) return;
+        if (!plan.CanSubmit || plan.Device is not { } device) return;
         var merged = new List<(string Code, int Days)>();
-        foreach (var c in codes)
+        foreach (var c in plan.Codes)
             if (!merged.Any(m => MatchesManualInput(m.Code, c.Code))) merged.Add(c);
         if (merged.Count == 0)
         {
