@@ -12,7 +12,7 @@ namespace ZalraDex.Tests;
 /// dialog is not mounted: its render asks WinUI for font weights (FontWeights.*), which needs the Windows runtime.
 /// </summary>
 [Collection(BrivivioStub.AppRoot)]
-public sealed class BillingTests
+public sealed class BillingTests : IDisposable
 {
     private static BrivivioStub Stub => BrivivioStub.Shared;
     private static BillingStore Billing => AppServices.Billing;
@@ -30,6 +30,12 @@ public sealed class BillingTests
         await Billing.LoadRedeemCodesAsync();
         Billing.SetSelectedDeviceId(Billing.S.RechargeDevices.Single(d => d.IsCurrent).Id);
         return login;
+    }
+
+    /// <summary>The dialog's toasts stay in the root's store until a toast host dismisses them; none runs here.</summary>
+    public void Dispose()
+    {
+        foreach (var toast in AppServices.Toasts.Items.ToList()) AppServices.Toasts.Dismiss(toast.Id);
     }
 
     [Fact]
@@ -72,6 +78,7 @@ public sealed class BillingTests
 
         // Codes and devices reload; the codes still wait to be redeemed, so this device stays expired.
         Assert.True(SpinWait.SpinUntil(() => Billing.S.RedeemCodes.Count == 2 && Billing.S.Status == "EXPIRED", 10_000));
+        Assert.True(SpinWait.SpinUntil(() => AppServices.Toasts.Items.Any(t => t.Summary == "支付宝支付成功"), 5_000));
     }
 
     [Fact]
