@@ -149,8 +149,7 @@ internal sealed partial class PaymentModal : Component
     private Element DevicePanel(BillingState s, View v, RedeemPlan plan, RechargeDevice d)
     {
         var input = v.ManualInput.Trim();
-        var (count, days, lookupDays, manualErrors, manualValid) = (plan.Codes.Count, plan.Days, plan.LookupDays, plan.ManualErrors, plan.ManualValid);
-        var canSubmit = plan.CanSubmit;
+        var (manualErrors, manualValid, lookupDays, canSubmit) = (plan.ManualErrors, plan.ManualValid, plan.LookupDays, plan.CanSubmit);
 
         var (line2, line2Color) = manualErrors.Count > 0
             ? (manualErrors.Count == 1 ? $"{manualErrors[0].Code}：{manualErrors[0].Error}"
@@ -163,8 +162,8 @@ internal sealed partial class PaymentModal : Component
             : (string.Empty, Col.Tt("#94A3B8"));
 
         var existing = d.RemainingSeconds is { } r && r > 0 ? r : 0L;
-        var preview = count > 0 && days > 0
-            ? TextBlock("预计延期至：" + DateTimeOffset.UtcNow.AddSeconds(existing + days * 86400L).LocalDateTime.ToString("yyyy-MM-dd"))
+        var preview = plan.Codes.Count > 0 && plan.Days > 0
+            ? TextBlock("预计延期至：" + DateTimeOffset.UtcNow.AddSeconds(existing + plan.Days * 86400L).LocalDateTime.ToString("yyyy-MM-dd"))
                 .FontSize(10.5).Foreground(Emerald600)
             : TextBlock("选择或输入兑换码后查看到期时间").FontSize(10.5).Foreground(Col.Tt("#94A3B8"));
         var submitBg = canSubmit ? Col.Of("#075985") : Col.Of("#CBD5E1");
@@ -173,7 +172,7 @@ internal sealed partial class PaymentModal : Component
                 Grid([GridSize.Star(1), GridSize.Auto], [GridSize.Auto],
                     TextBlock("为「" + d.Name + "」充值").FontSize(12).FontWeight(FontWeights.SemiBold).Foreground(Col.Tt("#334155"))
                         .TextTrimming(TextTrimming.CharacterEllipsis).MaxLines(1).VAlign(VerticalAlignment.Center).Grid(0, 0, 1, 1),
-                    Pill($"共 {count} 张 / {days} 天", Sky100, Sky800).Margin(8, 0, 0, 0).Grid(0, 1, 1, 1)),
+                    Pill($"共 {plan.Codes.Count} 张 / {plan.Days} 天", Sky100, Sky800).Margin(8, 0, 0, 0).Grid(0, 1, 1, 1)),
                 When(v.RedeemFeedback.HasValue, () => RedeemFeedbackPanel(v.RedeemFeedback)),
                 TextBox(v.ManualInput, OnManualInputChanged, "可手动输入兑换码，多个兑换码用逗号隔开")
                     .Height(38).Padding(10, 0, 10, 0).FontSize(12).CornerRadius(6)
