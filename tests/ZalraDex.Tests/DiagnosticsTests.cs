@@ -1,5 +1,9 @@
 using System.Diagnostics;
 using System.Text;
+using Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Core;
+using Microsoft.UI.Reactor.Hosting;
+using ZalraDex.Pages.Settings;
 using ZalraDex.Services.Edge;
 using ZalraDex.Services.Diagnostics;
 using ZalraDex.Services.Logging;
@@ -159,5 +163,26 @@ public sealed class DiagnosticsTests
             monitor.StopListening();
             if (!edge.HasExited) edge.Kill();
         }
+    }
+
+    [Fact]
+    public void EverySettingsPageOpensFromTheShellMenu()
+    {
+        Type[] pages = [typeof(GeneralSettingsPage), typeof(CheckPage), typeof(EventPage), typeof(RoutePage), typeof(ArpPage),
+            typeof(NpingPage), typeof(EngineSettingsPage), typeof(TincConfigPage), typeof(NinfoPage), typeof(ReconnectPage), typeof(EdgeMonitorPage)];
+        ZalraDex.Theming.ThemeService.SetTheme("light");
+        var host = new ReactorHost(Factories.Component<SettingsShell>());
+        try
+        {
+            for (var i = 0; i < pages.Length; i++)
+            {
+                var menu = host.Elements.OfType<ButtonElement>()
+                    .Where(b => b.Modifiers.GetValueOrDefault("AutomationName") is string name && name.StartsWith("settingPageTitle.leftTitle.")).ToList();
+                Assert.Equal(pages.Length, menu.Count);
+                menu[i].OnClick!();
+                Assert.Contains(host.Elements, e => e is ComponentElement c && c.Type == pages[i]);
+            }
+        }
+        finally { host.Unmount(); }
     }
 }

@@ -15,7 +15,7 @@ public static class AutoStartService
             using var key = Registry.CurrentUser.OpenSubKey(RunKey);
             return key?.GetValue(ValueName) is string;
         }
-        catch (PlatformNotSupportedException) { return false; }
+        catch (Exception) { return false; }
     }
 
     public static void SetEnabled(bool enabled)
