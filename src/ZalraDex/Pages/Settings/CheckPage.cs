@@ -360,7 +360,7 @@ internal sealed class CheckPage : Component
                     return eq <= 0 ? (Name: s, Value: "") : (Name: s.Substring(0, eq), Value: s.Substring(eq + 1));
                 })
                 .ToArray();
-            if (pairs.Length == 0)
+            if (pairs.All(p => p.Value.Length == 0))
                 return TextBlock(detail).FontSize(13).Foreground(Col.Tt("#DC2626")).TextWrapping(TextWrapping.Wrap)
                     .VAlign(VerticalAlignment.Center).Grid(0, 2, 1, 1);
 

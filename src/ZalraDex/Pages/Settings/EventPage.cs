@@ -48,7 +48,7 @@ internal sealed class EventPage : Component
         {
             AppServices.EventLog.Clear();
             setEvents(new List<EventRecord>());
-            showToast("", false);
+            showToast("事件记录已清空", false);
         }
 
         return Memo(ctx =>

@@ -57,7 +57,7 @@ internal sealed class RoutePage : Component
 
             // Table header
             var header = Factories.Grid(
-                new[] { GridSize.Px(48), GridSize.Star(28), GridSize.Star(28), GridSize.Star(24), GridSize.Star(20) },
+                new[] { GridSize.Px(32), GridSize.Star(25), GridSize.Star(26), GridSize.Star(22), GridSize.Star(27) },
                 Array.Empty<GridSize>(),
                 HeaderArt("#", 0), HeaderArt(I18n.T("routePage.colDestination"), 1),
                 HeaderArt(I18n.T("routePage.colNetmask"), 2), HeaderArt(I18n.T("routePage.colGateway"), 3),
