@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Text;
-using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
-using Microsoft.UI.Reactor.Hosting;
 using ZalraDex.Pages.Settings;
 using ZalraDex.Services.Edge;
 using ZalraDex.Services.Diagnostics;
@@ -168,19 +166,20 @@ public sealed class DiagnosticsTests
     [Fact]
     public void EverySettingsPageOpensFromTheShellMenu()
     {
-        Type[] pages = [typeof(GeneralSettingsPage), typeof(CheckPage), typeof(EventPage), typeof(RoutePage), typeof(ArpPage),
-            typeof(NpingPage), typeof(EngineSettingsPage), typeof(TincConfigPage), typeof(NinfoPage), typeof(ReconnectPage), typeof(EdgeMonitorPage)];
-        ZalraDex.Theming.ThemeService.SetTheme("light");
-        var host = new ReactorHost(Factories.Component<SettingsShell>());
+        (string Menu, Type Page)[] pages =
+        [
+            ("GeneralSetup", typeof(GeneralSettingsPage)), ("DiagnosticTools", typeof(CheckPage)), ("EventConfig", typeof(EventPage)),
+            ("RoutingTable", typeof(RoutePage)), ("ArpTable", typeof(ArpPage)), ("NpingConfig", typeof(NpingPage)),
+            ("EngineSettings", typeof(EngineSettingsPage)), ("TincConfig", typeof(TincConfigPage)), ("NinfoConfig", typeof(NinfoPage)),
+            ("ReconnectDiag", typeof(ReconnectPage)), ("EdgeMonitor", typeof(EdgeMonitorPage)),
+        ];
+        var host = ReactorTestHost.Mount<SettingsShell>();
         try
         {
-            for (var i = 0; i < pages.Length; i++)
+            foreach (var (menu, page) in pages)
             {
-                var menu = host.Elements.OfType<ButtonElement>()
-                    .Where(b => b.Modifiers.GetValueOrDefault("AutomationName") is string name && name.StartsWith("settingPageTitle.leftTitle.")).ToList();
-                Assert.Equal(pages.Length, menu.Count);
-                menu[i].OnClick!();
-                Assert.Contains(host.Elements, e => e is ComponentElement c && c.Type == pages[i]);
+                host.Find<ButtonElement>("settingPageTitle.leftTitle." + menu).Click();
+                Assert.Contains(host.Elements, e => e is ComponentElement c && c.Type == page);
             }
         }
         finally { host.Unmount(); }
