@@ -56,5 +56,7 @@ public static class Services
     public static BillingStore Billing { get; } = new(new BillingApi(Api));
 
     // issue 11
+    public static UpdateStore Updates { get; } = new(new UpdateApi());
+    public static ZalraDex.Services.Platform.WindowService Window { get; } = new();
 
 }
