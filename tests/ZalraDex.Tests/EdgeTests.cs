@@ -1,5 +1,9 @@
 using System.Text.Json;
 using EdgeStub;
+using Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Core;
+using Microsoft.UI.Reactor.Hosting;
+using ZalraDex.Components;
 using ZalraDex.Models;
 using ZalraDex.Services;
 using ZalraDex.Services.Diagnostics;
@@ -53,6 +57,19 @@ public sealed class EdgeTests
     }
 
     [Fact]
+    public async Task HeartbeatReportsTheNodeAndTakesItsBillingState()
+    {
+        await using var server = await BrivivioStub.StartAsync();
+        var (api, _) = await server.SignInAsync(machineId: App.Services.MachineId.GetMachineId());
+        App.Services.Billing.ApplyHeartbeatPayload(JsonSerializer.SerializeToElement(new { billingStatus = "ACTIVE", expireTime = 0 }));
+
+        await new HeartbeatService(api).SendNowAsync();
+
+        Assert.Equal("EXPIRED", App.Services.Billing.State.Status);
+        Assert.True(App.Services.Billing.State.ExpireTime > 0);
+    }
+
+    [Fact]
     public void ServerPushedDisconnectReachesTheDispatcher()
     {
         using var edge = StartEdge();
@@ -94,6 +111,21 @@ public sealed class EdgeTests
         using (StartEdge(port))
             NetworkQualityWatcher.OnProbe(null, JsonUdp.ProbeMgmtPort(port), ref fails, ref weak);
         Assert.Equal(NetworkQualityPhase.Online, quality.Current.Phase);
+    }
+
+    [Fact]
+    public void QualityToastShowsOnlyWhileTheStoreShowsIt()
+    {
+        var quality = App.Services.NetworkQuality;
+        quality.Hide();
+        var host = new ReactorHost(Factories.Component<NetworkQualityToast>());
+        Assert.DoesNotContain(host.Elements, e => e is TextBlockElement);
+
+        quality.ShowWeak(null, 2, 3);
+        Assert.Contains(host.Elements, e => e is TextBlockElement { Text: "管理端口响应慢：2/3" });
+        quality.Hide();
+        Assert.DoesNotContain(host.Elements, e => e is TextBlockElement);
+        host.Unmount();
     }
 
     [Fact]
