@@ -55,12 +55,12 @@ internal sealed class NodeDetailsDrawer
         var topRows = VStack(0,
             row("\uE81D", Sky800, I18n.T("dnetList.locationCol"), FgSlate(locStr)),
             row("\uE774", "#7C3AED", I18n.T("nodeDetail.isp"),     FgSlate(ispStr)),
-            row("\uE9F9", "#0EA5E9", I18n.T("nodeDetail.wanIp"),   FgSlate(ipStr, semi: true), copy: true, copyText: ipStr),
-            row("\uE968", Sky800,  "BRIVIVIO IP", FgSlate(brivivioStr, semi: true), copy: true, copyText: n.IpAddress ?? brivivioStr),
+            row("\uE9F9", "#0EA5E9", I18n.T("nodeDetail.wanIp"),   FgSlate(ipStr, semi: true), true, ipStr),
+            row("\uE968", Sky800,  "BRIVIVIO IP", FgSlate(brivivioStr, semi: true), true, n.IpAddress ?? brivivioStr),
             row("\uE774", "#16A34A", "UDP" + I18n.T("nodeDetail.port"),
                hasSock ? Chip("OK", "#DCFCE7", "#15803D") : Chip("--", "#F1F5F9", Slate500)),
-            row("\uE945", "#0EA5E9", I18n.T("nodeDetail.realIp"), FgSlate(realIp, semi: true), copy: true, copyText: realIp),
-            row("\uE8F1", "#8B5CF6", I18n.T("nodeDetail.mac"),     FgSlate(macStr, semi: true), copy: true, copyText: macStr),
+            row("\uE945", "#0EA5E9", I18n.T("nodeDetail.realIp"), FgSlate(realIp, semi: true), true, realIp),
+            row("\uE8F1", "#8B5CF6", I18n.T("nodeDetail.mac"),     FgSlate(macStr, semi: true), true, macStr),
             row("\uE7F8", "#0369A1", I18n.T("nodeDetail.os"),
                Chip((n.Os ?? "--").ToLowerInvariant() is "windows" or "linux" or "macos" ? n.Os! : "--", "#F1F5F9", "#334155")),
             row("\uE716", "#D97706", I18n.T("nodeDetail.owner"),
@@ -72,12 +72,13 @@ internal sealed class NodeDetailsDrawer
                FgSlate(lastOnline)));
 
         // ── tab panels ──
-        var linkStatus = DnetListRows.GetLinkStatus(n, true);
+        var linkStatus = DnetListRows.GetLinkStatus(n, true, App.Services.Users.Current.Ip ?? string.Empty);
         var linkChip = linkStatus switch
         {
             DnetLinkStatus.Direct => Chip(I18n.T("dnetList.linkDirect"), "#DCFCE7", "#15803D"),
             DnetLinkStatus.Relay  => Chip(I18n.T("dnetList.linkRelay") , "#E0F2FE", "#0369A1"),
-            _                     => Chip(I18n.T("dnetList.timeOut")  , "#FEE2E2", "#B91C1C"),
+            DnetLinkStatus.Timeout => Chip(I18n.T("dnetList.timeOut")  , "#FEE2E2", "#B91C1C"),
+            _                     => Chip(DnetListPage.LinkText(linkStatus.ToString().ToLowerInvariant()), "#F1F5F9", "#334155"),
         };
         var pathTab = VStack(0,
             KVRow(I18n.T("dnetList.link"), linkChip),
