@@ -48,8 +48,8 @@ internal sealed class GroupActionMenu : Component<GroupActionMenuProps>
                     "action-quit"),
             ],
             p.OnClose,
-            automationId: "group-action-menu",
-            menuWidth: 112,
+            automationName: "group-action-menu",
+            width: 112,
             anchorX: p.AnchorX,
             anchorY: p.AnchorY);
     }

@@ -43,10 +43,10 @@ internal sealed class AddGroupDialog : Microsoft.UI.Reactor.Core.Component<AddGr
         var content = VStack(12,
             TextBlock("请输入组的名称和描述。").FontSize(14).Foreground(Theming.Col.Tt("#64748B")),
             HomeDialogShared.FieldLabel("名称"),
-            ZalraDex.Components.VInput.Element(new(name, setName, FieldHeight: 38, Padding: 12, ContainerId: "add-group-name")),
+            ZalraDex.Components.VInput.Element(new(name, setName, "", Height: 38, LeadingPadding: 12, AutomationName: "add-group-name")),
             When(string.IsNullOrWhiteSpace(name), () => TextBlock("请输入VLAN名称").FontSize(12).Foreground(Theming.Col.Tt("#EF4444"))),
             HomeDialogShared.FieldLabel("描述"),
-            ZalraDex.Components.VInput.Element(new(desc, setDesc, FieldHeight: 38, Padding: 12, ContainerId: "add-group-desc")),
+            ZalraDex.Components.VInput.Element(new(desc, setDesc, "", Height: 38, LeadingPadding: 12, AutomationName: "add-group-desc")),
             When(error is not null,
                 () => TextBlock(error!).FontSize(12).Foreground(Theming.Col.Tt("#EF4444")).TextWrapping(Microsoft.UI.Xaml.TextWrapping.Wrap))
         ).Padding(20, 20, 20, 16);
@@ -57,7 +57,7 @@ internal sealed class AddGroupDialog : Microsoft.UI.Reactor.Core.Component<AddGr
 
         return ZalraDex.Components.VDialog.Overlay(
             ZalraDex.Components.VDialog.Card("添加组", content, actions, Props.OnClose,
-                new ZalraDex.Components.VDialogOptions(MaxWidth: 384, ContainerId: "add-group-dialog")),
+                new ZalraDex.Components.VDialogOptions(Width: 384, AutomationName: "add-group-dialog")),
             Props.OnClose,
             "add-group-mask");
     }

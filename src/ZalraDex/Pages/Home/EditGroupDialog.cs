@@ -46,7 +46,7 @@ internal sealed class EditGroupDialog : Microsoft.UI.Reactor.Core.Component<Edit
             Border(TextBlock(Props.Data.NameText).FontSize(14).Foreground(Theming.Col.Tt("#475569")))
                 .Padding(10, 8, 10, 8).Background(Theming.Col.Of("#F1F5F9")).CornerRadius(4).HAlign(Microsoft.UI.Xaml.HorizontalAlignment.Stretch),
             HomeDialogShared.FieldLabel("组描述"),
-            ZalraDex.Components.VInput.Element(new(desc, setDesc, FieldHeight: 38, Padding: 12, ContainerId: "edit-group-desc")),
+            ZalraDex.Components.VInput.Element(new(desc, setDesc, "", Height: 38, LeadingPadding: 12, AutomationName: "edit-group-desc")),
             When(error is not null,
                 () => TextBlock(error!).FontSize(12).Foreground(Theming.Col.Tt("#EF4444")).TextWrapping(Microsoft.UI.Xaml.TextWrapping.Wrap))
         ).Padding(20, 20, 20, 16);
@@ -57,7 +57,7 @@ internal sealed class EditGroupDialog : Microsoft.UI.Reactor.Core.Component<Edit
 
         return ZalraDex.Components.VDialog.Overlay(
             ZalraDex.Components.VDialog.Card("编辑组", content, actions, Props.OnClose,
-                new ZalraDex.Components.VDialogOptions(MaxWidth: 400, ContainerId: "edit-group-dialog")),
+                new ZalraDex.Components.VDialogOptions(Width: 400, AutomationName: "edit-group-dialog")),
             Props.OnClose,
             "edit-group-mask");
     }

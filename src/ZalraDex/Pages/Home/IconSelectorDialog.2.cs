@@ -2,7 +2,6 @@ using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
-using ZalraDex.App.Services;
 using ZalraDex.Components;
 using ZalraDex.Models;
 using ZalraDex.Theming;
@@ -105,11 +104,11 @@ internal sealed class IconSelectorDialog : Component<IconSelectorDialogProps>
                 .BorderBrush(Col.Of("#E2E8F0"))
                 .BorderThickness(1)
                 .AutomationName("icon-selector-dialog");
-            return VPopover.Layer(popoverContent, Props.OnClose, anchorX: Props.AnchorX.Value, anchorY: Props.AnchorY.Value, maskAutomationId: "icon-selector-mask");
+            return VPopover.Layer(popoverContent, Props.OnClose, HorizontalAlignment.Left, VerticalAlignment.Top, marginTop: Props.AnchorY.Value, marginLeft: Props.AnchorX.Value, automationName: "icon-selector-mask");
         }
 
         var card = VDialog.Card("选择情景图标", content, bottomRow, Props.OnClose, new VDialogOptions(380, true, "icon-selector-dialog"));
-        return VDialog.Overlay(card, Props.OnClose, maskAutomationId: "icon-selector-mask");
+        return VDialog.Overlay(card, Props.OnClose, automationName: "icon-selector-mask");
     }
 
     /// <summary>构建单个图标选项卡片。</summary>
