@@ -58,7 +58,7 @@ internal sealed class HomePage : Component<HomeProps>
                 setReg(regTask.Result);
                 setError(null);
             }
-            catch (ApiException { StatusCode: 401 })
+            catch (ApiException ex) when (ex.StatusCode == 401)
             {
                 Props.OnLogout();
             }
