@@ -1,14 +1,92 @@
 using System.Text.Json;
+using Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Core;
+using Microsoft.UI.Reactor.Hosting;
 using ZalraDex.Localization;
 using ZalraDex.Models;
 using ZalraDex.Pages.Home;
 using ZalraDex.Pages.MyDevices;
+using ZalraDex.Theming;
+using AppServices = ZalraDex.App.Services;
 
 namespace ZalraDex.Tests;
 
+[Collection(BrivivioStub.AppRoot)]
 public sealed class HomeTests
 {
+    // The system theme is read from the Windows registry, which Linux lacks.
+    public HomeTests() => ThemeService.SetTheme("light");
+
     private static T Json<T>(string json) => JsonSerializer.Deserialize<T>(json)!;
+
+    /// <summary>A fresh user on the Brivivio stand-in, signed in through the root's own session (key kept in the vault).</summary>
+    private static async Task<string> SignInAppAsync()
+    {
+        var user = "home" + BrivivioStub.Shared.State.NextId();
+        BrivivioStub.Shared.State.AddUser(user, "secret");
+        BrivivioStub.Shared.PointApp();
+        await AppServices.Session.LoginAsync(user, "secret");
+        return user;
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(25);
+        Assert.True(done());
+    }
+
+    private static ReactorHost MountHome() =>
+        ReactorTestHost.Mount(Factories.Component<HomePage, HomeProps>(new(_ => { }, () => { })));
+
+    [Fact]
+    public async Task HomePageListsServerGroupsAndFillsTheCache()
+    {
+        var user = await SignInAppAsync();
+        await AppServices.Home.CreateGroupAsync(new GroupDraft { GroupName = "lab", Description = "bench" });
+
+        var host = MountHome();
+        await Until(() => host.Texts().Contains("lab"));
+
+        Assert.Contains(user + "_group", host.Texts());
+        Assert.Equal([user + "_group", "lab"], ((List<GroupItem>)AppServices.PageCache.Home.Groups!).Select(g => g.NameText));
+        Assert.Single((List<ClientNode>)AppServices.PageCache.Home.UserNodes!);
+        Assert.Equal(340, ((RegisterStatus)AppServices.PageCache.Home.RegisterStatus!).StatusId);
+        host.Unmount();
+    }
+
+    [Fact]
+    public async Task GroupAddedThroughTheDialogAppearsAfterTheReload()
+    {
+        await SignInAppAsync();
+        var host = MountHome();
+        await Until(() => host.Texts().Any(t => t.EndsWith("_group")));
+
+        host.Find<ButtonElement>("home-add-group").Click();
+        host.Find<TextBoxElement>("add-group-name").OnChange!("office");
+        host.Find<ButtonElement>("add-group-save").Click();
+
+        await Until(() => host.Texts().Contains("office"));
+        Assert.DoesNotContain(host.Elements, e => e.Modifiers.GetValueOrDefault("AutomationName") as string == "add-group-dialog");
+        host.Unmount();
+    }
+
+    [Fact]
+    public async Task EmptyGroupNameIsRefusedWithoutACall()
+    {
+        await SignInAppAsync();
+        var saved = false;
+        var host = ReactorTestHost.Mount(Factories.Component<AddGroupDialog, AddGroupDialogProps>(new(() => { }, () => saved = true)));
+
+        host.Find<TextBoxElement>("add-group-name").OnChange!("  ");
+        var save = host.Find<ButtonElement>("add-group-save");
+        Assert.Equal(false, save.Modifiers.GetValueOrDefault("IsEnabled"));
+        save.OnClick!();
+        await Task.Delay(200);
+
+        Assert.False(saved);
+        Assert.Single((await AppServices.Home.GetGroupsAsync())!);
+        host.Unmount();
+    }
 
     private static GroupActionContext Ctx(double wallet = 10, bool isDefault = false, bool connected = false,
         bool member = true, bool pending = false) =>
