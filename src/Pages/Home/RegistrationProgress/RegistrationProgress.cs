@@ -26,7 +26,7 @@ internal sealed class RegistrationProgress : Component<RegistrationProgressProps
         });
 
         var status = this.Props.Status;
-        var logs = status.OperationLogs;
+        var logs = status.OperationLogs ?? [];
 
         string badgeBg, badgeText, badgeBorder;
         if (status.StatusId == 340)

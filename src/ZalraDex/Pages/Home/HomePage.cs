@@ -138,7 +138,7 @@ internal sealed class HomePage : Component<HomeProps>
         return Memo(ctx =>
         {
             ReactiveHooks.UseI18n(ctx);
-            var conn = ReactiveHooks.UseStore(ctx, App.Services.Connections);
+            ReactiveHooks.UseStore(ctx, App.Services.Connections);
             var user = ReactiveHooks.UseStore(ctx, App.Services.Users).DisplayName ?? string.Empty;
             var refreshing = ReactiveHooks.UseStore(ctx, App.Services.PageCache).HomeRefreshing;
 

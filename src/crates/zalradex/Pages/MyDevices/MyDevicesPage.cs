@@ -271,7 +271,7 @@ internal sealed class MyDevicesPage : Component<MyDevicesProps>
             var dnetId = group.GroupId;
             if (string.IsNullOrEmpty(dnetId)) return;
             var connections = App.Services.Connections;
-            if (connections.IsConnecting(dnetId) || connections.IsConnected(dnetId)) return;
+            if (connections.IsConnecting(dnetId) || (IsCurrentMachineDeviceFn(device) && connections.IsConnected(dnetId))) return;
             if (IsAlreadyActiveDevice(device, dnetId)) return;
 
             setActiveAction(new DeviceAction(dnetId, DeviceKey(device)));
