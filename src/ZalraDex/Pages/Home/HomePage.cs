@@ -152,7 +152,7 @@ internal sealed class HomePage : Component<HomeProps>
                 var head = Grid(new[] { GridSize.Auto, GridSize.Star(1), GridSize.Auto }, new[] { GridSize.Auto },
                     Border(VIcon.Svg(svg, 28, Col.Tt("#64748B"))).Padding(6).CornerRadius(8).Background(Col.Of("#F1F5F9"))
                         .AutomationName("group-icon-" + key)
-                        .OnPointerPressed((_, e) => setIconAnchor(Anchor(g, e, 296))).Grid(0, 0),
+                        .OnPointerPressed((_, e) => setIconAnchor(Anchor(g, e, 0))).Grid(0, 0),
                     VStack(2,
                         TextBlock(g.NameText.Length > 0 ? g.NameText : I18n.T("homePage.groupCard.unnamedGroup"))
                             .FontSize(15).Bold().Foreground(Col.Tt("#0F172A")).TextTrimming(TextTrimming.CharacterEllipsis),
