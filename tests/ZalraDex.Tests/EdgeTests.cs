@@ -9,7 +9,6 @@ using ZalraDex.Services;
 using ZalraDex.Services.Diagnostics;
 using ZalraDex.Services.Edge;
 using ZalraDex.Stores;
-using ZalraDex.Theming;
 
 namespace ZalraDex.Tests;
 
@@ -55,6 +54,19 @@ public sealed class EdgeTests
         Assert.Contains("已登记后台自动重试", error);
         Assert.DoesNotContain("grp-2", App.Services.Connections.Current.ConnectList);
         groups.StopRecoveryTimer();
+    }
+
+    [Fact]
+    public async Task HeartbeatReportsTheNodeAndTakesItsBillingState()
+    {
+        await using var server = await BrivivioStub.StartAsync();
+        var (api, _) = await server.SignInAsync(machineId: App.Services.MachineId.GetMachineId());
+        App.Services.Billing.ApplyHeartbeatPayload(JsonSerializer.SerializeToElement(new { billingStatus = "ACTIVE", expireTime = 0 }));
+
+        await new HeartbeatService(api).SendNowAsync();
+
+        Assert.Equal("EXPIRED", App.Services.Billing.State.Status);
+        Assert.True(App.Services.Billing.State.ExpireTime > 0);
     }
 
     [Fact]
@@ -104,7 +116,6 @@ public sealed class EdgeTests
     [Fact]
     public void QualityToastShowsOnlyWhileTheStoreShowsIt()
     {
-        ThemeService.SetTheme("light"); // the system theme is read from the Windows registry
         var quality = App.Services.NetworkQuality;
         quality.Hide();
         var host = new ReactorHost(Factories.Component<NetworkQualityToast>());
