@@ -128,6 +128,25 @@ public sealed class HomeTests
     }
 
     [Fact]
+    public async Task MyDevicesListsThisUsersDevicesAndFindsThisPcByMachineId()
+    {
+        await SignInAppAsync();
+        var node = Assert.Single((await AppServices.Home.GetClientNodesAsync())!);
+        // An online card draws its status dot with a WinUI brush, which needs the Windows runtime.
+        await AppServices.Home.SetNodeAttrAsync(long.Parse(node.FeatureobjIdText!), "connetStatus", "offline");
+        AppServices.PageCache.UpdateHome(c => c.UserNodes = null); // no warm start from other tests' online devices
+
+        var host = ReactorTestHost.Mount(Factories.Component<MyDevicesPage, MyDevicesProps>(new(() => { })));
+        await Until(() => AppServices.Users.Current.Ip == node.IpAddress);
+
+        Assert.Equal(AppServices.MachineId.GetMachineId(), node.EffectiveMac);
+        Assert.Equal(node.IdText, Assert.Single((List<ClientNode>)AppServices.PageCache.Home.UserNodes!).IdText);
+        await Until(() => host.Texts().Contains(I18n.T("myDevices.cardCurrentMachine")));
+        Assert.Contains(node.IpAddress, host.Texts());
+        host.Unmount();
+    }
+
+    [Fact]
     public void DeviceFilterKeepsAllOnlineOrOffline()
     {
         var nodes = Json<List<ClientNode>>("""

@@ -22,7 +22,6 @@ using Windows.ApplicationModel.DataTransfer;
 
 namespace ZalraDex.Pages.MyDevices;
 using GroupItem = ZalraDex.Models.GroupItem;
-using GroupItem = ZalraDex.Models.GroupItem;
 
 /// <summary>
 /// 我的设备页：设备列表（搜索 + 状态筛选 + 刷新 + 卡片网格）、连接/断开组、
