@@ -21,6 +21,7 @@ using ZalraDex.Theming;
 using Windows.ApplicationModel.DataTransfer;
 
 namespace ZalraDex.Pages.MyDevices;
+using GroupItem = ZalraDex.Models.GroupItem;
 
 /// <summary>
 /// 我的设备页：设备列表（搜索 + 状态筛选 + 刷新 + 卡片网格）、连接/断开组、
@@ -271,7 +272,7 @@ internal sealed class MyDevicesPage : Component<MyDevicesProps>
             var dnetId = group.GroupId;
             if (string.IsNullOrEmpty(dnetId)) return;
             var connections = App.Services.Connections;
-            if (connections.IsConnecting(dnetId) || connections.IsConnected(dnetId)) return;
+            if (connections.IsConnecting(dnetId) || (IsCurrentMachineDeviceFn(device) && connections.IsConnected(dnetId))) return;
             if (IsAlreadyActiveDevice(device, dnetId)) return;
 
             setActiveAction(new DeviceAction(dnetId, DeviceKey(device)));
