@@ -21,6 +21,8 @@ using static Microsoft.UI.Xaml.Media.BrushMappingMode;
 
 namespace ZalraDex.Pages.Login;
 
+using Services = ZalraDex.App.Services;
+
 internal sealed class LoginPage : Component<LoginRootProps>
 {
     public override Element Render()
@@ -38,13 +40,13 @@ internal sealed class LoginPage : Component<LoginRootProps>
             Element page_ = page == LoginPanel.Organization && pending is not null
                 ? Component<OrganizationPanel, OrganizationProps>(new OrganizationProps(
                     pending,
-                    onComplete: () => Props.OnLoginSuccess(),
-                    onBack: () => setPage(LoginPanel.Account)))
+                    OnDone: () => Props.OnLoginSuccess(),
+                    OnBack: () => setPage(LoginPanel.Account)))
                 : VStack(0,
                     BrandHeader(),
                     Component<LoginFormPanel, LoginFormProps>(new LoginFormProps(
                         username, setUsername, password, setPassword,
-                        onAuthed: data =>
+                        OnLoginDone: data =>
                         {
                             var orgs = data.Institutions;
                             if (orgs.Count == 1 && orgs[0].Roles.Count == 1)
@@ -123,7 +125,7 @@ internal sealed class LoginPage : Component<LoginRootProps>
             TextBlock(ZalraDex.Localization.I18n.T("login.signInContinue")).FontSize(15).Foreground(Tt("#94A3B8")).HAlign(HorizontalAlignment.Center).Margin(top: 7));
 
     private static Element RegisterGlyph() =>
-        VIcon.Glyph("\uE8FA", fontSize: 14, foreground: Tt("#075985"))
+        VIcon.Glyph("\uE8FA", fontSize: 14, color: Tt("#075985"))
              .Opacity(0.7).VAlign(VerticalAlignment.Center);
 
     protected static string AssetUri(string name) =>

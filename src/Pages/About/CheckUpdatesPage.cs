@@ -55,7 +55,7 @@ internal sealed class CheckUpdatesPage : Component {
 			body = Factories.VStack(12,
 				Factories.HStack(8, VIcon.ButtonIcon("\uE73E", 16), Factories.TextBlock(I18n.T("updateDialog.downloaded")).FontSize(14).Foreground(Col.Tt("#16A34A"))).HAlign(HorizontalAlignment.Center),
 				Factories.Component<PulseArea, PulseAreaProps>(new PulseAreaProps(VButton.Primary(I18n.T("about.readyButton"),
-					() => updates.InstallReadyUpdate(), new VButtonOptions("\uE72C", null, 36, 220, LabelFontSize: 14, Bg: "#16A34A", BgHover: "#15803D", BgPressed: "#166534", AutomationId: "update-page-restart-now")).HAlign(HorizontalAlignment.Center), 0.5, 2000)))
+					() => updates.InstallReadyUpdate(), new VButtonOptions("\uE72C", null, 36, 220, FontSize: 14, Background: "#16A34A", HoverBackground: "#15803D", PressedBackground: "#166534", AutomationName: "update-page-restart-now")).HAlign(HorizontalAlignment.Center), 0.5, 2000)))
 				.VAlign(VerticalAlignment.Center).MinHeight(120);
 		else if (updates.ShowUpdateButton) {
 			var notes = s.Notes.Replace("#", "");
@@ -76,7 +76,7 @@ internal sealed class CheckUpdatesPage : Component {
 					.HAlign(HorizontalAlignment.Center)),
 				VButton.Primary(I18n.T("about.updateNow"),
 					() => updates.StartUpdateAsync(),
-					new VButtonOptions("\uE896", null, 36, 220, LabelFontSize: 14, AutomationId: "update-page-update-now")).HAlign(HorizontalAlignment.Center))
+					new VButtonOptions("\uE896", null, 36, 220, FontSize: 14, AutomationName: "update-page-update-now")).HAlign(HorizontalAlignment.Center))
 				.VAlign(VerticalAlignment.Center).MinHeight(120);
 		}
 		else
@@ -86,7 +86,7 @@ internal sealed class CheckUpdatesPage : Component {
 				(s.Checked && s.Error.Length == 0)
 					? Factories.HStack(8, VIcon.ButtonIcon("\uE73E", 16), Factories.TextBlock(I18n.T("about.upToDate")).FontSize(15).Foreground(Col.Tt("#16A34A"))).HAlign(HorizontalAlignment.Center)
 					: VButton.Primary(I18n.T("about.checkAppUpdate"),
-						() => updates.CheckAsync(false), new VButtonOptions("\uE721", null, 36, 220, LabelFontSize: 14, AutomationId: "update-page-check")).HAlign(HorizontalAlignment.Center))
+						() => updates.CheckAsync(false), new VButtonOptions("\uE721", null, 36, 220, FontSize: 14, AutomationName: "update-page-check")).HAlign(HorizontalAlignment.Center))
 				.VAlign(VerticalAlignment.Center).MinHeight(120);
 
 		var exePath = Environment.ProcessPath ?? "";

@@ -714,7 +714,7 @@ internal sealed class SplashPage : Component<SplashProps>
 
         var countdownLabel = TextBlock(I18n.T("splash.edge.autoHint", countdown)).FontSize(11).Foreground(Col.Tt("#64748B"))
             .VAlign(VerticalAlignment.Center).HAlign(HorizontalAlignment.Left);
-        var startBtn = VButton.Primary(I18n.T("splash.edge.startNow"), start, new VButtonOptions(UserData: "edge-confirm-start"));
+        var startBtn = VButton.Primary(I18n.T("splash.edge.startNow"), start, new VButtonOptions(AutomationName: "edge-confirm-start"));
         var footer = Grid([], [], [
             countdownLabel.Grid(0, 0, 1, 1),
             startBtn.HAlign(HorizontalAlignment.Right).Grid(0, 0, 1, 1)

@@ -62,7 +62,7 @@ sealed class UpdateDialog : Component
                         Factories.Grid([GridSize.Star(1), GridSize.Star(1)], [GridSize.Star(1)],
                             Factories.TextBlock(I18n.T("updateDialog.downloadingLabel")).FontSize(13).Foreground(Tt("#334155")),
                             Factories.TextBlock($"{(int)s.DownloadProgress}%").FontSize(13).Foreground(Tt("#334155"))
-                                .HAlign(HorizontalAlignment.Right))));
+                                .HAlign(HorizontalAlignment.Right).Grid(row: 0, column: 1))));
                 }
 
                 if (s.Error.Length > 0 && !s.IsUpdating)
@@ -87,7 +87,7 @@ sealed class UpdateDialog : Component
             Element Footer()
             {
                 var later = VButton.Secondary(I18n.T("updateDialog.cancel"), () => updates.CloseDialog(),
-                    new VButtonOptions(AutomationName: "update-dialog-later", Enabled: !s.IsUpdating));
+                    new VButtonOptions(AutomationName: "update-dialog-later", IsEnabled: !s.IsUpdating));
                 var action = updates.IsReadyToRelaunch
                     ? VButton.Primary(I18n.T("updateDialog.restartUpdate"), () =>
                     {
@@ -99,7 +99,7 @@ sealed class UpdateDialog : Component
                         {
                             _ = StartUpdate();
                         }, new VButtonOptions(AutomationName: "update-dialog-confirm"))
-                        : VButton.Primary(I18n.T("updateDialog.downloadingButton"), () => { }, new VButtonOptions(Enabled: false, Loading: true, AutomationName: "update-dialog-progress")));
+                        : VButton.Primary(I18n.T("updateDialog.downloadingButton"), () => { }, new VButtonOptions(IsEnabled: false, Loading: true, AutomationName: "update-dialog-progress")));
                 return Factories.HStack(8, later, action).HAlign(HorizontalAlignment.Right);
             }
 
@@ -107,7 +107,7 @@ sealed class UpdateDialog : Component
                 VDialog.Card(string.Format(I18n.T("updateDialog.newVersionTitle"), s.Version), Body(), Footer(),
                     () => updates.CloseDialog(), new VDialogOptions(480, true, "update-dialog")),
                 s.IsUpdating ? null : () => updates.CloseDialog(),
-                AutomationName: "update-dialog-overlay");
+                automationName: "update-dialog-overlay");
         }, App.Services.Updates.Version, Theming.ThemeService.Version);
     }
 

@@ -11,6 +11,8 @@ using static Microsoft.UI.Reactor.Factories;
 
 namespace ZalraDex.Pages.Login;
 
+using Services = ZalraDex.App.Services;
+
 internal sealed class OrganizationPanel : Component<OrganizationProps>
 {
     public override Element Render()

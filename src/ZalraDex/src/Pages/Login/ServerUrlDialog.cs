@@ -10,6 +10,8 @@ using ZalraDex.Components;
 
 namespace ZalraDex.Pages.Login;
 
+using Services = ZalraDex.App.Services;
+
 internal sealed class ServerUrlDialog : Component<ServerUrlProps>
 {
     public override Element Render()
@@ -103,9 +105,9 @@ internal sealed class ServerUrlDialog : Component<ServerUrlProps>
         Element Footer() =>
             HStack(8,
                 VButton.Secondary(I18n.T("login.cancel"), () => Close(false),
-                    new VButtonOptions(Glyph: "\uE711", AutomationName: I18n.T("login.cancel"))),
+                    new VButtonOptions(Icon: "\uE711", AutomationName: I18n.T("login.cancel"))),
                 VButton.Primary(I18n.T("login.save"), () => Close(true),
-                    new VButtonOptions(Glyph: "\uE73E", AutomationName: I18n.T("login.save"))))
+                    new VButtonOptions(Icon: "\uE73E", AutomationName: I18n.T("login.save"))))
             .HAlign(HorizontalAlignment.Right)
             .Padding(16, 14, 16, 14);
 

@@ -10,6 +10,8 @@ using ZalraDex.Components;
 
 namespace ZalraDex.Pages.Login;
 
+using Services = ZalraDex.App.Services;
+
 internal sealed class ServerUrlSection : Component<ServerUrlProps>
 {
     public override Element Render() =>

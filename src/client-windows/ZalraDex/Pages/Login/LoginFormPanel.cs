@@ -3,7 +3,6 @@ using Microsoft.UI.Reactor;
 using Core = Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
-using Services = ZalraDex.App.Services;
 using ZalraDex.Components;
 using ZalraDex.Localization;
 using ZalraDex.Models;
@@ -16,6 +15,8 @@ using static Microsoft.UI.Reactor.Colors;
 using static Microsoft.UI.Reactor.GridExtensions;
 
 namespace ZalraDex.Pages.Login;
+
+using Services = ZalraDex.App.Services;
 
 internal sealed class LoginFormPanel : Core.Component<LoginFormProps>
 {
@@ -68,14 +69,14 @@ internal sealed class LoginFormPanel : Core.Component<LoginFormProps>
             // 账号
             VInput.Element(new VInputOptions(
                     Value: username, OnChange: v => { Props.SetUsername(v); setAttempted(false); },
-                    Placeholder: I18n.T("login.username"), Icon: "\uE77B", AccName: I18n.T("login.username"),
+                    Placeholder: I18n.T("login.username"), LeadingGlyph: "\uE77B", AutomationName: I18n.T("login.username"),
                     32, 14, 38, 12, 12, false, false,
                     () => { if (!loading) _ = SubmitAsync(); })).Width(307.2).HAlign(HorizontalAlignment.Center),
             When(attempted && usernameError != null, () => LoginFormPanel.Hint(usernameError)),
             // 密码
             Component<VPassword, VPasswordProps>(new VPasswordProps(
                     Value: password, OnChange: v => { Props.SetPassword(v); setAttempted(false); },
-                    Placeholder: I18n.T("login.password"), Label: I18n.T("login.password"),
+                    Placeholder: I18n.T("login.password"), AutomationName: I18n.T("login.password"),
                     32, 14, 38, 40,
                     () => { if (!loading) _ = SubmitAsync(); })).Width(307.2).HAlign(HorizontalAlignment.Center),
             When(attempted && passwordIssue != null, () => LoginFormPanel.Hint(passwordIssue)),
@@ -88,7 +89,7 @@ internal sealed class LoginFormPanel : Core.Component<LoginFormProps>
                     .HAlign(HorizontalAlignment.Right).VAlign(VerticalAlignment.Center).Grid(0, 1)
             ).Width(307.2).HAlign(HorizontalAlignment.Center),
             // 主按钮
-            VButton.Primary(I18n.T("login.loginBtn"), onClick: () => _ = SubmitAsync(), opts: new VButtonOptions(
+            VButton.Primary(I18n.T("login.loginBtn"), onClick: () => _ = SubmitAsync(), o: new VButtonOptions(
                 "\uE72A", null, 36, null, 6, 14, true, null, null, null, null, null, loading, 1, "login-button",
                 !loading)).Width(307.2).HAlign(HorizontalAlignment.Center),
             // 「或」分割线 + 社交登录
@@ -102,13 +103,13 @@ internal sealed class LoginFormPanel : Core.Component<LoginFormProps>
                     // 微信
                     VButton.Social(Image(AssetUri("icon-wechat.png")).Width(30).Height(30).AccessibilityHidden(),
                         onClick: () => _ = HandleWeChatLoginAsync(),
-                        opts: new VButtonOptions(null, null, 36, 36, 6, null, false,
+                        o: new VButtonOptions(null, null, 36, 36, 6, null, false,
                             Col.Of("#00FFFFFF"), Col.Of("#F3F4F6"), null, null, null, false, 1,
                             "wechat-login-button", true)),
                     // Google（暂不可用）
                     VButton.Social(Image(AssetUri("icon-google.png")).Width(30).Height(30).AccessibilityHidden(),
                         onClick: () => { },
-                        opts: new VButtonOptions(null, null, 36, 36, 6, null, false,
+                        o: new VButtonOptions(null, null, 36, 36, 6, null, false,
                             Col.Of("#F9FAFB"), Col.Of("#F9FAFB"), null, null, null, false, 0.5,
                             "google-login-button", true)).ToolTip(I18n.T("login.googleNotAvailable"))
                 ).HAlign(HorizontalAlignment.Center))

@@ -106,8 +106,8 @@ internal sealed class AboutShell : Component<AboutShellProps>
                     ).MaxHeight(80).CornerRadius(6)
                     .Background(Col.Of("#F8FAFC")).BorderBrush(Col.Of("#E2E8F0")).BorderThickness(1).Width(190).HAlign(HorizontalAlignment.Center)),
                     VButton.Primary(I18n.T("about.updateNow"), () => updates.StartUpdateAsync(), new VButtonOptions(
-                        Icon: "\uE896", IconSize: 14, Width: 190, Height: 30, Radius: 6,
-                        Id: "about-update-now"))
+                        Icon: "\uE896", FontSize: 14, Width: 190, Height: 30, CornerRadius: 6,
+                        AutomationName: "about-update-now"))
                     .HAlign(HorizontalAlignment.Center)
                 );
             }
@@ -117,8 +117,8 @@ internal sealed class AboutShell : Component<AboutShellProps>
                     When(s.Error.Length > 0, () => TextBlock(s.Error).FontSize(12).Foreground(Col.Tt("#EF4444")).TextWrapping(TextWrapping.Wrap).HAlign(HorizontalAlignment.Center)),
                     !s.Checked || s.Error.Length != 0
                         ? VButton.Primary(I18n.T("about.checkAppUpdate"), () => updates.CheckAsync(false), new VButtonOptions(
-                            Icon: "\uE721", IconSize: 14, Width: 190, Height: 30, Radius: 6,
-                            Id: "about-check-update")).HAlign(HorizontalAlignment.Center)
+                            Icon: "\uE721", FontSize: 14, Width: 190, Height: 30, CornerRadius: 6,
+                            AutomationName: "about-check-update")).HAlign(HorizontalAlignment.Center)
                         : Button(HStack(8,
                             ZalraDex.Components.VIcon.ButtonIcon("\uE73E", 14),
                             TextBlock(I18n.T("about.upToDate")).FontSize(14)
@@ -188,8 +188,8 @@ internal sealed class AboutShell : Component<AboutShellProps>
                     EdgeErrorCard(I18n.T("about.edgeUpdateFailed"), edgeError),
                     EdgeKv(edgePath, edgeVersion ?? ""),
                     VButton.Primary(I18n.T("about.edgeUpdateButton"), () => DoUpdateEdge(), new VButtonOptions(
-                        Icon: "\uE896", IconSize: 14, Width: 190, Height: 30, Radius: 6,
-                        Id: "about-edge-update")).HAlign(HorizontalAlignment.Center)
+                        Icon: "\uE896", FontSize: 14, Width: 190, Height: 30, CornerRadius: 6,
+                        AutomationName: "about-edge-update")).HAlign(HorizontalAlignment.Center)
                 );
             else if (edgeVersion == null)
                 EdgeSection = TextBlock(I18n.T("about.edgeMissing")).FontSize(12).Foreground(Col.Tt("#9CA3AF")).HAlign(HorizontalAlignment.Center);
@@ -199,8 +199,8 @@ internal sealed class AboutShell : Component<AboutShellProps>
                     EdgeErrorCard(I18n.T("about.edgeOpFailed"), edgeError),
                     !hasCheckedEdge || edgeError != null
                         ? VButton.Primary(I18n.T("about.edgeCheckButton"), () => DoCheckEdge(), new VButtonOptions(
-                            Icon: "\uE72C", IconSize: 14, Width: 190, Height: 30, Radius: 6,
-                            Id: "about-edge-check")).HAlign(HorizontalAlignment.Center)
+                            Icon: "\uE72C", FontSize: 14, Width: 190, Height: 30, CornerRadius: 6,
+                            AutomationName: "about-edge-check")).HAlign(HorizontalAlignment.Center)
                         : Button(HStack(8,
                             ZalraDex.Components.VIcon.ButtonIcon("\uE73E", 14),
                             TextBlock(I18n.T("about.edgeUpToDate")).FontSize(14)
