@@ -1,3 +1,4 @@
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 
 namespace ZalraDex;
@@ -8,6 +9,11 @@ public static class Program
     public static void Main()
     {
         WinRT.ComWrappersSupport.InitializeComWrappers();
-        Application.Start(_ => new ZalraDexApplication());
+        Application.Start(_ =>
+        {
+            // awaits in pages and stores come back to the UI thread
+            SynchronizationContext.SetSynchronizationContext(new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
+            new ZalraDexApplication();
+        });
     }
 }
