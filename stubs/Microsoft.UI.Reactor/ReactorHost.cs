@@ -5,7 +5,7 @@ using Microsoft.UI.Reactor.Core;
 namespace Microsoft.UI.Reactor.Hosting;
 
 /// <summary>Mounts a root element: renders it and the components nested in its tree, runs effects, re-renders on state changes.</summary>
-public sealed class ReactorHost
+public sealed partial class ReactorHost
 {
     private sealed class Node(RenderContext context, Component? component)
     {
@@ -14,7 +14,7 @@ public sealed class ReactorHost
     }
 
     private readonly object _gate = new();
-    private readonly Element _root;
+    private Element _root = null!;
     private Dictionary<string, Node> _nodes = new();
     private List<Element> _elements = new();
     private bool _rendering, _dirty, _unmounted;
@@ -24,9 +24,6 @@ public sealed class ReactorHost
         _root = root;
         Render();
     }
-
-    /// <summary>The window that shows the host; none in this stand-in.</summary>
-    public ReactorWindow? OwningWindow => null;
 
     /// <summary>Every element of the last render, in tree order, nested components expanded.</summary>
     public IReadOnlyList<Element> Elements { get { lock (_gate) return _elements; } }

@@ -41,12 +41,12 @@ internal sealed class CheckUpdatesPage : Component {
 				Factories.Grid(
 					new[] { GridSize.Star(1), GridSize.Star(1) },
 					new GridSize[0],
-					Factories.TextBlock(I18n.T("about.downloading")).FontSize(11).Foreground(Col.Tt("#9CA3AF")).Grid(Column: 0),
+					Factories.TextBlock(I18n.T("about.downloading")).FontSize(11).Foreground(Col.Tt("#9CA3AF")).Grid(column: 0),
 					Factories.TextBlock(
 						s.TotalBytes > 0
 							? $"{(int)s.DownloadProgress}% ({FormatSize(s.DownloadedBytes)} / {FormatSize(s.TotalBytes)})"
 							: $"{(int)s.DownloadProgress}%"
-					).FontSize(11).Foreground(Col.Tt("#9CA3AF")).HAlign(HorizontalAlignment.Right).Grid(Column: 1)
+					).FontSize(11).Foreground(Col.Tt("#9CA3AF")).HAlign(HorizontalAlignment.Right).Grid(column: 1)
 				)
 				)
 				.VAlign(VerticalAlignment.Center).MinHeight(120);
