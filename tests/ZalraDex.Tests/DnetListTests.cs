@@ -1,0 +1,157 @@
+using System.Text.Json;
+using EdgeStub;
+using Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Core;
+using Microsoft.UI.Reactor.Hosting;
+using ZalraDex.Models;
+using ZalraDex.Pages.DnetList;
+using ZalraDex.Services;
+using ZalraDex.Services.Edge;
+
+namespace ZalraDex.Tests;
+
+[Collection(BrivivioStub.AppRoot)]
+public sealed class DnetListTests
+{
+    private static BrivivioStub Stub => BrivivioStub.Shared;
+
+    private static string? Name(Element e) => e.Modifiers.GetValueOrDefault("AutomationName") as string;
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    /// <summary>A signed-in user whose own group holds this machine's node and an OVC node on the edge stand-in's supernode.</summary>
+    private static async Task<(BrivivioState.Group Group, long ClientId, long OvcId)> SignedInGroupAsync()
+    {
+        Stub.PointApp();
+        var user = "dnet" + Stub.State.NextId();
+        Stub.State.AddUser(user, "secret");
+        await App.Services.Session.LoginAsync(user, "secret");
+        lock (Stub.State.Lock)
+        {
+            var group = Stub.State.Groups.Values.First(g => g.Name == user + "_group");
+            var client = Stub.State.Nodes[group.Nodes.Single()];
+            var ovc = Stub.State.EnsureNode(user, "0A-0C-00-00-00-01");
+            foreach (var (k, v) in new[] { ("role", "OVC"), ("nodeRole", "OVC"), ("ip", "198.51.100.9"), ("port", "7654") })
+                ovc.Attrs[k] = v;
+            return (group, client.Id, ovc.Id);
+        }
+    }
+
+    private static ReactorHost Mount(BrivivioState.Group g) =>
+        new(Factories.Component<DnetListPage, DnetListProps>(new DnetListProps(g.Id.ToString(), g.Name, g.GroupId, () => { })));
+
+    [Fact]
+    public async Task PageLoadsTheGroupAndListsItsClientNodesAsRows()
+    {
+        var (group, clientId, ovcId) = await SignedInGroupAsync();
+        var host = Mount(group);
+        try
+        {
+            await Until(() => host.Elements.Any(e => Name(e) == "row-menu-" + clientId));
+            Assert.DoesNotContain(host.Elements, e => Name(e) == "row-menu-" + ovcId); // the role filter starts on Client
+        }
+        finally { host.Unmount(); }
+    }
+
+    [Fact]
+    public async Task ConnectFromThePageStartsTheConnectionAndMarksTheGroupConnected()
+    {
+        var (group, clientId, _) = await SignedInGroupAsync();
+        using var edge = new EdgeStubServer(0, N2nConfig.MgmKey, N2nConfig.BootstrapCommunity);
+        edge.Start();
+        GroupRpc.Port = edge.Port;
+        var host = Mount(group);
+        try
+        {
+            await Until(() => host.Elements.Any(e => Name(e) == "row-menu-" + clientId));
+            var connect = host.Elements.OfType<ButtonElement>().First(b => Name(b) == "main-connect-button");
+            connect.OnClick!();
+            await Until(() => App.Services.Connections.Current.ConnectList.Contains(group.GroupId));
+            Assert.True(GroupRpc.GroupIsConnected(group.GroupId).Connected);
+            await Until(() => host.Elements.OfType<TextBlockElement>().Any(t => t.Text == Localization.I18n.T("dnetList.disconnect")));
+        }
+        finally
+        {
+            host.Unmount();
+            await App.Services.GroupConnection.DisconnectGroupAsync(group.GroupId);
+        }
+    }
+
+    private static GroupNode Node(string role, string os, string status, string owner, string ip, string? memo = null) =>
+        new() { Role = role, Os = os, ConnetStatus = status, CreatedBy = owner, IpAddress = ip, Memo = memo };
+
+    [Fact]
+    public void RowFiltersAndSort()
+    {
+        var alicePc = Node("client", "windows", "online", "alice", "10.0.0.3", "build box");
+        var bobPc = Node("client", "linux", "offline", "bob", "10.0.0.2");
+        var bobRouter = Node("client", "router", "online", "bob", "10.0.0.4");
+        var ovc = Node("OVC", "linux", "online", "", "10.0.0.1");
+        var rows = DnetListRows.BuildRows([alicePc, bobPc, bobRouter, ovc], false, "");
+        GroupNode[] Pick(IEnumerable<DnetRow> r) => r.Select(x => x.Node).ToArray();
+
+        Assert.Equal([alicePc, bobPc, bobRouter], Pick(DnetListRows.FilterRowsByRole(rows, "Client")));
+        Assert.Equal([bobRouter], Pick(DnetListRows.FilterRowsByRole(rows, "GateWay")));
+        Assert.Equal([alicePc, bobRouter, ovc], Pick(DnetListRows.FilterRowsByOnlineMode(rows, true)));
+        Assert.Equal([bobPc], Pick(DnetListRows.FilterRowsByOnlineMode(rows, false)));
+        Assert.Equal([bobPc, ovc], Pick(DnetListRows.FilterRowsByOS(rows, "linux")));
+        Assert.Equal([alicePc], Pick(DnetListRows.FilterRowsByKeyword(rows, " BUILD ")));
+        Assert.Equal([bobPc], Pick(DnetListRows.FilterRowsByKeyword(rows, "10.0.0.2")));
+        Assert.Equal([alicePc, ovc], Pick(DnetListRows.FilterRowsBySelectedUsers(rows, ["alice"])));
+
+        // Role priority of the owner first (owner before user), then online before offline.
+        var users = new List<GroupUser> { new() { UserName = "bob", Role = "user" }, new() { UserName = "alice", Role = "owner" } };
+        Assert.Equal([alicePc, bobRouter, bobPc], Pick(DnetListRows.SortRowsByRoleAndOnline(DnetListRows.FilterRowsByRole(rows, "Client"), users)));
+        Assert.Equal([bobRouter], Pick(DnetListRows.BuildFilteredRows(rows, "Client", true, "all", "", ["bob"], users)));
+
+        // Link status, as the link filter reads it.
+        var relay = Node("client", "windows", "online", "bob", "10.0.0.5");
+        relay.Nexthop = "10.0.0.1:7654";
+        relay.Status = "relay";
+        var direct = Node("client", "windows", "online", "bob", "10.0.0.6");
+        direct.Status = "p2p";
+        DnetLinkStatus Link(GroupNode n, bool connected = true) => DnetListRows.GetLinkStatus(n, connected, "10.0.0.3");
+        Assert.Equal(DnetLinkStatus.Unavailable, Link(relay, connected: false));
+        Assert.Equal(DnetLinkStatus.Service, Link(ovc));
+        Assert.Equal(DnetLinkStatus.Local, Link(alicePc));
+        Assert.Equal(DnetLinkStatus.Offline, Link(bobPc));
+        Assert.Equal(DnetLinkStatus.Timeout, Link(bobRouter));
+        Assert.Equal(DnetLinkStatus.Relay, Link(relay));
+        Assert.Equal(DnetLinkStatus.Direct, Link(direct));
+    }
+
+    [Fact]
+    public void EditIpRefusesPublicAndMalformedAddressesAndAcceptsPrivateOnes()
+    {
+        Assert.True(EditIpDialog.IsValidIp("192.168.1.20"));
+        Assert.True(EditIpDialog.IsValidIp("172.20.3.4"));
+        Assert.True(EditIpDialog.IsValidIp("10.1.2.3"));
+        Assert.False(EditIpDialog.IsValidIp("8.8.8.8"));
+        Assert.False(EditIpDialog.IsValidIp("172.32.0.1"));
+        Assert.False(EditIpDialog.IsValidIp("192.168.1.2.3"));
+        Assert.False(EditIpDialog.IsValidIp("192.168.1.256"));
+    }
+
+    [Fact]
+    public void MemberListFiltersByName()
+    {
+        var group = new GroupItem
+        {
+            Users = [new() { UserName = "alice", Role = "OWNER", UserId = JsonSerializer.SerializeToElement(1) },
+                     new() { UserName = "bob", Role = "USER", UserId = JsonSerializer.SerializeToElement(2) }],
+        };
+        var host = new ReactorHost(Factories.Component<MemberListDialog, MemberListProps>(
+            new MemberListProps(1, group, "alice", "owner", true, () => { }, () => { })));
+        bool Shows(string name) => host.Elements.OfType<TextBlockElement>().Any(t => t.Text == name);
+        Assert.True(Shows("alice") && Shows("bob"));
+
+        host.Elements.OfType<TextBoxElement>().Single().OnChange!("ali");
+        Assert.True(Shows("alice"));
+        Assert.False(Shows("bob"));
+        host.Unmount();
+    }
+}
