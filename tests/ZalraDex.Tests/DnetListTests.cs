@@ -1,4 +1,5 @@
 using System.Text.Json;
+using BrivivioApi;
 using EdgeStub;
 using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
