@@ -1,8 +1,14 @@
+using Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Core;
+using ZalraDex.Models;
+using ZalraDex.Pages.Login;
 using ZalraDex.Pages.Splash;
 using ZalraDex.Services;
 using ZalraDex.Services.Api;
 using ZalraDex.Services.Storage;
 using ZalraDex.Stores;
+using ZalraDex.Theming;
+using AppServices = ZalraDex.App.Services;
 
 namespace ZalraDex.Tests;
 
@@ -11,6 +17,87 @@ public sealed class ShellTests
 {
     private static readonly TimeSpan Beijing = TimeSpan.FromHours(8);
     private static string SchedulePath => Path.Combine(AppPaths.Root, "update_schedule.json");
+
+    // The system theme is read from the Windows registry, which Linux lacks.
+    public ShellTests() => ThemeService.SetTheme("light");
+
+    // LoginFormPanel asks WinUI for a font weight (Windows runtime), so the sign-in goes through what its submit calls;
+    // the API key lands in the Credential Manager (stubs/advapi32 on Linux).
+    [Fact]
+    public async Task SignInStoresUserAndKeyAndRefusesWrongPassword()
+    {
+        var stub = BrivivioStub.Shared;
+        stub.PointApp();
+        var user = "login" + stub.State.NextId();
+        stub.State.AddUser(user, "pass1234");
+        AppServices.Vault.DeleteApiKey();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => AppServices.Session.LoginAsync(user, "wrong1234"));
+        Assert.Null(AppServices.Vault.GetApiKey());
+
+        var data = await AppServices.Session.LoginAsync(user, "pass1234");
+        Assert.Equal(user, AppServices.Users.Current.UserName);
+        Assert.Single(data.Institutions);
+        Assert.True(AppServices.Session.IsLoggedIn());
+        Assert.NotNull(await AppServices.Home.GetWalletAsync(default)); // the root's client now carries the saved key
+    }
+
+    [Fact]
+    public void OrganizationPanelSetsChosenInstitutionAndRole()
+    {
+        var data = new LoginData
+        {
+            Institutions =
+            [
+                new Institution { PartyGroupName = "North", Roles = [new Role { RoleTypeName = "admin" }, new Role { RoleTypeName = "user" }] },
+                new Institution { PartyGroupName = "South", Roles = [new Role { RoleTypeName = "guest" }] },
+            ],
+        };
+        var done = 0;
+        var host = ReactorTestHost.Mount(Factories.Component<OrganizationPanel, OrganizationProps>(new OrganizationProps(data, () => done++, () => { })));
+        Assert.Contains("South", host.Texts());
+
+        host.Find<ButtonElement>("org-next").Click();
+
+        Assert.Equal(1, done);
+        Assert.Equal("North", AppServices.Users.Current.Institution?.PartyGroupName);
+        Assert.Equal("admin", AppServices.Users.Current.Roles?.RoleTypeName);
+        host.Unmount();
+    }
+
+    [Fact]
+    public async Task SplashCloudCheckReadsApiState()
+    {
+        var stub = await BrivivioStub.StartAsync();
+        stub.PointApp();
+        Assert.Equal(CheckStatus.Completed, (await SplashPage.CheckCloudAsync()).Item1);
+
+        await stub.DisposeAsync();
+        Assert.Equal(CheckStatus.Error, (await SplashPage.CheckCloudAsync()).Item1);
+    }
+
+    [Fact]
+    public async Task ServerUrlDialogChangesApiBaseUrl()
+    {
+        var stub = BrivivioStub.Shared;
+        AppServices.Settings.Current.ApiBaseUrl = "http://127.0.0.1:9";
+        AppServices.Api.SetBaseUrl("http://127.0.0.1:9");
+        bool? editing = null;
+        var host = ReactorTestHost.Mount(Factories.Component<ServerUrlDialog, ServerUrlProps>(new ServerUrlProps(true, v => editing = v)));
+        TextBoxElement Input() => host.Elements.OfType<TextBoxElement>().Single();
+
+        Input().OnChange!("not a url");
+        host.Find<ButtonElement>(I18n("login.save")).Click();
+        Assert.Null(editing);
+        Assert.Equal("http://127.0.0.1:9", AppServices.Settings.Current.ApiBaseUrl);
+
+        Input().OnChange!(stub.Url + "/");
+        host.Find<ButtonElement>(I18n("login.save")).Click();
+        Assert.False(editing);
+        Assert.Equal(stub.Url.TrimEnd('/'), AppServices.Settings.Current.ApiBaseUrl);
+        Assert.NotNull(await AppServices.Api.GetAsync<Dictionary<string, string>>("api/brivivio/api-state", (IReadOnlyDictionary<string, string>?)null));
+        host.Unmount();
+    }
 
     [Fact]
     public async Task UpdateCheckFindsNewerVersion()
@@ -35,8 +122,7 @@ public sealed class ShellTests
     {
         await using var stub = await BrivivioStub.StartAsync();
         stub.PointApp();
-        var minutesAgo = DateTimeOffset.UtcNow.AddMinutes(-27).ToUnixTimeMilliseconds();
-        JsonFileStore.Save(SchedulePath, new UpdateSchedulePersist { LastCheckTimeMs = minutesAgo });
+        JsonFileStore.Save(SchedulePath, new UpdateSchedulePersist { LastCheckTimeMs = DateTimeOffset.UtcNow.AddMinutes(-27).ToUnixTimeMilliseconds() });
         var store = new UpdateStore(new UpdateApi());
 
         store.NotifyWindowFocused(); // focus: 30 minutes
@@ -45,7 +131,7 @@ public sealed class ShellTests
         await store.PerformScheduledCheckAsync(new DateTimeOffset(2026, 1, 2, 19, 0, 0, Beijing)); // evening window: 25
         Assert.True(store.State.Checked);
 
-        // a slot checks once a day: noon done today is skipped, tomorrow it checks and is marked
+        // a slot checks once a day: noon done today is skipped, the next day it checks and is marked
         JsonFileStore.Save(SchedulePath, new UpdateSchedulePersist
         {
             LastCheckTimeMs = DateTimeOffset.UtcNow.AddMinutes(-31).ToUnixTimeMilliseconds(),
@@ -59,13 +145,5 @@ public sealed class ShellTests
         Assert.Equal("2026-01-03", JsonFileStore.Load<UpdateSchedulePersist>(SchedulePath).CheckedSlots["noon"]);
     }
 
-    [Fact]
-    public async Task SignInKeepsKeyInVault()
-    {
-        BrivivioStub.Shared.PointApp();
-        BrivivioStub.Shared.State.AddUser("alice", "pass1234");
-        await App.Services.Session.LoginAsync("alice", "pass1234");
-        Assert.True(App.Services.Session.IsLoggedIn());
-        Assert.Equal("alice", App.Services.Users.Current.Username);
-    }
+    private static string I18n(string key) => ZalraDex.Localization.I18n.T(key);
 }
