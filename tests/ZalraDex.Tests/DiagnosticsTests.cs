@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Text;
+using Microsoft.UI.Reactor.Core;
+using ZalraDex.Pages.Settings;
 using ZalraDex.Services.Edge;
 using ZalraDex.Services.Diagnostics;
 using ZalraDex.Services.Logging;
@@ -159,5 +161,27 @@ public sealed class DiagnosticsTests
             monitor.StopListening();
             if (!edge.HasExited) edge.Kill();
         }
+    }
+
+    [Fact]
+    public void EverySettingsPageOpensFromTheShellMenu()
+    {
+        (string Menu, Type Page)[] pages =
+        [
+            ("GeneralSetup", typeof(GeneralSettingsPage)), ("DiagnosticTools", typeof(CheckPage)), ("EventConfig", typeof(EventPage)),
+            ("RoutingTable", typeof(RoutePage)), ("ArpTable", typeof(ArpPage)), ("NpingConfig", typeof(NpingPage)),
+            ("EngineSettings", typeof(EngineSettingsPage)), ("TincConfig", typeof(TincConfigPage)), ("NinfoConfig", typeof(NinfoPage)),
+            ("ReconnectDiag", typeof(ReconnectPage)), ("EdgeMonitor", typeof(EdgeMonitorPage)),
+        ];
+        var host = ReactorTestHost.Mount<SettingsShell>();
+        try
+        {
+            foreach (var (menu, page) in pages)
+            {
+                host.Find<ButtonElement>("settingPageTitle.leftTitle." + menu).Click();
+                Assert.Contains(host.Elements, e => e is ComponentElement c && c.Type == page);
+            }
+        }
+        finally { host.Unmount(); }
     }
 }
