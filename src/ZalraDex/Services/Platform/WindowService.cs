@@ -18,7 +18,7 @@ public sealed class WindowService
     private const uint WmLButtonUp = 0x0202, WmRButtonUp = 0x0205, WmLButtonDblClk = 0x0203;
     private const uint NimAdd = 0, NimModify = 1, NimDelete = 2;
     private const uint NifMessage = 1, NifIcon = 2, NifTip = 4;
-    private const uint MenuShow = 1, MenuExit = 2;
+    private const uint MenuShow = 1, MenuExit = 2, MenuUpdates = 3;
 
     private bool _exiting;
     private bool _compact;
@@ -183,12 +183,14 @@ public sealed class WindowService
     {
         var menu = CreatePopupMenu();
         AppendMenuW(menu, 0, MenuShow, I18n.T("tray.showWindow"));
+        AppendMenuW(menu, 0, MenuUpdates, I18n.T("titlebar.menuItems.checkUpdates"));
         AppendMenuW(menu, 0, MenuExit, I18n.T("tray.exitApp"));
         GetCursorPos(out var pt);
         SetForegroundWindow(_hwnd);
         var cmd = TrackPopupMenu(menu, 0x0100 /* TPM_RETURNCMD */, pt.X, pt.Y, 0, _hwnd, 0);
         DestroyMenu(menu);
         if (cmd == MenuShow) ShowMainWindow();
+        else if (cmd == MenuUpdates) ZalraDex.Pages.Shell.MainShell.CheckUpdatesFromMenu();
         else if (cmd == MenuExit) ExitApp();
     }
 
