@@ -100,6 +100,26 @@ public sealed class ShellTests
     }
 
     [Fact]
+    public void CloseAsksUntilAChoiceIsRemembered()
+    {
+        var window = new ZalraDex.Services.Platform.WindowService();
+        var asked = 0;
+        window.AskCloseRequested += () => asked++;
+        AppServices.Settings.Update(s => s.CloseWindowBehavior = "");
+
+        window.RequestClose();
+        window.ApplyCloseAction("minimize", remember: false);
+        window.RequestClose();
+        Assert.Equal(2, asked);
+
+        window.ApplyCloseAction("hide", remember: true);
+        window.RequestClose();
+        Assert.Equal(2, asked);
+        Assert.Equal("hide", AppServices.Settings.Current.CloseWindowBehavior);
+        AppServices.Settings.Update(s => s.CloseWindowBehavior = "");
+    }
+
+    [Fact]
     public async Task UpdateCheckFindsNewerVersion()
     {
         await using var stub = await BrivivioStub.StartAsync();
