@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Channels;
-using ZalraDex.App.Services;
+using static ZalraDex.App.Services;
 using ZalraDex.Models;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
@@ -115,7 +115,7 @@ public sealed class SftpSessionService
             }
             list.Sort((a, b) =>
             {
-                int r = (b.EntryType != "Directory" ? 1 : 0).CompareTo(a.EntryType != "Directory" ? 1 : 0);
+                int r = (a.EntryType != "Directory" ? 1 : 0).CompareTo(b.EntryType != "Directory" ? 1 : 0);
                 return r != 0 ? r : string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase);
             });
             return list;
@@ -236,6 +236,7 @@ public sealed class SftpSessionService
         if (!_jobs.TryGetValue(transferId, out var job)) return;
         if (job.Status is not ("Failed" or "Cancelled")) return;
         job.Error = null;
+        job.CancelRequested = false;
         job.BytesTransferred = 0;
         job.FilesDone = 0;
         job.WindowStartTick = Environment.TickCount64;

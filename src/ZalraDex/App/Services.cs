@@ -1,5 +1,6 @@
 using ZalraDex.Localization;
 using ZalraDex.Services;
+using ZalraDex.Services.AnyScp;
 using ZalraDex.Services.Api;
 using ZalraDex.Services.Logging;
 using ZalraDex.Services.Storage;
@@ -32,6 +33,9 @@ public static class Services
     // issue 8
 
     // issue 9
+    public static AnyScpStore AnyScpStore { get; } = new();
+    public static SshSessionService Ssh { get; } = new();
+    public static SftpSessionService Sftp { get; } = new();
 
     // issue 10
 

@@ -7,7 +7,7 @@ using ZalraDex.Services.Storage;
 
 namespace ZalraDex.Stores;
 
-public sealed class AnyScpStore : Reactor.Store<AnyScpData>
+public sealed class AnyScpStore : Store<AnyScpData>
 {
     private const string VaultServiceName = "com.brivivio.cn.anyscp.credentials";
 

@@ -5,8 +5,6 @@ using ZalraDex.Models;
 
 namespace ZalraDex.Services.AnyScp;
 
-public sealed record TmuxSessionInfo(string Name, int Windows, int Attached);
-
 /// <summary>
 /// Manages SSH connections and shell streams for anySCP terminals.
 /// </summary>
@@ -131,7 +129,7 @@ public sealed class SshSessionService
         return Task.Run(() =>
         {
             var client = RequireClient(sessionId);
-            using var cmd = client.CreateCommand("command -v tmux >/dev/null 2>&1 || exit 127; tmux list-sessions -F '#{session_name}\t#{session_windows}\t#{session_attached}\t#{session_created}\t#{session_last_attached}' 2>/dev/null || true");
+            using var cmd = client.CreateCommand("command -v tmux >/dev/null 2>&1 || exit 127; tmux -u list-sessions -F '#{session_name}\t#{session_windows}\t#{session_attached}\t#{session_created}\t#{session_last_attached}' 2>/dev/null || true");
             cmd.Execute();
             if (cmd.ExitStatus == 127)
                 throw new InvalidOperationException("tmux is not installed on the remote host");
@@ -151,7 +149,7 @@ public sealed class SshSessionService
             var oldSanitized = AnyScpTmux.SanitizeName(oldName);
             var newSanitized = AnyScpTmux.SanitizeName(newName);
             if (oldSanitized.Length == 0 || newSanitized.Length == 0) throw new InvalidOperationException("tmux session name is empty");
-            var command = $"tmux has-session -t {AnyScpTmux.ShellQuote(oldSanitized)} 2>/dev/null && tmux rename-session -t {AnyScpTmux.ShellQuote(oldSanitized)} {AnyScpTmux.ShellQuote(newSanitized)}";
+            var command = $"tmux has-session -t {AnyScpTmux.ShellQuote("=" + oldSanitized)} 2>/dev/null && tmux rename-session -t {AnyScpTmux.ShellQuote("=" + oldSanitized)} {AnyScpTmux.ShellQuote(newSanitized)}";
             ExecuteTmuxCommand(sessionId, command);
         });
     }
@@ -162,7 +160,7 @@ public sealed class SshSessionService
         {
             var name = AnyScpTmux.SanitizeName(sessionName);
             if (name.Length == 0) throw new InvalidOperationException("tmux session name is empty");
-            var command = $"tmux has-session -t {AnyScpTmux.ShellQuote(name)} 2>/dev/null && tmux kill-session -t {AnyScpTmux.ShellQuote(name)}";
+            var command = $"tmux has-session -t {AnyScpTmux.ShellQuote("=" + name)} 2>/dev/null && tmux kill-session -t {AnyScpTmux.ShellQuote("=" + name)}";
             ExecuteTmuxCommand(sessionId, command);
         });
     }
@@ -199,6 +197,7 @@ public sealed class SshSessionService
         try
         {
             session.Shell.Write(data, 0, data.Length);
+            session.Shell.Flush();
         }
         catch (Exception ex)
         {
