@@ -10,7 +10,7 @@ using Windows.ApplicationModel.DataTransfer;
 
 namespace ZalraDex.Pages.AnyScp;
 
-internal static class ColorBrushExtensions
+internal static class BrushHelper
 {
     public static Brush ToBrush(this Windows.UI.Color color) => new SolidColorBrush(color);
 }

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using ZalraDex.Models;
+using ZalraDex.Pages.AnyScp;
 using ZalraDex.Stores;
 using static ZalraDex.App.Services;
 
@@ -201,5 +202,31 @@ public sealed class AnyScpStoreTests
         Assert.False(reloaded.DeleteGroup("g1"));
         Assert.True(reloaded.DeleteHost("h1"));
         Assert.Empty(new AnyScpStore().Current.Hosts);
+    }
+}
+
+public sealed class AnyScpLayoutTests
+{
+    private static AnyScpSplitNode Split(string direction, AnyScpLayoutNode first, AnyScpLayoutNode second)
+        => new() { Direction = direction, First = first, Second = second };
+
+    [Fact]
+    public void SplitsAreReplacedAndRemovedInTreeOrder()
+    {
+        AnyScpLayoutNode layout = new AnyScpPaneNode { SessionId = "a" };
+        layout = AnyScpLayout.ReplacePane(layout, "a", Split("horizontal", new AnyScpPaneNode { SessionId = "a" }, new AnyScpPaneNode { SessionId = "b" }));
+        layout = AnyScpLayout.ReplacePane(layout, "b", Split("vertical", new AnyScpPaneNode { SessionId = "b" }, new AnyScpPaneNode { SessionId = "c" }));
+        Assert.Equal(new[] { "a", "b", "c" }, AnyScpLayout.CollectSessionIds(layout));
+        Assert.True(AnyScpLayout.ContainsSession(layout, "c"));
+
+        layout = AnyScpLayout.RemovePane(layout, "a")!;
+        var split = Assert.IsType<AnyScpSplitNode>(layout);
+        Assert.Equal("vertical", split.Direction);
+        Assert.Equal("b", AnyScpLayout.FirstSessionId(layout));
+        Assert.False(AnyScpLayout.ContainsSession(layout, "a"));
+
+        layout = AnyScpLayout.RemovePane(layout, "c")!;
+        Assert.Equal("b", Assert.IsType<AnyScpPaneNode>(layout).SessionId);
+        Assert.Null(AnyScpLayout.RemovePane(layout, "b"));
     }
 }

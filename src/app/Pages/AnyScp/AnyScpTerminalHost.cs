@@ -39,6 +39,7 @@ public sealed class AnyScpTerminalHost : UserControl
         _webView.DefaultBackgroundColor = Microsoft.UI.Colors.Transparent;
         _webView.WebMessageReceived += OnWebMessage;
         _webView.CoreWebView2Initialized += (_, _) => InitializeAsync();
+        Loaded += (_, _) => _ = _webView.EnsureCoreWebView2Async();
 
         Content = _webView;
     }
