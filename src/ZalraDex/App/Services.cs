@@ -36,6 +36,12 @@ public static class Services
     public static HeartbeatService Heartbeat { get; } = new(Api);
     public static ZalraDex.Services.Edge.NodeListPollerService NodeListPoller { get; } = new(Polling);
     public static BrivivioWsService Ws { get; } = new(Log);
+    public static SessionStore Session { get; } = new(AuthApi, Users, Vault, MachineId);
+    public static ZalraDex.Services.Diagnostics.EdgeMonitorService EdgeMonitor { get; } = new();
+    public static ZalraDex.Services.Edge.GroupConnectionService GroupConnection { get; } = new();
+    public static ZalraDex.Services.Diagnostics.NetworkQualityWatcher NetworkQualityWatcher { get; } = new();
+    public static EdgeRestartStore EdgeRestart { get; } = new();
+    public static NetworkRecoveryStore NetworkRecovery { get; } = new();
 
     // issue 6
     public static EventLogService EventLog { get; } = new();
@@ -44,6 +50,14 @@ public static class Services
     // issue 7
 
     // issue 8
+    private static Microsoft.UI.Dispatching.DispatcherQueue? _uiDispatcher;
+    /// <summary>The UI thread's queue, taken by the first caller on that thread (null where WinUI does not run).</summary>
+    public static Microsoft.UI.Dispatching.DispatcherQueue? UiDispatcher => _uiDispatcher ??= UiThreadQueue();
+    private static Microsoft.UI.Dispatching.DispatcherQueue? UiThreadQueue()
+    {
+        try { return Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread(); }
+        catch (Exception) { return null; }
+    }
 
     // issue 9
     public static AnyScpStore AnyScpStore { get; } = new();
@@ -51,7 +65,10 @@ public static class Services
     public static SftpSessionService Sftp { get; } = new();
 
     // issue 10
+    public static BillingStore Billing { get; } = new(new BillingApi(Api));
 
     // issue 11
+    public static UpdateStore Updates { get; } = new(new UpdateApi());
+    public static ZalraDex.Services.Platform.WindowService Window { get; } = new();
 
 }

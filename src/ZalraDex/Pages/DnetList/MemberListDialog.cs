@@ -5,8 +5,8 @@ using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
-using ZalraDex.App.Services;
-using ZalraDex.App.Services.Home;
+using static ZalraDex.App.Services;
+using ZalraDex.Services.Api;
 using ZalraDex.Components;
 using ZalraDex.Localization;
 using ZalraDex.Models;
@@ -51,7 +51,7 @@ internal sealed class EditUserRoleDialog : Component<EditUserRoleProps>
             {
                 var userId = Props.User.UserIdText
                     ?? throw new InvalidOperationException("缺少用户 ID");
-                var action = selected == "admin" ? HomeNetworkService.SetAdminAsync : HomeNetworkService.SetUserAsync;
+                Func<long, string, CancellationToken, Task> action = selected == "admin" ? HomeNetworkService.SetAdminAsync : HomeNetworkService.SetUserAsync;
                 await action(Props.GroupId, userId, CancellationToken.None);
                 Props.OnSaved();
             }
