@@ -143,6 +143,11 @@ namespace ZalraDex.Pages.DnetList
                         () => OpenNodeRemoteDesktop(lookupKey)));
                 }
 
+                items.Add(ety.RowMenuItem("pi--code", I18n.T("dnetList.contextMenu.openSsh"), !string.IsNullOrEmpty(lookupKey),
+                    I18n.T("dnetList.contextMenu.reason.missingSshKey"),
+                    () => AnyScpWindowService.Open(new AnyScpHostDraft { Host = lookupKey, Label = node.NodeName,
+                        DnetGroupId = ety.ela.Props.GroupHash, DnetGroupName = ety.group?.NameText ?? ety.ela.Props.GroupName })));
+
                 items.AddRange(new Element[]
                 {
                     ety.RowMenuItem("mdi--pencil", I18n.T("dnetList.contextMenu.editMemo"), true, null, () => ety.EditMemo(node)),
