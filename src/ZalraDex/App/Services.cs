@@ -1,5 +1,6 @@
 using ZalraDex.Localization;
 using ZalraDex.Services;
+using ZalraDex.Services.AnyScp;
 using ZalraDex.Services.Api;
 using ZalraDex.Services.Logging;
 using ZalraDex.Services.Storage;
@@ -56,6 +57,9 @@ public static class Services
         OperatingSystem.IsWindows() ? Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread() : null;
 
     // issue 9
+    public static AnyScpStore AnyScpStore { get; } = new();
+    public static SshSessionService Ssh { get; } = new();
+    public static SftpSessionService Sftp { get; } = new();
 
     // issue 10
     public static BillingStore Billing { get; } = new(new BillingApi(Api));
