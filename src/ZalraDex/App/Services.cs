@@ -22,12 +22,10 @@ public static class Services
     public static AuthApi AuthApi { get; } = new(Api);
     public static UserStore Users { get; } = new();
     public static MachineIdService MachineId { get; } = new();
-    // issue 4
     public static HomeApi Home { get; } = new(Api);
     public static ContainerApi Containers { get; } = new();
     public static EdgeUpdateApi EdgeUpdate { get; } = new(Api);
 
-    // issue 5
     public static EdgeRuntimeStore EdgeRuntime { get; } = new();
     public static ConnectionStore Connections { get; } = new();
     public static PollingStore Polling { get; } = new();
@@ -43,29 +41,21 @@ public static class Services
     public static EdgeRestartStore EdgeRestart { get; } = new();
     public static NetworkRecoveryStore NetworkRecovery { get; } = new();
 
-    // issue 6
     public static EventLogService EventLog { get; } = new();
     public static ZalraDex.Services.Diagnostics.MemoryMonitorService MemoryMonitor { get; } = new();
 
-    // issue 7
-
-    // issue 8
     private static Microsoft.UI.Dispatching.DispatcherQueue? _uiDispatcher;
     /// <summary>The UI thread's queue, taken by the first caller on that thread (null where WinUI does not run).</summary>
     public static Microsoft.UI.Dispatching.DispatcherQueue? UiDispatcher => _uiDispatcher ??= UiThreadQueue();
     private static Microsoft.UI.Dispatching.DispatcherQueue? UiThreadQueue() =>
         OperatingSystem.IsWindows() ? Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread() : null;
 
-    // issue 9
     public static AnyScpStore AnyScpStore { get; } = new();
     public static SshSessionService Ssh { get; } = new();
     public static SftpSessionService Sftp { get; } = new();
 
-    // issue 10
     public static BillingStore Billing { get; } = new(new BillingApi(Api));
 
-    // issue 11
     public static UpdateStore Updates { get; } = new(new UpdateApi());
     public static ZalraDex.Services.Platform.WindowService Window { get; } = new();
-
 }
