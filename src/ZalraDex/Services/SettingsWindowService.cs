@@ -17,7 +17,6 @@ internal static class SettingsWindowService
     {
         SettingsShell.InitialPageIndex = index;
         SettingsShell.Host?.Unmount();
-        SettingsShell.Host = new ReactorHost(Factories.Component<SettingsShell>());
         if (_window == null)
         {
             _window = new Window { Title = I18n.T("settingPageTitle.windowTitle"), ExtendsContentIntoTitleBar = true };
@@ -29,6 +28,8 @@ internal static class SettingsWindowService
                 _window = null;
             };
         }
+        SettingsShell.Host = new ReactorHost(new ReactorWindow(_window));
+        SettingsShell.Host.Mount(Factories.Component<SettingsShell>());
         _window.Activate();
     }
 }

@@ -118,6 +118,7 @@ internal sealed class MainShell : Component
                 TheServices.EdgeRestart.Start();
                 TheServices.EdgeMonitor.StartListening();
                 TheServices.MemoryMonitor.Start();
+                ZalraDex.Services.Edge.DailyRelaunchService.Start();
             }, Array.Empty<object>());
 
             ctx.UseEffect(() => TheServices.Window.UpdateTrayTooltip(I18n.T("tray.tooltip")), new object[] { I18n.Version });
