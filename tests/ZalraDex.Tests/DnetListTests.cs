@@ -163,4 +163,16 @@ public sealed class DnetListTests
         Assert.False(Shows("bob"));
         host.Unmount();
     }
+
+    [Fact]
+    public void NodeDetailsOpenOnTheNodeWithItsSubnetTopologyEntry()
+    {
+        var node = Node("client", "windows", "online", "alice", "10.0.0.3", "build box");
+        node.Subnet = "192.168.5.0/24";
+        var scope = new DnetListPage.RenderScope { page = new DnetListPage(), drawerTarget = node, setDrawerTarget = _ => { }, setShowTopology = _ => { } };
+        // The subnet topology itself draws WinUI brushes (NetworkTopology.Build): only its entry is checked here.
+        var details = new ReactorHost(scope.DetailsDrawer()).Texts().ToList();
+        Assert.Contains("build box", details);
+        Assert.Contains(ZalraDex.Localization.I18n.T("relativeIPDetails.expandTopology"), details);
+    }
 }

@@ -267,8 +267,8 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
         // ---- 详情抽屉 ----
         internal Element DetailsDrawer()
         {
-            var drawer = Factories.Component<NodeDetailsDrawer, NodeDetailsDrawerProps>(
-                new NodeDetailsDrawerProps(drawerTarget, () => setDrawerTarget(null)));
+            var drawer = Factories.Component<RelativeIPDetails, RelativeIPDetailsProps>(new RelativeIPDetailsProps(drawerTarget!,
+                App.Services.Users.Current.Ip ?? string.Empty, showTopology, setShowTopology, () => setDrawerTarget(null)));
             return VDrawer.Layer(drawer, () => setDrawerTarget(null), 400, null);
         }
 
