@@ -76,7 +76,15 @@ public sealed class WindowService
     {
         _exiting = true;
         RemoveTray();
-        Application.Current.Exit();
+        // The shell shows "exiting" (UIState.EdgeStopping) while the engine stops, as logging out stops it.
+        Services.UIState.SetEdgeStopping(true);
+        var dispatcher = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
+        Task.Run(() =>
+        {
+            try { Services.EdgeMonitor.StopListening(); Edge.EdgeProcessManager.ForceKillAllEdgeProcesses(); }
+            catch (Exception ex) { Services.Log.Error(ex, "退出时停止 Edge 失败"); }
+            if (dispatcher?.TryEnqueue(Application.Current.Exit) != true) Application.Current.Exit();
+        });
     }
 
     public void EnterSplashSize() => Compact(520, 400);
