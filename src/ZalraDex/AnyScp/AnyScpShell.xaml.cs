@@ -1245,6 +1245,7 @@ public sealed class AnyScpShell : UserControl
         if (tab is null) return;
         CleanupHostTmuxManagementSession();
         ShowTmuxDialog(tab.HostModel);
+        _tmuxDialog?.SetCurrentSessionName(tab.TmuxSessionsBySessionId.GetValueOrDefault(tab.ActiveSessionId) ?? tab.TmuxSessionName ?? "");
         _tmuxSourceMode = "terminal";
         _tmuxSourceSessionId = "";
         _tmuxSessions = new List<TmuxSessionInfo>();
