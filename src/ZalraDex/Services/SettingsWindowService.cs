@@ -10,6 +10,7 @@ namespace ZalraDex.Services;
 internal static class SettingsWindowService
 {
     private static Window? _window;
+    private static ReactorWindow? _owning;
 
     public static void OpenSettings() => OpenSettingsPage(0);
 
@@ -21,6 +22,7 @@ internal static class SettingsWindowService
         {
             _window = new Window { Title = I18n.T("settingPageTitle.windowTitle"), ExtendsContentIntoTitleBar = true };
             _window.AppWindow.Resize(new Windows.Graphics.SizeInt32(960, 680));
+            _owning = new ReactorWindow(_window);
             _window.Closed += (_, _) =>
             {
                 SettingsShell.Host?.Unmount();
@@ -28,7 +30,7 @@ internal static class SettingsWindowService
                 _window = null;
             };
         }
-        SettingsShell.Host = new ReactorHost(new ReactorWindow(_window));
+        SettingsShell.Host = new ReactorHost(_owning!);
         SettingsShell.Host.Mount(Factories.Component<SettingsShell>());
         _window.Activate();
     }
