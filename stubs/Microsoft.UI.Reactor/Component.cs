@@ -1,5 +1,4 @@
 // Stand-in for Microsoft.UI.Reactor (not served by any registry here): written from the project's callers only.
-using Microsoft.UI.Reactor.Hooks;
 
 namespace Microsoft.UI.Reactor.Core;
 
@@ -15,14 +14,13 @@ public abstract class Component
     protected (T, Action<T>) UseState<T>(T initial) => Context.UseState(initial);
     protected void UseEffect(Func<Action?> effect, params object?[] deps) => Context.UseEffect(effect, deps);
     protected void UseEffect(Action effect, params object?[] deps) => Context.UseEffect(effect, deps);
-    protected Ref<T> UseRef<T>(T initial) => Context.UseRef(initial);
 
     /// <summary>Starts moving the window with the pointer; there is no window in this stand-in.</summary>
     protected Action UseWindowDragMove() => () => { };
 
     // Factories and modifiers that component code calls by their bare name.
     protected static StackElement VStack(double spacing, params Element?[] children) => Factories.VStack(spacing, children);
-    protected static StackElement VStack(params Element?[] children) => Factories.VStack(children);
+    protected static StackElement VStack(params Element?[] children) => Factories.VStack(0, children);
     protected static TextBlockElement TextBlock(string text) => Factories.TextBlock(text);
     protected static BorderElement Border(Element? child) => Factories.Border(child);
     protected static Element When(bool condition, Func<Element> render) => Factories.When(condition, render);

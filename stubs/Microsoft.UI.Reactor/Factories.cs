@@ -16,7 +16,6 @@ public static partial class Factories
     public static ButtonElement Button(Element content, Action? onClick = null) => new(content, onClick);
     public static ButtonElement Button(string label, Action? onClick = null) => new(label, onClick);
     public static StackElement VStack(double spacing, params Element?[] children) => new(Orientation.Vertical, spacing, children);
-    public static StackElement VStack(params Element?[] children) => new(Orientation.Vertical, 0, children);
     public static StackElement HStack(double spacing, params Element?[] children) => new(Orientation.Horizontal, spacing, children);
     public static StackElement HStack(params Element?[] children) => new(Orientation.Horizontal, 0, children);
     public static GridElement Grid(GridSize[] columns, GridSize[]? rows = null, params Element?[] children) => new(columns, rows ?? [], children);

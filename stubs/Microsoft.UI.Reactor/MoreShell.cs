@@ -9,8 +9,6 @@ namespace Microsoft.UI.Reactor
 {
     public sealed partial class ReactorWindow
     {
-        public ReactorWindow() { }
-
         public ReactorWindow(Window window)
         {
             NativeWindow = window;
@@ -25,7 +23,7 @@ namespace Microsoft.UI.Reactor
         public Window? NativeWindow { get; }
         public AppWindow? AppWindow => NativeWindow?.AppWindow;
 
-        public WindowState State => (AppWindow?.Presenter as OverlappedPresenter)?.State switch
+        private WindowState State => (AppWindow?.Presenter as OverlappedPresenter)?.State switch
         {
             OverlappedPresenterState.Minimized => WindowState.Minimized,
             OverlappedPresenterState.Maximized => WindowState.Maximized,
