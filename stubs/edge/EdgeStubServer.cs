@@ -19,22 +19,20 @@ public sealed class EdgeStubServer : IDisposable
     private readonly UdpClient _udp;
     private readonly string _key;
     private readonly string _supernode;
-    private readonly string _ip;
     private readonly Dictionary<string, Community> _communities = new();
     private readonly object _gate = new();
     private (IPEndPoint Endpoint, string Tag)? _subscriber;
     private long _rxBytes, _txBytes;
 
-    public EdgeStubServer(int port, string key, string community, string supernode = "", string ip = "")
+    public EdgeStubServer(int port, string key, string community, string supernode = "")
     {
         _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
         _key = key;
         _supernode = supernode;
-        _ip = ip;
         _communities[community] = new Community(supernode, 1, 1);
     }
 
-    /// <summary>Takes the key, bootstrap community, supernode and address from an edge.conf, as the edge does.</summary>
+    /// <summary>Takes the key, bootstrap community and supernode from an edge.conf, as the edge does.</summary>
     public static EdgeStubServer FromConf(int port, string? confPath)
     {
         var opts = new Dictionary<string, string>();
@@ -44,8 +42,7 @@ public sealed class EdgeStubServer : IDisposable
         return new EdgeStubServer(port,
             opts.GetValueOrDefault("--management-password", "MGMT_PASSWORD_PLACEHOLDER"),
             opts.GetValueOrDefault("-c", "__brivivio.cn__"),
-            opts.GetValueOrDefault("-l", ""),
-            opts.GetValueOrDefault("-a", ""));
+            opts.GetValueOrDefault("-l", ""));
     }
 
     public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
@@ -96,7 +93,6 @@ public sealed class EdgeStubServer : IDisposable
                 case "info":
                     return Rows(tag, new JsonObject
                     {
-                        ["version"] = "stand-in", ["ip4addr"] = _ip,
                         ["tx_bytes"] = Interlocked.Read(ref _txBytes), ["rx_bytes"] = Interlocked.Read(ref _rxBytes),
                     });
                 case "communities":

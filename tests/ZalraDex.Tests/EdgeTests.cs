@@ -104,13 +104,13 @@ public sealed class EdgeTests
         using (var edge = StartEdge()) port = edge.Port;
 
         NetworkQualityWatcher.OnProbe(null, JsonUdp.ProbeMgmtPort(port), ref fails, ref weak);
-        Assert.Equal(NetworkQualityPhase.Hidden, quality.Current.Phase);
+        Assert.Equal(NetworkQualityPhase.Hidden, quality.State.Phase);
         NetworkQualityWatcher.OnProbe(null, JsonUdp.ProbeMgmtPort(port), ref fails, ref weak);
-        Assert.Equal((NetworkQualityPhase.Weak, 2, 3), (quality.Current.Phase, quality.Current.Consecutive, quality.Current.Threshold));
+        Assert.Equal((NetworkQualityPhase.Weak, 2, 3), (quality.State.Phase, quality.State.Consecutive, quality.State.Threshold));
 
         using (StartEdge(port))
             NetworkQualityWatcher.OnProbe(null, JsonUdp.ProbeMgmtPort(port), ref fails, ref weak);
-        Assert.Equal(NetworkQualityPhase.Online, quality.Current.Phase);
+        Assert.Equal(NetworkQualityPhase.Online, quality.State.Phase);
     }
 
     [Fact]

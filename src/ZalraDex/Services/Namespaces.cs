@@ -1,4 +1,3 @@
 // Namespaces that first-commit files import and whose types were lost with the files that held them.
 namespace ZalraDex.Services.Auth { }
-namespace ZalraDex.Services.Platform { }
 namespace ZalraDex.Services.Captcha { }

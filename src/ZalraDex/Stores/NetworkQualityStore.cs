@@ -9,8 +9,6 @@ public sealed class NetworkQualityStore : Store<NetworkQualityState>
 
     public NetworkQualityStore() : base(Hidden) { }
 
-    public NetworkQualityState Current => State;
-
     public void ShowWeak(string? message, int consecutive, int threshold) =>
         Replace(new NetworkQualityState(NetworkQualityPhase.Weak,
             message ?? "网络引擎管理端口响应变慢，正在观察网络质量", consecutive, threshold));
