@@ -1,6 +1,4 @@
 // Stand-in for Microsoft.UI.Reactor (not served by any registry here): written from the project's callers only.
-using Microsoft.UI.Xaml;
-
 namespace Microsoft.UI.Reactor.Hooks;
 
 /// <summary>A mutable box kept across renders.</summary>

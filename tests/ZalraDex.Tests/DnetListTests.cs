@@ -6,7 +6,6 @@ using Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Reactor.Hosting;
 using ZalraDex.Models;
 using ZalraDex.Pages.DnetList;
-using ZalraDex.Services;
 using ZalraDex.Services.Edge;
 
 namespace ZalraDex.Tests;

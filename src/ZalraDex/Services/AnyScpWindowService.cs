@@ -6,8 +6,6 @@ namespace ZalraDex.Services;
 /// <summary>AnyScp 独立窗口：创建 AnyScpShell，转发激活，关闭时断开全部会话。</summary>
 public static class AnyScpWindowService
 {
-    private static AnyScpShell? _shell;
-
     public static Window? NativeWindow { get; private set; }
 
     /// <summary>打开（或激活）AnyScp 窗口；带主机草稿时在窗口里打开预填的新增主机对话框。</summary>
@@ -26,10 +24,8 @@ public static class AnyScpWindowService
             window.Closed += (_, _) =>
             {
                 shell.Shutdown();
-                _shell = null;
                 NativeWindow = null;
             };
-            _shell = shell;
             NativeWindow = window;
         }
         NativeWindow.Activate();

@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace ZalraDex.Theming;
 
 public static class AppTheme

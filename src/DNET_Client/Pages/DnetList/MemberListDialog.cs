@@ -12,7 +12,6 @@ using ZalraDex.Components;
 using ZalraDex.Localization;
 using ZalraDex.Models;
 using ZalraDex.Theming;
-using static ZalraDex.App.Services;
 using static Microsoft.UI.Reactor.Factories;
 using static Microsoft.UI.Reactor.GridExtensions;
 

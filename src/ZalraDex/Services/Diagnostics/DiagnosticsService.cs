@@ -4,7 +4,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using static ZalraDex.App.Services;
 using ZalraDex.Services.Edge;
 
 // cloudPlatform 真调 /api/brivivio/api-state。

@@ -1,4 +1,3 @@
-using static ZalraDex.App.Services;
 using static ZalraDex.Services.Diagnostics.DiagnosticsService;
 
 namespace ZalraDex.Services.Edge;
