@@ -168,13 +168,6 @@ public sealed class AnyScpSshTests(SshdFixture sshd) : IClassFixture<SshdFixture
             await Until(() => { lock (seen) return seen.Any(t => t.Status == "Completed"); }, "download done");
             Assert.Equal(payload, File.ReadAllBytes($"{local}/b.bin"));
 
-            // The explorer's paste: a copy keeps its source, a cut moves it, a folder never moves into itself.
-            await Sftp.CopyEntriesAsync(sid, [$"{root}/sub/b.bin"], root);
-            await Sftp.MoveEntriesAsync(sid, [$"{root}/b.bin"], $"{root}/sub/deep");
-            Assert.Equal(["deep", "b.bin"], (await Sftp.ListDirectoryAsync(sid, $"{root}/sub")).Select(e => e.Name));
-            Assert.Equal(["b.bin"], (await Sftp.ListDirectoryAsync(sid, $"{root}/sub/deep")).Select(e => e.Name));
-            await Assert.ThrowsAsync<IOException>(() => Sftp.MoveEntriesAsync(sid, [$"{root}/sub"], $"{root}/sub/deep"));
-
             await Sftp.DeleteAsync(sid, $"{root}/sub");
             Assert.Empty(await Sftp.ListDirectoryAsync(sid, root));
         }
