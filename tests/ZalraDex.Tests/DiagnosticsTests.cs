@@ -139,6 +139,11 @@ public sealed class DiagnosticsTests
     [Fact]
     public async Task EdgeMonitorReportsACrashWhenTheEdgeStandInGoesAway()
     {
+        // The monitor sees every process named edge on the machine: take turns with other runs of this suite, and
+        // start ours once no other is left.
+        using var turn = await MachineWideTurnAsync("zalradex-edge-monitor-test.lock");
+        for (var i = 0; i < 300 && EdgeProcessManager.IsEdgeRunning(); i++) await Task.Delay(100);
+        Assert.False(EdgeProcessManager.IsEdgeRunning(), "another process named edge runs on this machine");
         var monitor = App.Services.EdgeMonitor;
         using var edge = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "edge"), "--port 0")
             { RedirectStandardInput = true, RedirectStandardOutput = true })!;
@@ -160,6 +165,16 @@ public sealed class DiagnosticsTests
         {
             monitor.StopListening();
             if (!edge.HasExited) edge.Kill();
+        }
+    }
+
+    /// <summary>An exclusive lock on a file in the temp folder, held by one process of the machine at a time.</summary>
+    private static async Task<FileStream> MachineWideTurnAsync(string name)
+    {
+        for (var i = 0; ; i++)
+        {
+            try { return new FileStream(Path.Combine(Path.GetTempPath(), name), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (i < 900) { await Task.Delay(100); }
         }
     }
 
