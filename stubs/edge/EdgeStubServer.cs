@@ -84,8 +84,10 @@ public sealed class EdgeStubServer : IDisposable
         if (kind == "s")
         {
             if (cmd[0] != "debug") return [Error(tag, "unknowntopic")];
+            // The confirmation goes out before the subscriber can be handed any event, as the edge's single loop does.
+            Send(from, Frame(tag, "subscribe", new JsonObject()));
             _subscriber = (from, tag);
-            return [Frame(tag, "subscribe", new JsonObject())];
+            return [];
         }
         if (kind != "r" && kind != "w") return [Error(tag, "badtype")];
 
