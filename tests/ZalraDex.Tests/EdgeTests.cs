@@ -85,6 +85,7 @@ public sealed class EdgeTests
                 edge.Publish("disconnect", "grp-9");
                 got.Task.Wait(100);
             }
+            Assert.True(got.Task.IsCompleted, "no disconnect reached the dispatcher");
             Assert.Equal("grp-9", got.Task.Result);
         }
         finally
