@@ -149,7 +149,8 @@ public sealed class DiagnosticsTests
             { RedirectStandardInput = true, RedirectStandardOutput = true })!;
         try
         {
-            while (!EdgeProcessManager.IsEdgeRunning()) await Task.Delay(50);
+            for (var i = 0; i < 200 && !EdgeProcessManager.IsEdgeRunning(); i++) await Task.Delay(50);
+            Assert.True(EdgeProcessManager.IsEdgeRunning(), "the edge stand-in did not start");
             monitor.StartListening();
             monitor.SetUserStopFlag();
             await Task.Delay(2000);
