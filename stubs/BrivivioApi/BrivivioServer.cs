@@ -59,6 +59,11 @@ public static class BrivivioServer
         api.MapGet("api-state", () => Ok(new Dictionary<string, string> { ["api"] = "ok", ["database"] = "ok" }));
 
         // ── versions (public) ──
+        api.MapGet("version-manage", () =>
+        {
+            lock (s.Lock)
+                return Ok(s.AppVersions.Concat(s.EdgeVersions).Select(r => new { version = r.Version, os = r.Os, arch = r.Arch, notes = r.Notes }).ToList());
+        });
         api.MapGet("version-manage/check-version", (HttpContext c, string current_version) =>
         {
             Release? latest;
@@ -110,7 +115,8 @@ public static class BrivivioServer
             {
                 if (!s.Nodes.TryGetValue(id, out var n)) return Fail(404, "节点不存在");
                 if (n.Owner != Me(c)) return Fail(403, "无权限");
-                n.Attrs[Str(b, "attrName")] = Str(b, "attrValue");
+                if (Str(b, "attrName") != "ipAddress") n.Attrs[Str(b, "attrName")] = Str(b, "attrValue");
+                else n.Ip = Str(b, "attrValue") == "auto" ? s.FreeIp() : Str(b, "attrValue");
                 return Ok(NodeJson(s, n, null));
             }
         });
@@ -121,6 +127,9 @@ public static class BrivivioServer
             {
                 if (s.FindNode(Str(b, "nodeId")) is not { } n || n.Owner != Me(c)) return Fail(404, "节点不存在");
                 if (b.TryGetProperty("memo", out _)) n.Memo = Str(b, "memo");
+                if (b.TryGetProperty("groupIds", out _))
+                    foreach (var g in s.Groups.Values.Where(g => g.Nodes.Contains(n.Id)))
+                        if (List(b, "groupIds").Contains(g.GroupId)) g.Linked.Add(n.Id); else g.Linked.Remove(n.Id);
                 return Ok(Billing(n));
             }
         });
@@ -191,7 +200,7 @@ public static class BrivivioServer
                 var nodes = keys.Select(s.FindNode).ToList();
                 if (nodes.Any(n => n is null || !g.Members.ContainsKey(n.Owner))) return Fail(404, "节点不存在或不属于组成员");
                 foreach (var n in nodes)
-                    if (!g.Nodes.Contains(n!.Id)) g.Nodes.Add(n.Id);
+                    if (!g.Nodes.Contains(n!.Id)) { g.Nodes.Add(n.Id); g.Linked.Remove(n.Id); }
                 return Ok(g.Nodes.Select(n => NodeJson(s, s.Nodes[n], g)).ToList());
             });
         });
@@ -214,7 +223,7 @@ public static class BrivivioServer
             return WithGroup(s, c, id, false, g =>
             {
                 if (s.FindNode(Str(b, "featureobjId")) is not { } n || !g.Nodes.Contains(n.Id)) return Fail(404, "节点不在组内");
-                if (Str(b, "command") == "disconnect") g.Disconnected.Add(n.Id); else g.Disconnected.Remove(n.Id);
+                if (Str(b, "command") == "disconnect") g.Linked.Remove(n.Id); else g.Linked.Add(n.Id);
                 return Ok(NodeJson(s, n, g));
             });
         });
@@ -338,9 +347,9 @@ public static class BrivivioServer
             ["featureobjName"] = n.Name, ["memo"] = n.Memo, ["role"] = "client", ["nodeRole"] = "client", ["os"] = "windows",
             ["userName"] = n.Owner, ["createdBy"] = n.Owner, ["connetStatus"] = "online",
             ["billingStatus"] = n.ExpireTime <= Now ? "EXPIRED" : "ACTIVE", ["expireTime"] = n.ExpireTime, ["serverTime"] = Now, ["now"] = Now,
-            ["linkGroup"] = string.Join(",", s.Groups.Values.Where(x => x.Nodes.Contains(n.Id) && !x.Disconnected.Contains(n.Id)).Select(x => x.GroupId)),
+            ["linkGroup"] = string.Join(",", s.Groups.Values.Where(x => x.Nodes.Contains(n.Id) && x.Linked.Contains(n.Id)).Select(x => x.GroupId)),
         };
-        if (g != null) j["isConnect"] = !g.Disconnected.Contains(n.Id);
+        if (g != null) j["isConnect"] = g.Linked.Contains(n.Id);
         foreach (var (k, v) in n.Attrs) j[k] = v;
         return j;
     }
@@ -353,7 +362,7 @@ public static class BrivivioServer
         ["id"] = g.Id, ["groupId"] = g.GroupId, ["groupHash"] = g.GroupId, ["groupName"] = g.Name, ["name"] = g.Name,
         ["icon"] = g.Icon, ["description"] = g.Description, ["featureobjTypeId"] = g.TypeId, ["createdBy"] = g.CreatedBy,
         ["statusId"] = 340, ["statusName"] = "BRIVIVIO_ADDED", ["createdAt"] = g.CreatedAt,
-        ["nodeClientTotal"] = g.Nodes.Count, ["nodeClientOnline"] = g.Nodes.Count(n => !g.Disconnected.Contains(n)),
+        ["nodeClientTotal"] = g.Nodes.Count, ["nodeClientOnline"] = g.Nodes.Count(g.Linked.Contains),
         ["users"] = Members(s, g), ["nodes"] = g.Nodes.Select(n => NodeJson(s, s.Nodes[n], g)).ToList(),
     };
 

@@ -37,7 +37,7 @@ public sealed class BrivivioState
         public long CreatedAt;
         public readonly Dictionary<string, string> Members = new(); // userName -> OWNER / ADMIN / USER
         public readonly List<long> Nodes = new();
-        public readonly HashSet<long> Disconnected = new();
+        public readonly HashSet<long> Linked = new(); // nodes whose client reports the group connected
     }
 
     public sealed class Order
@@ -120,12 +120,16 @@ public sealed class BrivivioState
         node = new Node
         {
             Id = id, Owner = owner, Mac = mac, Name = owner + "-" + id,
-            Ip = $"10.147.{Nodes.Count / 250}.{Nodes.Count % 250 + 2}", ExpireTime = Now - 86_400,
+            Ip = FreeIp(), ExpireTime = Now - 86_400,
         };
         Nodes[id] = node;
         Groups.Values.FirstOrDefault(g => g.CreatedBy == owner && g.Name == owner + "_group")?.Nodes.Add(id);
         return node;
     }
+
+    /// <summary>The first address of the stand-in's range 10.147.0.0/16 that no node holds.</summary>
+    public string FreeIp() =>
+        Enumerable.Range(0, 250 * 250).Select(i => $"10.147.{i / 250}.{i % 250 + 2}").First(ip => Nodes.Values.All(n => n.Ip != ip));
 
     /// <summary>A node by id, MAC or name, as the client's nodeIds/clientId fields carry it.</summary>
     public Node? FindNode(string key) =>

@@ -119,6 +119,9 @@ public sealed class AnyScpSshTests(SshdFixture sshd) : IClassFixture<SshdFixture
             var listed = await Ssh.ListTmuxSessionsAsync(sid);
             Assert.Equal(new[] { "work", "work-2" }, listed.Select(s => s.Name).Order());
             Assert.All(listed, s => Assert.Equal(1, s.Windows));
+            string Limit() => Ssh.GetClient(sid)!.RunCommand("tmux show-options -v -t '=work:' history-limit").Result.Trim();
+            for (var i = 0; i < 100 && Limit() != "50000"; i++) await Task.Delay(50);
+            Assert.Equal("50000", Limit());
 
             await Ssh.DeleteTmuxSessionAsync(sid, "work");
             Assert.Equal(new[] { "work-2" }, await Names());

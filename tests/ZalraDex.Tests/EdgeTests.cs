@@ -130,6 +130,23 @@ public sealed class EdgeTests
     }
 
     [Fact]
+    public async Task AClockJumpShowsTheWakeStepsInTheRestartStore()
+    {
+        await Task.Run(App.Services.EdgeRestart.Start);   // no UI context: the store takes the steps as they come
+        App.Services.EdgeRuntime.MarkIdle();
+        App.Services.EdgeRuntime.MarkStarting();   // a start under way: the restart after the wake skips
+        try
+        {
+            PowerEventService.OnTick(DateTime.UtcNow - TimeSpan.FromMinutes(1));
+            PowerEventService.OnTick(DateTime.UtcNow);
+            var state = App.Services.EdgeRestart.Current;
+            Assert.True(state.WakeActive);
+            Assert.Equal(["wake_detected", "completed"], state.Steps.Select(s => s.Phase));
+        }
+        finally { App.Services.EdgeRuntime.MarkIdle(); }
+    }
+
+    [Fact]
     public void EdgeRuntimeMovesOnlyAlongAllowedTransitions()
     {
         var runtime = new EdgeRuntimeStore();

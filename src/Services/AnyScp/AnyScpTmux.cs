@@ -95,10 +95,11 @@ public static class AnyScpTmux
         var shell = string.IsNullOrWhiteSpace(defaultShell) ? "exec ${SHELL:-sh}" : "exec " + ShellQuote(defaultShell);
         var session = ShellQuote(sessionName);
         var target = ShellQuote("=" + sessionName);
+        var optionTarget = ShellQuote("=" + sessionName + ":");
         return "command -v tmux >/dev/null 2>&1 && " +
                $"(tmux has-session -t {target} 2>/dev/null || tmux new-session -d -s {session}; " +
-               "tmux set-option -t " + target + " mouse off 2>/dev/null; " +
-               "tmux set-option -t " + target + " history-limit 50000 2>/dev/null; " +
+               "tmux set-option -t " + optionTarget + " mouse off 2>/dev/null; " +
+               "tmux set-option -t " + optionTarget + " history-limit 50000 2>/dev/null; " +
                "tmux set-option -ga terminal-overrides ',xterm*:smcup@:rmcup@' 2>/dev/null; " +
                "exec tmux attach-session -t " + target + ") || " + shell;
     }

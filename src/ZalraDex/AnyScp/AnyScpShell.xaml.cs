@@ -1018,7 +1018,7 @@ public sealed class AnyScpShell : UserControl
 
         var defaultName = AnyScpTmux.BaseName(host);
         if (FocusOpenTmuxSession(defaultName, host)) return;
-        var sessionId = await _ssh.ConnectAsync(host, password, keyPassphrase, null);
+        var sessionId = await _ssh.ConnectAsync(host, password, keyPassphrase, defaultName);
         OpenTerminalTab(host, sessionId, defaultName);
     }
 

@@ -227,7 +227,7 @@ public sealed class EdgeRestartStore : Store<EdgeRestartState>
         Replace(new EdgeRestartState(false, _steps, false, 0, 0d, false));
     }
 
-    private void Publish() => Mutate(_ => { });
+    private void Publish() => Replace(State with { Steps = _steps });
 
     private void PostMutate(Func<EdgeRestartState, EdgeRestartState> update)
     {

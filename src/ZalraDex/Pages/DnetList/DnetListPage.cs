@@ -259,7 +259,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                     try
                     {
                         // ---- monitorMode gate (active 才实跑) ----
-                        if (_monitorMode != "active") { _refreshTimer?.Start(); return; }
+                        if (monitorMode != "active") { _refreshTimer?.Start(); return; }
 
                         await SessionLoadData(null);
 

@@ -200,7 +200,7 @@ internal sealed class SplashPage : Component<SplashProps>
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
         try
         {
-            var state = await App.Services.Api.GetAsync<Dictionary<string, string>>("/api/brivivio/api-state", null, cts.Token);
+            var state = await App.Services.Api.GetAsync<Dictionary<string, string>>("api/brivivio/api-state", null, cts.Token);
             return state is { Count: > 0 } && state.Values.All(v => string.Equals(v, "ok", StringComparison.OrdinalIgnoreCase))
                 ? (CheckStatus.Completed, "")
                 : (CheckStatus.Error, string.Join(", ", state!.Select(kv => kv.Key + ": " + kv.Value)));

@@ -67,7 +67,7 @@ public static class DiagnosticsService
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            var state = await App.Services.Api.GetAsync<Dictionary<string, string>>("/api/brivivio/api-state", null, cts.Token);
+            var state = await App.Services.Api.GetAsync<Dictionary<string, string>>("api/brivivio/api-state", null, cts.Token);
             var ok = state?.Values.Count(v => v == "ok") ?? 0;
             var detail = state == null ? "" : string.Join(";", state.Select(kv => kv.Key + "=" + kv.Value));
             return state is { Count: > 0 } && ok == state.Count

@@ -1,3 +1,5 @@
+using ZalraDex.Services.Diagnostics;
+
 namespace ZalraDex.Services.Edge;
 
 /// <summary>
@@ -26,7 +28,13 @@ public static class PowerEventService
 
     internal static void OnTick(DateTime now)
     {
-        if (now - _lastTick > Tick + SleepGap) _wokeAt = now;
+        var woke = now - _lastTick > Tick + SleepGap;
         _lastTick = now;
+        if (!woke) return;
+        _wokeAt = now;
+        ReconnectDiagnosticsService.BeginContext("wake");
+        ReconnectDiagnosticsService.Step("wake_detected", "系统已唤醒");
+        ReconnectDiagnosticsService.Complete("wake_detected", "ok", "系统已唤醒");
+        _ = App.Services.GroupConnection.RequestRestartAsync();
     }
 }

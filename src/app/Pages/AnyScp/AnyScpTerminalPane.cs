@@ -127,7 +127,7 @@ public sealed class AnyScpTerminalPane : UserControl
             PointerReleasedEvent,
             new Microsoft.UI.Xaml.Input.PointerEventHandler((_, e) =>
             {
-                if (e.GetCurrentPoint(this).Properties.IsRightButtonPressed)
+                if (e.GetCurrentPoint(this).Properties.PointerUpdateKind == Microsoft.UI.Input.PointerUpdateKind.RightButtonReleased)
                 {
                     var posInHost = e.GetCurrentPoint((Content as FrameworkElement) ?? this).Position;
                     ContextMenuRequested?.Invoke(sessionId, posInHost);

@@ -119,6 +119,7 @@ internal sealed class MainShell : Component
                 TheServices.EdgeMonitor.StartListening();
                 TheServices.MemoryMonitor.Start();
                 ZalraDex.Services.Edge.DailyRelaunchService.Start();
+                ZalraDex.Services.Edge.PowerEventService.Start();
             }, Array.Empty<object>());
 
             ctx.UseEffect(() => TheServices.Window.UpdateTrayTooltip(I18n.T("tray.tooltip")), new object[] { I18n.Version });
@@ -155,7 +156,7 @@ internal sealed class MainShell : Component
             };
 
             var showSideNav = !isFullScreen && isLoggedIn;
-            var (navCollapsed, setNavCollapsed) = UseState(false);
+            var (navCollapsed, setNavCollapsed) = ctx.UseState(false);
             var navWidth = TheServices.UIState.SideNavWidth;
             var rows = isFullScreen
                 ? new[] { GridSize.Star(1) }
