@@ -125,7 +125,7 @@ public static class BrivivioServer
             var b = await Body(c);
             lock (s.Lock)
             {
-                if (s.FindNode(Str(b, "nodeId")) is not { } n || n.Owner != Me(c)) return Fail(404, "节点不存在");
+                if (s.FindNode(Str(b, "nodeId"), Me(c)) is not { } n || n.Owner != Me(c)) return Fail(404, "节点不存在");
                 if (b.TryGetProperty("memo", out _)) n.Memo = Str(b, "memo");
                 if (b.TryGetProperty("groupIds", out _))
                     foreach (var g in s.Groups.Values.Where(g => g.Nodes.Contains(n.Id)))
@@ -197,7 +197,7 @@ public static class BrivivioServer
             var keys = List(await Body(c), "nodeIds");
             return WithGroup(s, c, id, false, g =>
             {
-                var nodes = keys.Select(s.FindNode).ToList();
+                var nodes = keys.Select(k => s.FindNode(k, Me(c))).ToList();
                 if (nodes.Any(n => n is null || !g.Members.ContainsKey(n.Owner))) return Fail(404, "节点不存在或不属于组成员");
                 foreach (var n in nodes)
                     if (!g.Nodes.Contains(n!.Id)) { g.Nodes.Add(n.Id); g.Linked.Remove(n.Id); }
@@ -209,7 +209,7 @@ public static class BrivivioServer
             var keys = List(await Body(c), "nodeIds");
             return WithGroup(s, c, id, false, g =>
             {
-                var nodes = keys.Select(s.FindNode).Where(n => n != null && g.Nodes.Contains(n.Id)).ToList();
+                var nodes = keys.Select(k => s.FindNode(k, Me(c))).Where(n => n != null && g.Nodes.Contains(n.Id)).ToList();
                 if (nodes.Any(n => n!.Owner != Me(c)) && !IsAdmin(g, Me(c))) return Fail(403, "无权限");
                 foreach (var n in nodes) g.Nodes.Remove(n!.Id);
                 return Ok(g.Nodes.Select(n => NodeJson(s, s.Nodes[n], g)).ToList());
@@ -222,7 +222,7 @@ public static class BrivivioServer
             var b = await Body(c);
             return WithGroup(s, c, id, false, g =>
             {
-                if (s.FindNode(Str(b, "featureobjId")) is not { } n || !g.Nodes.Contains(n.Id)) return Fail(404, "节点不在组内");
+                if (s.FindNode(Str(b, "featureobjId"), Me(c)) is not { } n || !g.Nodes.Contains(n.Id)) return Fail(404, "节点不在组内");
                 if (Str(b, "command") == "disconnect") g.Linked.Remove(n.Id); else g.Linked.Add(n.Id);
                 return Ok(NodeJson(s, n, g));
             });
@@ -256,7 +256,7 @@ public static class BrivivioServer
             {
                 if (!s.Codes.TryGetValue(Str(b, "code"), out var k)) return Fail(404, "兑换码不存在");
                 if (k.RedeemedBy != null) return Fail(400, "兑换码已使用");
-                if (s.FindNode(Str(b, "clientId")) is not { } n) return Fail(404, "设备不存在");
+                if (s.FindNode(Str(b, "clientId"), Me(c)) is not { } n) return Fail(404, "设备不存在");
                 n.ExpireTime = Math.Max(Now, n.ExpireTime) + k.Days * 86_400L;
                 k.RedeemedBy = Me(c);
                 return Ok(Billing(n));

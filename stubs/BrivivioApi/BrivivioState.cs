@@ -131,10 +131,11 @@ public sealed class BrivivioState
     public string FreeIp() =>
         Enumerable.Range(0, 250 * 250).Select(i => $"10.147.{i / 250}.{i % 250 + 2}").First(ip => Nodes.Values.All(n => n.Ip != ip));
 
-    /// <summary>A node by id, MAC or name, as the client's nodeIds/clientId fields carry it.</summary>
-    public Node? FindNode(string key) =>
-        Nodes.Values.FirstOrDefault(n => n.Id.ToString() == key || n.Name == key
-            || (n.Mac.Length > 0 && string.Equals(n.Mac, key, StringComparison.OrdinalIgnoreCase)));
+    /// <summary>A node by id, MAC or name, as the client's nodeIds/clientId fields carry it; the caller's own first.</summary>
+    public Node? FindNode(string key, string owner) =>
+        Nodes.Values.Where(n => n.Id.ToString() == key || n.Name == key
+            || (n.Mac.Length > 0 && string.Equals(n.Mac, key, StringComparison.OrdinalIgnoreCase)))
+            .OrderBy(n => n.Owner != owner).FirstOrDefault();
 
     /// <summary>A test's own call: the order is paid and its redeem codes are issued.</summary>
     public void MarkPaid(string orderNo)

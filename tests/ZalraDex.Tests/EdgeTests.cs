@@ -12,6 +12,7 @@ using ZalraDex.Stores;
 
 namespace ZalraDex.Tests;
 
+[Collection(BrivivioStub.AppRoot)]
 public sealed class EdgeTests
 {
     private static EdgeStubServer StartEdge(int port = 0)
@@ -130,18 +131,28 @@ public sealed class EdgeTests
     }
 
     [Fact]
-    public async Task AClockJumpShowsTheWakeStepsInTheRestartStore()
+    public async Task AClockJumpShowsTheWakeStepsInTheRestartStoreOnlyWhenSignedInAndClosesThem()
     {
         await Task.Run(App.Services.EdgeRestart.Start);   // no UI context: the store takes the steps as they come
         App.Services.EdgeRuntime.MarkIdle();
         App.Services.EdgeRuntime.MarkStarting();   // a start under way: the restart after the wake skips
         try
         {
+            App.Services.Session.Logout();
+            PowerEventService.OnTick(DateTime.UtcNow - TimeSpan.FromMinutes(1));
+            PowerEventService.OnTick(DateTime.UtcNow);
+            Assert.False(App.Services.EdgeRestart.Current.WakeActive);
+
+            BrivivioStub.Shared.PointApp();
+            BrivivioStub.Shared.State.AddUser("waker", "secret");
+            await App.Services.Session.LoginAsync("waker", "secret");
             PowerEventService.OnTick(DateTime.UtcNow - TimeSpan.FromMinutes(1));
             PowerEventService.OnTick(DateTime.UtcNow);
             var state = App.Services.EdgeRestart.Current;
             Assert.True(state.WakeActive);
             Assert.Equal(["wake_detected", "completed"], state.Steps.Select(s => s.Phase));
+            for (var i = 0; i < 200 && App.Services.EdgeRestart.Current.WakeActive; i++) await Task.Delay(50);
+            Assert.False(App.Services.EdgeRestart.Current.WakeActive);
         }
         finally { App.Services.EdgeRuntime.MarkIdle(); }
     }

@@ -114,7 +114,7 @@ public sealed class EdgeRestartStore : Store<EdgeRestartState>
             _steps.Add(step);
             if (_steps.Count > MaxSteps) _steps.RemoveRange(0, _steps.Count - MaxSteps);
             changed = true;
-            if (step.Phase == "completed" && step.Status == "ok") StartDismissCountdown();
+            if (step.Phase == "completed") StartDismissCountdown();
         }
         if (changed) Publish();
     }

@@ -32,6 +32,7 @@ public static class PowerEventService
         _lastTick = now;
         if (!woke) return;
         _wokeAt = now;
+        if (!App.Services.Session.IsLoggedIn()) return;
         ReconnectDiagnosticsService.BeginContext("wake");
         ReconnectDiagnosticsService.Step("wake_detected", "系统已唤醒");
         ReconnectDiagnosticsService.Complete("wake_detected", "ok", "系统已唤醒");
