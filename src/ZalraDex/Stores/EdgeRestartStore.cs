@@ -161,7 +161,9 @@ public sealed class EdgeRestartStore : Store<EdgeRestartState>
                     PostMutate(s => s with { DismissProgress = progress });
                     if (sw.ElapsedMilliseconds >= DismissDurationMs)
                     {
-                        Reset();
+                        var ui = _ui;
+                        if (ui == null) Reset();
+                        else ui.Post(_ => Reset(), null);
                         return;
                     }
                 }
