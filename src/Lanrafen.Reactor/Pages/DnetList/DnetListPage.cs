@@ -58,9 +58,9 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
         var fallbackUserList = DnetListUsers.BuildFallbackUsers(nodes, me);
         var userList = fallbackUserList;
         if (Props.AllUsers is { Count: > 0 })
-            userList = userList
-                .Where(offline => !Props.AllUsers.Any(online =>
-                    string.Equals(online.UserName, offline.UserName, StringComparison.OrdinalIgnoreCase)))
+            userList = Props.AllUsers
+                .Concat(userList.Where(offline => !Props.AllUsers.Any(online =>
+                    string.Equals(online.UserName, offline.UserName, StringComparison.OrdinalIgnoreCase))))
                 .ToList();
 
         userList = ApplyUsersFilter(userList);
