@@ -73,12 +73,12 @@ internal sealed class RegistrationProgress : Component<RegistrationProgressProps
         {
             var log = logs[index];
             var isLast = index == logs.Count - 1;
-            Element icon = index < logs.Count - 1
+            Element icon = index < logs.Count - 1 || status.StatusId == 340
                 // 已完成：绿色对勾方框
                 ? Border((Element)VIcon.Glyph("\uE73E", 14, "#059669").HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Center))
                     .Width(24).Height(24).CornerRadius(12)
                     .Background(Col.Of("#ECFDF5")).BorderBrush(Col.Of("#6EE7B7")).BorderThickness(1)
-                : isLast
+                : isLast && (Props.Loading || status.StatusId == 339)
                     ? Border(ProgressRing().Width(12).Height(12).HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Center))
                         .Width(24).Height(24).CornerRadius(12)
                         .Background(Col.Of("#F0F9FF")).BorderBrush(Col.Of("#7DD3FC")).BorderThickness(1)
