@@ -485,7 +485,9 @@ public sealed class SftpSessionService
         {
             if (entry.Name is "." or "..") continue;
             token.ThrowIfCancellationRequested();
-            var localPath = Path.Combine(localDir, entry.Name);
+            var safeName = Path.GetFileName(entry.Name);
+            if (safeName is "" or "." or "..") continue;
+            var localPath = Path.Combine(localDir, safeName);
             if (entry.IsDirectory)
                 DownloadDirRecursive(sftp, entry.FullName, localPath, job, token, visited);
             else
