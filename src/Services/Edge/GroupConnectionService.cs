@@ -76,8 +76,16 @@ public sealed class GroupConnectionService
                 }
                 ZalraDex.App.Services.EdgeRuntime.MarkIdle();
                 ZalraDex.App.Services.EdgeRuntime.MarkStarting();
-                EdgeLauncher.StartEdge(DnetConfigStore.Load().NodeName);
-                ZalraDex.App.Services.EdgeRuntime.MarkRunning(BootstrapDnetId);
+                try
+                {
+                    EdgeLauncher.StartEdge(DnetConfigStore.Load().NodeName);
+                    ZalraDex.App.Services.EdgeRuntime.MarkRunning(BootstrapDnetId);
+                }
+                catch (Exception edgeError)
+                {
+                    ZalraDex.App.Services.EdgeRuntime.MarkError(edgeError.Message, "start_failed");
+                    throw;
+                }
                 _ = ResyncGroupsAfterRestartAsync();
             }
 
@@ -144,7 +152,11 @@ public sealed class GroupConnectionService
         {
             Log.Error(ex, $"[组连接] {opt.GroupName}({opt.DnetId}) 连接失败");
             EventLog.Log("error", $"组 {opt.GroupName}({opt.DnetId}) 连接失败: {ex.Message}");
-            opt.OnError?.Invoke(ex.Message);
+            if (opt.OnError == null)
+            {
+                throw;
+            }
+            opt.OnError(ex.Message);
         }
     }
 
@@ -815,6 +827,8 @@ public sealed class GroupConnectionService
 
         try
         {
+            _pendingRetryGroups.TryRemove(dnetId, out _);
+            _pendingRetryFails.TryRemove(dnetId, out _);
             GroupRpc.DisconnectCommunity(dnetId);
             RemoveConnectedGroup(dnetId);
             ZalraDex.App.Services.Connections.RemoveFromConnectList(dnetId);
