@@ -40,7 +40,7 @@ internal sealed class NetworkQualityToast : Component
 
         var progress = (state.Phase == NetworkQualityPhase.Weak && state.Consecutive > 0 && state.Threshold > 0)
             ? $"管理端口响应慢：{state.Consecutive}/{state.Threshold}"
-            : "已进入弱网观察，不会立即中断连接";
+            : state.Phase == NetworkQualityPhase.Weak ? "已进入弱网观察，不会立即中断连接" : "网络连接已恢复";
 
         // A top-right corner toast: 56 from the top, 20 from the right.
         return Border(
@@ -54,7 +54,8 @@ internal sealed class NetworkQualityToast : Component
                         Grid(
                             new[] { GridSize.Star(1), GridSize.Auto },
                             System.Array.Empty<GridSize>(),
-                            TextBlock("网络波动较大").FontSize(14).SemiBold().Foreground(Tt("#0F172A"))
+                            TextBlock(state.Phase == NetworkQualityPhase.Online ? "网络已恢复" : "网络波动较大")
+                                .FontSize(14).SemiBold().Foreground(Tt("#0F172A"))
                                 .TextTrimming(TextTrimming.CharacterEllipsis).MaxLines(1)
                                 .VAlign(VerticalAlignment.Center)
                                 .Grid(column: 0),
