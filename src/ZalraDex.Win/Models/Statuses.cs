@@ -292,7 +292,8 @@ public sealed class GroupNode
             foreach (var s in strings)
             {
                 var l = s?.ToLowerInvariant();
-                if (!string.IsNullOrEmpty(l) && (l.Contains("online") || l.Contains("connected")))
+                if (!string.IsNullOrEmpty(l) && (l.Contains("online")
+                    || (l.Contains("connected") && !l.Contains("disconnected") && !l.Contains("unconnected"))))
                     return true;
             }
             return Truthy(Online) || Truthy(IsOnline) || Truthy(Connected) || Truthy(IsConnect) || Truthy(OnlineStatus);
