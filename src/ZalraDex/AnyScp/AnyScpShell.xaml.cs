@@ -938,7 +938,7 @@ public sealed class AnyScpShell : UserControl
     private async Task<bool> ConnectHostAllTmuxSessionsAsync(SavedHost host, string? password, string? keyPassphrase)
     {
         var preference = TmuxPreferenceStore.Get(host);
-        if (preference?.Mode == "default") return false;
+        if (preference?.Mode is "default" or "session") return false;
 
         var sessions = await ReadHostTmuxSessionsForConnectAsync(host, password, keyPassphrase);
         var defaultName = AnyScpTmux.BaseName(host);
