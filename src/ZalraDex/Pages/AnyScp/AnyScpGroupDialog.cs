@@ -227,8 +227,8 @@ namespace ZalraDex.Pages.AnyScp
                 {
                     Id = editing?.Id ?? Guid.NewGuid().ToString("N"),
                     Name = trimmed,
-                    Color = editing == null ? selectedColor : editing.Color,
-                    Icon = editing == null ? selectedIcon : editing.Icon,
+                    Color = selectedColor,
+                    Icon = selectedIcon,
                     SortOrder = editing?.SortOrder ?? store.State.Groups.Count,
                     DefaultUsername = editing?.DefaultUsername,
                     CreatedAt = editing?.CreatedAt ?? DateTime.Now,
