@@ -47,13 +47,14 @@ internal sealed class FirstJoinConnectModal : Component<FirstJoinConnectModalPro
     private bool _autoConnectChecked = true;
     private bool _aborted;
     private bool _connecting;
+    private bool _joined;
     private CancellationTokenSource _cts = new();
     private int _tickSeq;
     private Action? _refresh;
 
     private bool IsJoining => _phase == "joining";
     private bool IsStepOneDone => _phase == "joined" || _phase == "connecting" || _phase == "retrying"
-        || _phase == "connected" || _phase == "failed" || _phase == "cancelled";
+        || _phase == "connected" || (_phase == "failed" && _joined) || _phase == "cancelled";
     private bool IsConnecting => _phase == "connecting" || _phase == "retrying";
     private bool IsConnected => _phase == "connected";
     private bool IsFailed => _phase == "failed";
@@ -96,6 +97,7 @@ internal sealed class FirstJoinConnectModal : Component<FirstJoinConnectModalPro
         {
             await Props.OnJoin();
             if (_aborted) return;
+            _joined = true;
             _phase = "joined";
             Refresh();
 
@@ -200,7 +202,7 @@ internal sealed class FirstJoinConnectModal : Component<FirstJoinConnectModalPro
         _cts = new CancellationTokenSource();
         _lastError = null;
         if (IsStepOneDone) _ = RunConnectWithRetryAsync();
-        else _ = RunJoinAsync();
+        else { _phase = "idle"; _ = RunJoinAsync(); }
     }
 
     // ---- layout --------------------------------------------------------
