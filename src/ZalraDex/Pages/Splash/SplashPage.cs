@@ -592,7 +592,7 @@ internal sealed class SplashPage : Component<SplashProps>
 
     Element BuildFooter(SplashUi ui, Action retry)
     {
-        bool finished = ui.Phase != SplashPhase.Pending;
+        bool finished = ui.Phase == SplashPhase.Done;
 
         Element running = HStack(6,
             ZalraDex.Components.VIcon.Spinner(13, ThemeTokens.Brand),
