@@ -103,17 +103,20 @@ public sealed class BrivivioWsService : IDisposable
         {
             lock (_gate)
             {
-                _ws = null;
-                _cts?.Dispose();
-                _cts = null;
-                _running = false;
-                if (_callbacks.Count > 0)
+                if (_cts is not null && _cts.Token == ct)
                 {
-                    _reconnectTimer?.Dispose();
-                    _reconnectTimer = new Timer(_ =>
+                    _ws = null;
+                    _cts.Dispose();
+                    _cts = null;
+                    _running = false;
+                    if (_callbacks.Count > 0)
                     {
-                        lock (_gate) { EnsureConnectedLocked(); }
-                    }, null, TimeSpan.FromSeconds(3), Timeout.InfiniteTimeSpan);
+                        _reconnectTimer?.Dispose();
+                        _reconnectTimer = new Timer(_ =>
+                        {
+                            lock (_gate) { EnsureConnectedLocked(); }
+                        }, null, TimeSpan.FromSeconds(3), Timeout.InfiniteTimeSpan);
+                    }
                 }
             }
         }
