@@ -132,7 +132,7 @@ public sealed class EdgeMonitorService
 
     private void OnCrash()
     {
-        if (DateTime.UtcNow - _lastStartUtc < TimeSpan.FromSeconds(5))
+        if (DateTime.UtcNow - _lastStartUtc < TimeSpan.FromSeconds(5) + TimeSpan.FromMilliseconds(15000))
             _shortSessionStreak++;
         else
             _shortSessionStreak = 0;
