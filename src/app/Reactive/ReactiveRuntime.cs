@@ -102,6 +102,8 @@ public sealed class Computed<T> : ReactiveBase
         }
     }
 
+    internal void Stop() => _runner.Dispose();
+
     private void Recompute()
     {
         _value = _getter();
@@ -307,7 +309,25 @@ public static class Watch
         });
         if (immediate) onChange(old, old);
         effect.Run();
-        return effect;
+        return new ComputeHandle(effect, computed.Stop);
+    }
+
+    private sealed class ComputeHandle : IDisposable
+    {
+        private readonly Effect _effect;
+        private readonly Action _release;
+
+        public ComputeHandle(Effect effect, Action release)
+        {
+            _effect = effect;
+            _release = release;
+        }
+
+        public void Dispose()
+        {
+            _effect.Dispose();
+            _release();
+        }
     }
 }
 
