@@ -232,7 +232,14 @@ public sealed class NetworkRecoveryStore : Store<NetworkRecoveryState>
                     PostMutate(s => s with { DismissProgress = progress });
                     if (sw.ElapsedMilliseconds >= DismissDurationMs)
                     {
-                        Reset();
+                        if (_ui is { } ctx)
+                        {
+                            ctx.Post(_ => { if (!token.IsCancellationRequested) Reset(); }, null);
+                        }
+                        else
+                        {
+                            Reset();
+                        }
                         return;
                     }
                 }
