@@ -393,7 +393,7 @@ internal sealed class DeviceRow
                node.ExtraFlag("isOnline").GetValueOrDefault() ||
                node.ExtraFlag("connected").GetValueOrDefault() ||
                status.Contains("online") ||
-               status.Contains("connected");
+               (status.Contains("connected") && !status.Contains("disconnected") && !status.Contains("unconnected"));
     }
 
     internal static string FormatRelativeTime(string? value)
