@@ -163,7 +163,7 @@ public sealed class EdgeRestartStore : Store<EdgeRestartState>
                     {
                         var ui = _ui;
                         if (ui == null) Reset();
-                        else ui.Post(_ => Reset(), null);
+                        else ui.Post(_ => { if (!token.IsCancellationRequested) Reset(); }, null);
                         return;
                     }
                 }
