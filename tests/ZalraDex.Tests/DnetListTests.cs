@@ -133,6 +133,23 @@ public sealed class DnetListTests
     }
 
     [Fact]
+    public void FirstJoinRetryAfterAFailedJoinJoinsAgain()
+    {
+        var joins = 0;
+        var host = new ReactorHost(Factories.Component<FirstJoinConnectModal, FirstJoinConnectModalProps>(new("Group 1", false,
+            () => ++joins == 1 ? Task.FromException(new InvalidOperationException("offline")) : Task.CompletedTask,
+            () => Task.CompletedTask, () => { }, () => { })));
+        void Press(string key) => host.Elements.OfType<ButtonElement>()
+            .Single(b => b.ChildElements.SelectMany(c => c.ChildElements).OfType<TextBlockElement>()
+                .Any(t => t.Text == ZalraDex.Localization.I18n.T("firstJoinConnect.btn." + key))).Click();
+
+        Press("confirmJoin");
+        Press("retry");
+        Assert.Equal(2, joins);
+        host.Unmount();
+    }
+
+    [Fact]
     public void EditIpRefusesPublicAndMalformedAddressesAndAcceptsPrivateOnes()
     {
         Assert.True(EditIpDialog.IsValidIp("192.168.1.20"));
@@ -145,17 +162,20 @@ public sealed class DnetListTests
     }
 
     [Fact]
-    public void MemberListFiltersByName()
+    public void MemberListShowsWhoIsOnlineAndFiltersByName()
     {
         var group = new GroupItem
         {
             Users = [new() { UserName = "alice", Role = "OWNER", UserId = JsonSerializer.SerializeToElement(1) },
                      new() { UserName = "bob", Role = "USER", UserId = JsonSerializer.SerializeToElement(2) }],
+            Nodes = [new() { CreatedBy = "alice", Status = "Connected" }, new() { CreatedBy = "bob", Status = "Disconnected" }],
         };
         var host = new ReactorHost(Factories.Component<MemberListDialog, MemberListProps>(
             new MemberListProps(1, group, "alice", "owner", true, () => { }, () => { })));
         bool Shows(string name) => host.Elements.OfType<TextBlockElement>().Any(t => t.Text == name);
         Assert.True(Shows("alice") && Shows("bob"));
+        Assert.Equal([ZalraDex.Localization.I18n.T("dnetList.online"), ZalraDex.Localization.I18n.T("dnetList.offline")],
+            host.Texts().Where(t => t == ZalraDex.Localization.I18n.T("dnetList.online") || t == ZalraDex.Localization.I18n.T("dnetList.offline")));
 
         host.Elements.OfType<TextBoxElement>().Single().OnChange!("ali");
         Assert.True(Shows("alice"));

@@ -54,6 +54,8 @@ public sealed class EdgeTests
         await groups.StartConnectionAsync(options with { DnetId = "grp-2" });
         Assert.Contains("已登记后台自动重试", error);
         Assert.DoesNotContain("grp-2", App.Services.Connections.Current.ConnectList);
+        // Without an error callback (auto-connect), the failure reaches the caller.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => groups.StartConnectionAsync(options with { DnetId = "grp-3", OnError = null }));
         groups.StopRecoveryTimer();
     }
 
@@ -125,6 +127,8 @@ public sealed class EdgeTests
 
         quality.ShowWeak(null, 2, 3);
         Assert.Contains(host.Elements, e => e is TextBlockElement { Text: "管理端口响应慢：2/3" });
+        quality.ShowOnline(null);
+        Assert.DoesNotContain(host.Elements, e => e is TextBlockElement { Text: "网络波动较大" });
         quality.Hide();
         Assert.DoesNotContain(host.Elements, e => e is TextBlockElement);
         host.Unmount();

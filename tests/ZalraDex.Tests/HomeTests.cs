@@ -150,12 +150,13 @@ public sealed class HomeTests
     public void DeviceFilterKeepsAllOnlineOrOffline()
     {
         var nodes = Json<List<ClientNode>>("""
-            [{"MAC":"m1","nodeName":"pc-on","connetStatus":"online"},{"MAC":"m2","nodeName":"pc-off","connetStatus":"offline"}]
+            [{"MAC":"m1","nodeName":"pc-on","connetStatus":"online"},{"MAC":"m2","nodeName":"pc-off","connetStatus":"offline"},
+             {"MAC":"m3","nodeName":"pc-gone","statusName":"Disconnected"}]
             """);
         var rows = DeviceRow.BuildRows(nodes, [], "", (_, _) => false);
-        Assert.Equal(["pc-on", "pc-off"], DeviceRow.FilterRows(rows, "", "all").Select(r => r.Name));
+        Assert.Equal(["pc-on", "pc-gone", "pc-off"], DeviceRow.FilterRows(rows, "", "all").Select(r => r.Name));
         Assert.Equal(["pc-on"], DeviceRow.FilterRows(rows, "", "online").Select(r => r.Name));
-        Assert.Equal(["pc-off"], DeviceRow.FilterRows(rows, "", "offline").Select(r => r.Name));
+        Assert.Equal(["pc-gone", "pc-off"], DeviceRow.FilterRows(rows, "", "offline").Select(r => r.Name));
         Assert.Equal(["pc-off"], DeviceRow.FilterRows(rows, "OFF", "all").Select(r => r.Name));
     }
 }
