@@ -1,0 +1,3 @@
+namespace ZalraDex.Components;
+
+internal sealed record StateRippleProps(string Color = "#075985");
