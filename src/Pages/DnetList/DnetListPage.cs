@@ -20,54 +20,54 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
     {
         internal void Cleanup()
         {
-            ela._disposed = true;
-            ela._restoreActiveAction = null;
-            ela._touchActivity = null;
-            ela._clockTimer?.Stop();
-            ela._refreshTimer?.Stop();
-            ela._idleTimer?.Stop();
-            ela._blurTimer?.Stop();
-            ela._netTimer?.Stop();
-            if (ela._netHandler is not null)
-                Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged -= ela._netHandler;
-            ela._netHandler = null;
-            if (ela._window is not null)
+            page._disposed = true;
+            page._restoreActiveAction = null;
+            page._touchActivity = null;
+            page._clockTimer?.Stop();
+            page._refreshTimer?.Stop();
+            page._idleTimer?.Stop();
+            page._blurTimer?.Stop();
+            page._netTimer?.Stop();
+            if (page._netHandler is not null)
+                Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged -= page._netHandler;
+            page._netHandler = null;
+            if (page._window is not null)
             {
-                ela._window.Activated -= OnWindowActivated;
-                ela._window.Deactivated -= OnWindowDeactivated;
-                ela._window.StateChanged -= OnWindowStateChanged;
+                page._window.Activated -= OnWindowActivated;
+                page._window.Deactivated -= OnWindowDeactivated;
+                page._window.StateChanged -= OnWindowStateChanged;
             }
-            ela._window = null;
+            page._window = null;
         }
 
         internal void OnWindowActivated(object sender, object e)
         {
-            if (ela._disposed) return;
-            ela._blurTimer?.Stop();
+            if (page._disposed) return;
+            page._blurTimer?.Stop();
             EnterActiveMode("window-focus");
         }
 
         internal void OnWindowDeactivated(object sender, object e)
         {
-            if (ela._disposed) return;
-            ela._blurTimer?.Start();
+            if (page._disposed) return;
+            page._blurTimer?.Start();
         }
 
         internal void OnWindowStateChanged(object sender, WindowState e)
         {
-            if (ela._disposed) return;
+            if (page._disposed) return;
             if (string.Equals(e.ToString(), "Minimized", StringComparison.OrdinalIgnoreCase))
                 EnterLightMode("window-minimized");
         }
 
         internal void EnterLightMode(string reason)
         {
-            if (ela._disposed || DnetListMonitor.IsLight(ela._monitorMode)) return;
-            ela._monitorMode = "light";
-            DnetListMonitor.SaveMode(ela._monitorMode);
-            setMonitorMode(ela._monitorMode);
+            if (page._disposed || DnetListMonitor.IsLight(page._monitorMode)) return;
+            page._monitorMode = "light";
+            DnetListMonitor.SaveMode(page._monitorMode);
+            setMonitorMode(page._monitorMode);
             setMonitorReason(reason);
-            var lightRefreshTimer = ela._refreshTimer;
+            var lightRefreshTimer = page._refreshTimer;
             if (lightRefreshTimer is not null)
             {
                 lightRefreshTimer.Stop();
@@ -79,15 +79,15 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
 
         internal void EnterActiveMode(string reason)
         {
-            if (ela._disposed) return;
+            if (page._disposed) return;
             
-            if (DnetListMonitor.IsLight(ela._monitorMode))
+            if (DnetListMonitor.IsLight(page._monitorMode))
             {
-                ela._monitorMode = "active";
-                DnetListMonitor.SaveMode(ela._monitorMode);
-                setMonitorMode(ela._monitorMode);
+                page._monitorMode = "active";
+                DnetListMonitor.SaveMode(page._monitorMode);
+                setMonitorMode(page._monitorMode);
                 setMonitorReason(reason);
-                var activeRefreshTimer = ela._refreshTimer;
+                var activeRefreshTimer = page._refreshTimer;
                 if (activeRefreshTimer is not null)
                 {
                     activeRefreshTimer.Stop();
@@ -103,31 +103,31 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
 
         internal void TouchActivity()
         {
-            if (ela._disposed) return;
+            if (page._disposed) return;
             var now = DateTime.Now;
-            if ((now - ela._lastActivity).TotalMilliseconds >= 5000)
+            if ((now - page._lastActivity).TotalMilliseconds >= 5000)
             {
-                ela._lastActivity = now;
+                page._lastActivity = now;
                 RestartIdleTimer();
             }
-            if (DnetListMonitor.IsLight(ela._monitorMode))
+            if (DnetListMonitor.IsLight(page._monitorMode))
                 EnterActiveMode("activity");
         }
 
         internal void RestartIdleTimer()
         {
-            ela._idleTimer?.Stop();
-            ela._idleTimer?.Start();
+            page._idleTimer?.Stop();
+            page._idleTimer?.Start();
         }
 
         internal async Task SilentRefreshAsync()
         {
-            if (ela._refreshBusy || ela._disposed || groupId == 0) return;
-            ela._refreshBusy = true;
+            if (page._refreshBusy || page._disposed || groupId == 0) return;
+            page._refreshBusy = true;
             try
             {
                 var fresh = await App.Services.Home.GetGroupDetailAsync(groupId, default);
-                if (ela._disposed)
+                if (page._disposed)
                     return;
                 setGroup(fresh);
                 setErrMsg(null);
@@ -140,7 +140,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             }
             finally
             {
-                ela._refreshBusy = false;
+                page._refreshBusy = false;
             }
         }
     }

@@ -282,28 +282,28 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             var isServer = node.RoleNormalized is "OVC" or "OVR";
 
             if (!toggleConnect)
-                return axr("--", "secondary", null, null, 12, null);
+                return HeaderText("--", "secondary", null, null, 12, null);
             if (node.IsNodeOffline)
-                return axr(I18n.T("dnetList.offline"), "secondary", null, null, 12, "pi--circle-off");
+                return HeaderText(I18n.T("dnetList.offline"), "secondary", null, null, 12, "pi--circle-off");
             if (string.IsNullOrEmpty(node.Nexthop) && !node.IsP2p && !isSelf)
             {
                 if (node.IsNodeExpired(nowSeconds))
-                    return axr(I18n.T("dnetList.expired"), "warn", null, null, 12, "pi--ban");
-                return axr(I18n.T("dnetList.timeOut"), "danger", null, null, 12, "pi--clock");
+                    return HeaderText(I18n.T("dnetList.expired"), "warn", null, null, 12, "pi--ban");
+                return HeaderText(I18n.T("dnetList.timeOut"), "danger", null, null, 12, "pi--clock");
             }
             if (!isServer && !isSelf)
             {
                 if (node.IsP2p)
-                    return axr(I18n.T("dnetList.direct"), "success", null, null, 12, "pi--arrow-right-arrow-left");
+                    return HeaderText(I18n.T("dnetList.direct"), "success", null, null, 12, "pi--arrow-right-arrow-left");
                 if (!string.IsNullOrEmpty(node.Nexthop))
                 {
                     var hopInfo = DnetListRows.GetNextHopInfo(node);
-                    return axr(I18n.T("dnetList.relay"), "info", null, string.IsNullOrEmpty(hopInfo) ? null : hopInfo, 12, "pi--wifi");
+                    return HeaderText(I18n.T("dnetList.relay"), "info", null, string.IsNullOrEmpty(hopInfo) ? null : hopInfo, 12, "pi--wifi");
                 }
-                return axr("--", "info", null, null, 12, null);
+                return HeaderText("--", "info", null, null, 12, null);
             }
             if (!isServer && isSelf)
-                return axr(I18n.T("dnetList.location"), "secondary", null, null, 12, "pi--map-marker");
+                return HeaderText(I18n.T("dnetList.location"), "secondary", null, null, 12, "pi--map-marker");
             return Microsoft.UI.Reactor.Factories.Empty();
         }
 
@@ -314,11 +314,11 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             if (!toggleConnect)
                 return Microsoft.UI.Reactor.Factories.TextBlock("--").FontSize(12).Foreground(Slate400).VAlign(VerticalAlignment.Center);
             if (node.IsOvcNode)
-                return axr(I18n.T("dnetList.online"), "success", null, "OVC 服务节点不参与延迟探测，在线状态以节点状态为准", 12, "material-symbols--cloud");
+                return HeaderText(I18n.T("dnetList.online"), "success", null, "OVC 服务节点不参与延迟探测，在线状态以节点状态为准", 12, "material-symbols--cloud");
             if (node.IsNodeOffline)
-                return axr(I18n.T("dnetList.offline"), "secondary", null, null, 12, "pi--circle-off");
+                return HeaderText(I18n.T("dnetList.offline"), "secondary", null, null, 12, "pi--circle-off");
             if (!string.IsNullOrEmpty(userIp) && string.Equals(node.IpAddress, userIp, StringComparison.Ordinal))
-                return axr("0 ms", "success", null, null, 12, null);
+                return HeaderText("0 ms", "success", null, null, 12, null);
             if (DnetListRows.IsWaitingLatency(node))
             {
                 return Microsoft.UI.Reactor.Factories.Border(Microsoft.UI.Reactor.Factories.HStack(4d,
@@ -333,12 +333,12 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             if (DnetListRows.IsLanctyMissing(node) || (string.IsNullOrEmpty(node.Nexthop) && !node.IsP2p))
             {
                 if (!node.IsNodeExpired(nowSeconds))
-                    return axr(I18n.T("dnetList.timeOut"), "danger", "\uE823", null, 12, null);
-                return axr(I18n.T("dnetList.expired"), "warn", "\uE783", null, 12, null);
+                    return HeaderText(I18n.T("dnetList.timeOut"), "danger", "\uE823", null, 12, null);
+                return HeaderText(I18n.T("dnetList.expired"), "warn", "\uE783", null, 12, null);
             }
             var delay = node.LanctyValue.GetValueOrDefault() + node.RelayToTargetValue;
             var severity = delay < 50 ? "success" : delay < 150 ? "warn" : "danger";
-            return axr($"{delay} ms", severity, null, null, 12, null);
+            return HeaderText($"{delay} ms", severity, null, null, 12, null);
         }
 
         // ---- 构建每行 Element ----

@@ -66,18 +66,18 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
 
         internal void RefreshWithActivity()
         {
-            ela._touchActivity?.Invoke();
+            page._touchActivity?.Invoke();
             _ = load();
         }
 
         internal void RestoreFromEmpty()
         {
-            ela._restoreActiveAction?.Invoke("empty-state-restore");
+            page._restoreActiveAction?.Invoke("empty-state-restore");
         }
 
         internal void RetryWithActivity()
         {
-            ela._touchActivity?.Invoke();
+            page._touchActivity?.Invoke();
             _ = load();
         }
 
@@ -303,7 +303,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             try
             {
                 if (groupId == 0)
-                    throw new InvalidOperationException($"invalid groupId: {ela.Props.GroupId}");
+                    throw new InvalidOperationException($"invalid groupId: {page.Props.GroupId}");
                 var g = await App.Services.Home.GetGroupDetailAsync(groupId);
                 setGroup(g);
                 setLastRefreshAt(DateTime.Now);
@@ -337,15 +337,15 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
         {
             dq.TryEnqueue(() =>
             {
-                if (scope.ela._disposed) return;
-                scope.ela._netTimer.Stop();
-                scope.ela._netTimer.Start();
+                if (scope.page._disposed) return;
+                scope.page._netTimer.Stop();
+                scope.page._netTimer.Start();
             });
         }
 
         internal void CheckNetwork()
         {
-            var page = scope.ela;
+            var page = scope.page;
             if (page._disposed) return;
             var up = false;
             try

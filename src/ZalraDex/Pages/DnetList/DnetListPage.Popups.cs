@@ -36,7 +36,7 @@ namespace ZalraDex.Pages.DnetList
         {
             internal Element RenderUserFilterOption((string Name, string Role, bool Online) user)
             {
-                bool selected = ety.selectedUsers.Contains(user.Name);
+                bool selected = scope.selectedUsers.Contains(user.Name);
                 string initial = string.IsNullOrEmpty(user.Name) ? "U" : char.ToUpperInvariant(user.Name[0]).ToString();
                 var (badgeBackground, badgeForeground) = DnetListRows.GetUserBadgeColors(user.Name, userList);
 
@@ -90,15 +90,15 @@ namespace ZalraDex.Pages.DnetList
                     .OnPointerPressed((_, e) =>
                     {
                         e.Handled = true;
-                        ety.setSelectedUsers.Invoke(selected
-                            ? ety.selectedUsers.Where(x => x != user.Name).ToList()
-                            : ety.selectedUsers.Append(user.Name).ToList());
+                        scope.setSelectedUsers.Invoke(selected
+                            ? scope.selectedUsers.Where(x => x != user.Name).ToList()
+                            : scope.selectedUsers.Append(user.Name).ToList());
                     });
             }
 
             internal Element RenderRow(DnetRow r, int i)
             {
-                return eut(r, i);
+                return TableRow(r, i);
             }
 
             internal Element RenderOsDropdown()
@@ -131,33 +131,33 @@ namespace ZalraDex.Pages.DnetList
 
                 var items = new List<Element>
                 {
-                    ety.RowMenuItem("pi--clock", I18n.T("dnetList.contextMenu.ping"), true, null,
+                    scope.RowMenuItem("pi--clock", I18n.T("dnetList.contextMenu.ping"), true, null,
                         () => OpenPingTerminal(string.IsNullOrWhiteSpace(node.IpAddress) ? node.Ip : node.IpAddress)),
                 };
 
                 if (isWindows)
                 {
-                    items.Add(ety.RowMenuItem("pi--desktop", I18n.T("dnetList.contextMenu.openRemoteDesktop"),
+                    items.Add(scope.RowMenuItem("pi--desktop", I18n.T("dnetList.contextMenu.openRemoteDesktop"),
                         !string.IsNullOrEmpty(lookupKey),
                         I18n.T("dnetList.contextMenu.reason.missingRemoteDesktopKey"),
                         () => OpenNodeRemoteDesktop(lookupKey)));
                 }
 
-                items.Add(ety.RowMenuItem("pi--code", I18n.T("dnetList.contextMenu.openSsh"), !string.IsNullOrEmpty(lookupKey),
+                items.Add(scope.RowMenuItem("pi--code", I18n.T("dnetList.contextMenu.openSsh"), !string.IsNullOrEmpty(lookupKey),
                     I18n.T("dnetList.contextMenu.reason.missingSshKey"),
                     () => AnyScpWindowService.Open(new AnyScpHostDraft { Host = lookupKey, Label = node.NodeName,
-                        DnetGroupId = ety.ela.Props.GroupHash, DnetGroupName = ety.group?.NameText ?? ety.ela.Props.GroupName })));
+                        DnetGroupId = scope.page.Props.GroupHash, DnetGroupName = scope.group?.NameText ?? scope.page.Props.GroupName })));
 
                 items.AddRange(new Element[]
                 {
-                    ety.RowMenuItem("mdi--pencil", I18n.T("dnetList.contextMenu.editMemo"), true, null, () => ety.EditMemo(node)),
-                    ety.RowMenuItem("pi--info-circle", I18n.T("dnetList.contextMenu.nodeDetails"), true, null, () =>
+                    scope.RowMenuItem("mdi--pencil", I18n.T("dnetList.contextMenu.editMemo"), true, null, () => scope.EditMemo(node)),
+                    scope.RowMenuItem("pi--info-circle", I18n.T("dnetList.contextMenu.nodeDetails"), true, null, () =>
                     {
-                        ety.setDrawerTarget.Invoke(row.Node);
-                        ety.setShowTopology.Invoke(false);
+                        scope.setDrawerTarget.Invoke(row.Node);
+                        scope.setShowTopology.Invoke(false);
                     }),
-                    ety.RowMenuItem("pi--copy", I18n.T("dnetList.contextMenu.copyNodeId"), true, null, () => CopyText(node.IdText)),
-                    ety.RowMenuItem("pi--copy", I18n.T("dnetList.contextMenu.copyNodeIp"), true, null, () => CopyText(node.IpAddress)),
+                    scope.RowMenuItem("pi--copy", I18n.T("dnetList.contextMenu.copyNodeId"), true, null, () => CopyText(node.IdText)),
+                    scope.RowMenuItem("pi--copy", I18n.T("dnetList.contextMenu.copyNodeIp"), true, null, () => CopyText(node.IpAddress)),
                 });
 
                 if (node.IsP2p)
@@ -175,7 +175,7 @@ namespace ZalraDex.Pages.DnetList
                             .VAlign(VerticalAlignment.Center),
                     });
 
-                    bool utpOn = ety.utpOn;
+                    bool utpOn = scope.utpOn;
                     BorderElement toggle = Factories.Border(
                             Factories.Border(Factories.Empty())
                                 .Width(10)
@@ -199,7 +199,7 @@ namespace ZalraDex.Pages.DnetList
                                     label.Grid(0, 0, 1, 1),
                                     toggle.Grid(0, 1, 1, 1),
                                 }),
-                            () => ety.setUtpOn.Invoke(!utpOn))
+                            () => scope.setUtpOn.Invoke(!utpOn))
                         .Background("Transparent")
                         .Padding(8, 3, 8, 3)
                         .CornerRadius(0)
@@ -224,11 +224,11 @@ namespace ZalraDex.Pages.DnetList
                     .Margin(6, 3, 6, 3));
 
                 bool canExit = !toggleConnect && (isCreator || isAdmin);
-                items.Add(ety.RowMenuItem("pi--sign-out", I18n.T("dnetList.contextMenu.exitGroup"), canExit,
+                items.Add(scope.RowMenuItem("pi--sign-out", I18n.T("dnetList.contextMenu.exitGroup"), canExit,
                     toggleConnect
                         ? I18n.T("dnetList.contextMenu.reason.connectedExit")
                         : I18n.T("dnetList.contextMenu.reason.permissionDeniedExit"),
-                    () => ety.ConfirmQuitNode(node)));
+                    () => scope.ConfirmQuitNode(node)));
 
                 return Factories.Border(Factories.VStack(0, items.ToArray()))
                     .Background(Col.Of("#FFFFFF"))
@@ -241,28 +241,28 @@ namespace ZalraDex.Pages.DnetList
             internal Element RenderEditIpDialog()
             {
                 string nodeId = currentNodeId ?? string.Empty;
-                Action onClose = () => ety.setIpOpen.Invoke(false);
-                Action onDone = () => ety.setIpOpen.Invoke(false);
+                Action onClose = () => scope.setIpOpen.Invoke(false);
+                Action onDone = () => scope.setIpOpen.Invoke(false);
                 return Factories.Component<EditIpDialog, EditIpProps>(new EditIpProps(nodeId, onClose, onDone))
                     .Grid(0, 0, 1, 1);
             }
 
             internal Element RenderMemberListDialog()
             {
-                Action onClose = ety.CloseMembers;
-                Action onChanged = ety.OnMembersChanged;
+                Action onClose = scope.CloseMembers;
+                Action onChanged = scope.OnMembersChanged;
                 return Factories.Component<MemberListDialog, MemberListProps>(
-                        new MemberListProps(ety.groupId, ety.group, me, role, isAdmin, onClose, onChanged))
+                        new MemberListProps(scope.groupId, scope.group, me, role, isAdmin, onClose, onChanged))
                     .Grid(0, 0, 1, 1);
             }
 
             internal Element RenderManageModal()
             {
-                string groupName = ety.group?.NameText ?? ety.ela.Props.GroupName;
-                Action onClose = () => ety.setManageOpen.Invoke(false);
-                Action onChanged = () => ety.load();
+                string groupName = scope.group?.NameText ?? scope.page.Props.GroupName;
+                Action onClose = () => scope.setManageOpen.Invoke(false);
+                Action onChanged = () => scope.load();
                 return Factories.Component<NodeUserManageModal, NodeUserManageProps>(
-                        new NodeUserManageProps(ety.groupId, groupName, isAdmin, me, currentNodeId, onClose, onChanged))
+                        new NodeUserManageProps(scope.groupId, groupName, isAdmin, me, currentNodeId, onClose, onChanged))
                     .Grid(0, 0, 1, 1);
             }
 
@@ -275,38 +275,38 @@ namespace ZalraDex.Pages.DnetList
             {
                 MemoElement menu = Factories.Memo(RenderRowMenuContent, new object[]
                 {
-                    ety.rowMenu.Value.Item1,
-                    ety.rowMenu.Value.Item2,
-                    ety.rowMenu.Value.Item3,
+                    scope.rowMenu.Value.Item1,
+                    scope.rowMenu.Value.Item2,
+                    scope.rowMenu.Value.Item3,
                     toggleConnect,
-                    ety.utpOn,
+                    scope.utpOn,
                     ThemeService.Version,
                 });
-                Action onDismiss = ety.CloseRowMenu;
+                Action onDismiss = scope.CloseRowMenu;
                 return VPopover.Layer(menu, onDismiss, HorizontalAlignment.Left, VerticalAlignment.Top,
-                    ety.rowMenu.Value.Item3, 0, ety.rowMenu.Value.Item2, 0, "row-menu");
+                    scope.rowMenu.Value.Item3, 0, scope.rowMenu.Value.Item2, 0, "row-menu");
             }
 
             internal Element RenderRowMenuContent(RenderContext ctx)
             {
                 ReactiveHooks.UseTheme(ctx);
-                return RenderRowMenu(ety.rowMenu.Value.Item1);
+                return RenderRowMenu(scope.rowMenu.Value.Item1);
             }
 
             internal Element RenderNpingModal()
             {
                 List<GroupNode> snapshot = nodes.ToList();
-                Action onClose = () => ety.setNpingOpen.Invoke(false);
+                Action onClose = () => scope.setNpingOpen.Invoke(false);
                 return Factories.Component<NpingModal, NpingModalProps>(new NpingModalProps(snapshot, onClose));
             }
 
             internal Element RenderFirstJoinModal()
             {
-                string groupName = ety.group?.NameText ?? ety.ela.Props.GroupName;
-                Func<Task> onConfirm = ety.JoinCurrentClientAsync;
+                string groupName = scope.group?.NameText ?? scope.page.Props.GroupName;
+                Func<Task> onConfirm = scope.JoinCurrentClientAsync;
                 Func<Task> onConnect = ConnectAsync;
                 Action onCancel = ClearConnectionLoading;
-                Action onDismiss = ety.CloseFirstJoin;
+                Action onDismiss = scope.CloseFirstJoin;
                 return Factories.Component<FirstJoinConnectModal, FirstJoinConnectModalProps>(
                         new FirstJoinConnectModalProps(groupName, true, onConfirm, onConnect, onCancel, onDismiss))
                     .Grid(0, 0, 1, 1);

@@ -19,12 +19,12 @@ internal sealed partial class DnetListPage
 {
     internal sealed partial class RenderState
     {
-        internal Element eut(DnetRow row, int rowIndex)
+        internal Element TableRow(DnetRow row, int rowIndex)
         {
             var n = row.Node;
             string rowKey = n.IdText ?? n.FeatureobjIdText ?? n.IpAddress ?? n.NodeAddress;
-            bool hovered = string.Equals(ety.hoveredRowId, rowKey, StringComparison.Ordinal);
-            bool selected = string.Equals(ety.selectedRowId, rowKey, StringComparison.Ordinal);
+            bool hovered = string.Equals(scope.hoveredRowId, rowKey, StringComparison.Ordinal);
+            bool selected = string.Equals(scope.selectedRowId, rowKey, StringComparison.Ordinal);
             bool linked = n.IsLinkedToGroup(groupHash);
             bool isOvc = n.IsOvcNode;
             string osColor = isOvc | linked ? Sky800 : Gray400Icon;
@@ -72,7 +72,7 @@ internal sealed partial class DnetListPage
                         .OnPointerPressed((_, e) =>
                         {
                             e.Handled = true;
-                            ety.EditMemo(n);
+                            scope.EditMemo(n);
                         }))
                     .Background(Slate100)
                     .CornerRadius(4)
@@ -88,7 +88,7 @@ internal sealed partial class DnetListPage
                         .OnPointerPressed((_, e) =>
                         {
                             e.Handled = true;
-                            ety.EditMemo(n);
+                            scope.EditMemo(n);
                         }))
             ]).VAlign(VerticalAlignment.Center);
 
@@ -108,7 +108,7 @@ internal sealed partial class DnetListPage
             if (isAdmin && ownerName.Length > 0)
             {
                 bool canSetRole = hovered && !string.Equals(ownerName, me, StringComparison.Ordinal);
-                GroupUser? target = ety.group?.Users.FirstOrDefault(u => u.UserName == ownerName && !string.IsNullOrEmpty(u.UserIdText));
+                GroupUser? target = scope.group?.Users.FirstOrDefault(u => u.UserName == ownerName && !string.IsNullOrEmpty(u.UserIdText));
                 ownerCell = HStack(4,
                     [
                         VIcon.Svg("pi--user", 11, Slate500).VAlign(VerticalAlignment.Center),
@@ -131,7 +131,7 @@ internal sealed partial class DnetListPage
                     {
                         e.Handled = true;
                         if (target != null && !string.Equals(ownerName, me, StringComparison.Ordinal))
-                            ety.setRoleTarget(target);
+                            scope.setRoleTarget(target);
                     });
             }
             else if (ownerName.Length <= 0)
@@ -176,7 +176,7 @@ internal sealed partial class DnetListPage
                     if (menuBtnRef.Current is not Microsoft.UI.Xaml.Controls.Button btn) return;
                     if (btn.XamlRoot?.Content is not FrameworkElement root) return;
                     Point corner = btn.TransformToVisual(root).TransformPoint(new Point(btn.ActualWidth, btn.ActualHeight));
-                    ety.setRowMenu((row,
+                    scope.setRowMenu((row,
                         Math.Max(8, corner.X - RowMenuWidth - UIState.SideNavWidth),
                         Math.Max(8, Math.Min(corner.Y - 30, root.ActualHeight - RowMenuHeight))));
                 })
@@ -215,7 +215,7 @@ internal sealed partial class DnetListPage
                 {
                     if (!e.GetCurrentPoint(null).Properties.IsRightButtonPressed)
                     {
-                        ety.setSelectedRowId(rowKey);
+                        scope.setSelectedRowId(rowKey);
                         return;
                     }
 
@@ -224,15 +224,15 @@ internal sealed partial class DnetListPage
                     if (rowElement == null) return;
                     if (rowElement.XamlRoot?.Content is not FrameworkElement root) return;
                     Point pos = rowElement.TransformToVisual(root).TransformPoint(e.GetCurrentPoint(rowElement).Position);
-                    ety.setRowMenu((row,
+                    scope.setRowMenu((row,
                         Math.Max(8, pos.X - RowMenuWidth - UIState.SideNavWidth),
                         Math.Max(8, Math.Min(pos.Y - 30, root.ActualHeight - RowMenuHeight))));
                 })
-                .OnPointerEntered((_, _) => ety.setHoveredRowId(rowKey))
+                .OnPointerEntered((_, _) => scope.setHoveredRowId(rowKey))
                 .OnPointerExited((_, _) =>
                 {
-                    if (string.Equals(ety.hoveredRowId, rowKey, StringComparison.Ordinal))
-                        ety.setHoveredRowId(null);
+                    if (string.Equals(scope.hoveredRowId, rowKey, StringComparison.Ordinal))
+                        scope.setHoveredRowId(null);
                 });
         }
     }

@@ -22,7 +22,6 @@ internal sealed partial class DnetListPage
     internal sealed partial class RenderScope
     {
         public required DnetListPage page;
-        internal DnetListPage ela => page;
         public long groupId;
         public GroupItem? group; public Action<GroupItem?> setGroup = null!;
         public bool loading; public Action<bool> setLoading = null!;
@@ -119,7 +118,6 @@ internal sealed partial class DnetListPage
     internal sealed partial class RenderState
     {
         public RenderScope scope = null!;
-        internal RenderScope ety => scope;
         internal RenderScope state => scope;
         public UIStateSnapshot uiState = null!;
         public string me = string.Empty;

@@ -257,13 +257,13 @@ internal sealed class FirstJoinConnectModal : Component<FirstJoinConnectModalPro
                 .VAlign(Microsoft.UI.Xaml.VerticalAlignment.Top));
         }
         drows.Add(GridSize.Star());
-        var gsz = dcols.ToArray();
-        var rsz = drows.ToArray();
+        var columnSizes = dcols.ToArray();
+        var rowSizes = drows.ToArray();
         var gridChildren = new List<Element>();
         gridChildren.AddRange(dcells.Select((e, i) => e.Grid(0, i, drows.Count, 1)));
         gridChildren.AddRange(drows2.Select((e, j) => e.Grid(j, 0, 1, dcols.Count)));
 
-        var dots = Factories.Grid(gsz, rsz, gridChildren.ToArray());
+        var dots = Factories.Grid(columnSizes, rowSizes, gridChildren.ToArray());
 
         var content = Factories.Grid(
             new[] { GridSize.Star(), GridSize.Auto },

@@ -68,7 +68,7 @@ internal sealed class MyDevicesPage : Component<MyDevicesProps>
         if (nodes == null && App.Services.PageCache.Home.UserNodes is List<ClientNode> homeNodesList)
         {
             setNodes(homeNodesList);
-            if (App.Services.PageCache.Home.Groups is List<GroupItem> hg) setGroups(hg);
+            if (App.Services.PageCache.Home.Groups is List<GroupItem> homeGroups) setGroups(homeGroups);
             setLoading(false);
         }
 
@@ -597,9 +597,9 @@ internal sealed class MyDevicesPage : Component<MyDevicesProps>
         var groupChildren = new List<Microsoft.UI.Reactor.Core.Element>();
         foreach (var g in row.VisibleGroups)
         {
-            var gtxt = string.IsNullOrEmpty(g.Label) ? g.FullName : g.Label;
+            var groupText = string.IsNullOrEmpty(g.Label) ? g.FullName : g.Label;
             groupChildren.Add(Factories.Border(
-                    Factories.TextBlock(gtxt).FontSize(10).Foreground(Sky700)
+                    Factories.TextBlock(groupText).FontSize(10).Foreground(Sky700)
                         .TextTrimming(TextTrimming.CharacterEllipsis).MaxLines(1))
                 .Background(Col.Of("#F0F9FF")).CornerRadius(999).Padding(6, 1, 6, 1)
                 .MaxWidth(104));

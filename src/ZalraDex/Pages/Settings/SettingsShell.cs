@@ -50,12 +50,12 @@ internal sealed class SettingsShell : Component
                                 .Margin(12, 0, 0, 0)
                                 .VAlign(VerticalAlignment.Center)
                                 .Grid(0, 0, 1, 1),
-                            HStack(0, arx("\uE921", "settings-minimize-button", () =>
+                            HStack(0, CaptionButton("\uE921", "settings-minimize-button", () =>
                                 {
                                     var presenter = Host?.OwningWindow?.AppWindow?.Presenter as OverlappedPresenter;
                                     presenter?.Minimize();
                                 }),
-                                arx("\uE8BB", "settings-close-button", () => Host?.OwningWindow?.Close(), isClose: true))
+                                CaptionButton("\uE8BB", "settings-close-button", () => Host?.OwningWindow?.Close(), isClose: true))
                                 .HAlign(HorizontalAlignment.Right)
                                 .VAlign(VerticalAlignment.Top)
                                 .Grid(0, 0, 1, 1))
@@ -198,7 +198,7 @@ internal sealed class SettingsShell : Component
         _ => Component<GeneralSettingsPage>(),
     };
 
-    internal static Element arx(string glyph, string automationName, Action onClick, bool isClose = false)
+    internal static Element CaptionButton(string glyph, string automationName, Action onClick, bool isClose = false)
         => Button(Icon(FontIcon(glyph, null, 10)), onClick)
             .Width(43)
             .Height(30)
