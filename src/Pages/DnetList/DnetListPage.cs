@@ -71,10 +71,10 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
             if (lightRefreshTimer is not null)
             {
                 lightRefreshTimer.Stop();
-                lightRefreshTimer.Interval = TimeSpan.FromMilliseconds(15000);
+                lightRefreshTimer.Interval = TimeSpan.FromMilliseconds(DnetListMonitor.RefreshLightMs);
                 lightRefreshTimer.Start();
             }
-            setNextRefreshAt(DateTime.Now.AddMilliseconds(15000));
+            setNextRefreshAt(DateTime.Now.AddMilliseconds(DnetListMonitor.RefreshLightMs));
         }
 
         internal void EnterActiveMode(string reason)
@@ -91,7 +91,7 @@ internal sealed partial class DnetListPage : Component<DnetListProps>
                 if (activeRefreshTimer is not null)
                 {
                     activeRefreshTimer.Stop();
-                    activeRefreshTimer.Interval = TimeSpan.FromMilliseconds(5000);
+                    activeRefreshTimer.Interval = TimeSpan.FromMilliseconds(DnetListMonitor.RefreshActiveMs);
                     activeRefreshTimer.Start();
                 }
                 setNextRefreshAt(null);

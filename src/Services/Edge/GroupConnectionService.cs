@@ -1034,7 +1034,7 @@ public sealed class GroupConnectionService
 
         // status==Running 且进程在跑且管理端口 5644 可达 → 无需重启
         if (snapshot.Status == EdgeStatus.Running && EdgeProcessManager.IsEdgeRunning()
-            && JsonUdp.ProbeMgmtPort(5644, TimeSpan.FromMilliseconds(800)))
+            && JsonUdp.ProbeMgmtPort(JsonUdp.EdgeMgmtPort, TimeSpan.FromMilliseconds(800)))
         {
             ReconnectDiagnosticsService.Complete("edge_check", "ok", "Edge 运行正常，无需重启");
             ReconnectDiagnosticsService.Step("completed", "重启流程结束");

@@ -109,7 +109,7 @@ public sealed class EdgeMonitorService
 
         if (running)
         {
-            var mgmUp = JsonUdp.ProbeMgmtPort(5644, TimeSpan.FromMilliseconds(800));
+            var mgmUp = JsonUdp.ProbeMgmtPort(JsonUdp.EdgeMgmtPort, TimeSpan.FromMilliseconds(800));
             if (!mgmUp && !_mgmDown)
             {
                 _mgmDown = true;

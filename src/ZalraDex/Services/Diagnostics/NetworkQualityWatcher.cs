@@ -36,7 +36,7 @@ public sealed class NetworkQualityWatcher
                     continue;
                 }
 
-                OnProbe(ui, JsonUdp.ProbeMgmtPort(5644, TimeSpan.FromMilliseconds(ProbeTimeoutMs)), ref probeFails, ref weak);
+                OnProbe(ui, JsonUdp.ProbeMgmtPort(JsonUdp.EdgeMgmtPort, TimeSpan.FromMilliseconds(ProbeTimeoutMs)), ref probeFails, ref weak);
             }
             catch
             {
