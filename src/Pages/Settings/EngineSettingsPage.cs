@@ -129,7 +129,7 @@ internal sealed class EngineSettingsPage : Component
     private static Element RadioGroup(EdgeQuicMode selected, Action<EdgeQuicMode> setSelected, bool? support) =>
         Reactor.Factories.VStack(10,
             new[] { EdgeQuicMode.Off, EdgeQuicMode.Quic, EdgeQuicMode.H3, EdgeQuicMode.P2p, EdgeQuicMode.Forced }
-                .Select(mode => (Element)Reactor.ElementExtensions.HAlign(
+                .Select(mode => Reactor.ElementExtensions.HAlign(
                     Reactor.ElementExtensions.IsEnabled(
                         VRadio.Element(new VRadioOptions(
                             I18n.T(LabelKey(mode)),

@@ -75,7 +75,7 @@ internal sealed class RegistrationProgress : Component<RegistrationProgressProps
             var isLast = index == logs.Count - 1;
             Element icon = index < logs.Count - 1 || status.StatusId == 340
                 // 已完成：绿色对勾方框
-                ? Border((Element)VIcon.Glyph("\uE73E", 14, "#059669").HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Center))
+                ? Border(VIcon.Glyph("\uE73E", 14, "#059669").HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Center))
                     .Width(24).Height(24).CornerRadius(12)
                     .Background(Col.Of("#ECFDF5")).BorderBrush(Col.Of("#6EE7B7")).BorderThickness(1)
                 : isLast && (Props.Loading || status.StatusId == 339)

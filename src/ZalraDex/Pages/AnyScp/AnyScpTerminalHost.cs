@@ -101,8 +101,8 @@ public sealed class AnyScpTerminalHost : UserControl
 
         uint hasSel = sel is null ? UnsafeNative.MF_GRAYED : 0u;
         var menu = UnsafeNative.CreatePopupMenu();
-        UnsafeNative.AppendMenuW(menu, 0u | hasSel, (System.UIntPtr)1, "复制");
-        UnsafeNative.AppendMenuW(menu, 0u, (System.UIntPtr)2, "粘贴");
+        UnsafeNative.AppendMenuW(menu, 0u | hasSel, 1, "复制");
+        UnsafeNative.AppendMenuW(menu, 0u, 2, "粘贴");
 
         var pt = ToClientPhysicalPoint(positionInHost);
         var hwnd = UnsafeNative.AnyScpHwnd;

@@ -244,7 +244,7 @@ internal sealed class MemberListDialog : Component<MemberListProps>
         double spacing = 8;
         return Border(HStack(spacing,
             kind == null
-                ? (Element)TextBlock(label).FontSize(11).Foreground(Col.Tt("#94A3B8"))
+                ? TextBlock(label).FontSize(11).Foreground(Col.Tt("#94A3B8"))
                 : Button(TextBlock(busyUserId == row.UserId ? "处理中..." : label).FontSize(12).SemiBold(), () => doAction(row, kind)).Height(24).Padding(10, 0, 10, 0).CornerRadius(4)
                     .Resources(r => r
                         .Set("ButtonBackground", kind == "set" ? Col.Of("#0369A1") : Col.Of("#D97706"))

@@ -90,7 +90,7 @@ internal static class NetworkTopology
             var pathEl = new PathElement
             {
                 PathDataString = pathData,
-                Stroke = (Brush?)Solid(isMe ? MeRed : UnknownSlate),
+                Stroke = Solid(isMe ? MeRed : UnknownSlate),
                 StrokeThickness = isMe ? 2d : 1.5d,
             };
             if (isMe) pathEl = pathEl.StrokeDashArray(5d, 3d);

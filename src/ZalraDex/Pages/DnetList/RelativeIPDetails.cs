@@ -168,7 +168,7 @@ internal sealed class RelativeIPDetails : Component<RelativeIPDetailsProps>
             [GridSize.Star(1)],
             [GridSize.Auto, GridSize.Star(1)],
             FactoriesUI.VStack(0,
-                FactoriesUI.HStack(0, tabs.Select(x => (Element)TabItem(x.Key, x.Label, current, setTab)).ToArray()),
+                FactoriesUI.HStack(0, tabs.Select(x => TabItem(x.Key, x.Label, current, setTab)).ToArray()),
                 FactoriesUI.Border(FactoriesUI.Empty()).Height(1).Background(Gray200)).Grid(0, 0),
             VScroll.Viewer(TabContent(node, current)).Grid(1, 0)).Padding(0, 8, 0, 12);
     }

@@ -161,7 +161,7 @@ sealed class EdgeMonitorPage : Component
                         Factories.Border(
                             Factories.ScrollView(
                                 events.Count > 0
-                                    ? (Element)Factories.VStack(8, events.Select(EventRow).ToArray())
+                                    ? Factories.VStack(8, events.Select(EventRow).ToArray())
                                     : Factories.TextBlock("暂无事件记录").FontSize(14).Foreground(Col.Tt("#6B7280")).HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Center)
                             )
                         ).Background(Col.Of("#F9FAFB")).CornerRadius(8).Padding(16).MaxHeight(256).HAlign(HorizontalAlignment.Stretch),

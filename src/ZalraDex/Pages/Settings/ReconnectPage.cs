@@ -102,14 +102,14 @@ internal sealed class ReconnectPage : Component
                 .VAlign(VerticalAlignment.Center)
                 .TextWrapping(TextWrapping.Wrap),
             s.Group is { Length: > 0 }
-                ? (Element)Layout.Border(Layout.TextBlock(s.Group)
+                ? Layout.Border(Layout.TextBlock(s.Group)
                     .FontSize(11)
                     .Foreground(Col.Tt("#0369A1")))
                 .Background(Col.Of("#E0F2FE"))
                 .CornerRadius(4)
                 .Padding(8, 1, 8, 1)
                 .VAlign(VerticalAlignment.Center)
-                : (Element)Layout.TextBlock(string.Empty)
+                : Layout.TextBlock(string.Empty)
         ).VAlign(VerticalAlignment.Center);
 
         var timeText = FormatTime(s.TimestampMs);

@@ -81,7 +81,7 @@ internal sealed class RoutePage : Component
                 bodyStack.Add(Factories.VStack(8,
                     VIcon.Glyph("\uE721", 40, Col.Tt("#CBD5E1")).HAlign(HorizontalAlignment.Center),
                     Factories.TextBlock(I18n.T("routePage.noMatch")).FontSize(13).Foreground(Col.Tt("#94A3B8")).HAlign(HorizontalAlignment.Center),
-                    Factories.HyperlinkButton(I18n.T("routePage.clearFilters"), (Uri)null, () =>
+                    Factories.HyperlinkButton(I18n.T("routePage.clearFilters"), null, () =>
                     { setSearchText(""); setBrivivioOnly(false); }).FontSize(12))
                     .Padding(0, 64, 0, 64));
             else if (loading)
@@ -115,7 +115,7 @@ internal sealed class RoutePage : Component
                         I18n.T("routePage.searchPlaceholder"), "\uE721", "route-search", 32, 14, 38, 0, 12)).HAlign(HorizontalAlignment.Stretch).Grid(0, 0, 1, 1),
                     Factories.When(brivivioOnly && brivivioIp.Length == 0 && routes.Count > 0, () => allRoutesTag).Margin(0, 0, 0, 0).Grid(0, 1, 1, 1),
                     VCheckbox.Element(brivivioOnly, setBrivivioOnly, I18n.T("routePage.brivivioOnly"), 12).VAlign(VerticalAlignment.Center).Margin(12, 0, 0, 0).Grid(0, 2, 1, 1),
-                    (loading ? (Element)Factories.ProgressRing().Width(16).Height(16).Foreground(Col.Tt("#075985")).HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Center)
+                    (loading ? Factories.ProgressRing().Width(16).Height(16).Foreground(Col.Tt("#075985")).HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Center)
                              : VButton.Secondary(Factories.Icon(Factories.FontIcon("\uE72C", null, 14)), () => _ = LoadAsync(),
                                  new VButtonOptions(null, null, null, null, null, null, false, null, null, null, null, null, false, 1, null, true)
                                  { Width = 32, Height = 32, CornerRadius = 16 }).VAlign(VerticalAlignment.Center))
@@ -154,7 +154,7 @@ internal sealed class RoutePage : Component
     }
 
     internal static Element HeaderArt(string text, int col) =>
-        Factories.Border((Element)Factories.TextBlock(text).FontSize(11).Bold().Foreground(Col.Tt("#64748B")))
+        Factories.Border(Factories.TextBlock(text).FontSize(11).Bold().Foreground(Col.Tt("#64748B")))
             .Padding(16, 9, 16, 11).VAlign(VerticalAlignment.Center).Grid(0, col, 1, 1);
 
     internal static Element Art(string text, int col, string fg, double fs, bool semi = false, bool mono = false) =>

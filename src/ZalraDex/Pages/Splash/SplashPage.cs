@@ -381,7 +381,7 @@ internal sealed class SplashPage : Component<SplashProps>
         string? tooltip, Action onClick, double width, double height, double cornerRadius,
         string fg, string fgHover, string bgHover)
     {
-        var b = Button((Element)Icon(FontIcon(glyph, null, glyphSize)), onClick)
+        var b = Button(Icon(FontIcon(glyph, null, glyphSize)), onClick)
             .Width(width).Height(height).Padding(0).CornerRadius(cornerRadius)
             .AutomationName(automationName)
             .Set(btn => btn.BorderThickness = new Thickness(0));   // 无边框
@@ -599,7 +599,7 @@ internal sealed class SplashPage : Component<SplashProps>
             TextBlock(ui.EdgeUpdating ? I18n.T("splash.footer.updatingEngine", (int)ui.Progress) : I18n.T("splash.footer.checking", (int)ui.Progress)).FontSize(11).Foreground(Col.Tt("#64748B")).VAlign(VerticalAlignment.Center)
         );
         Element done = ui.Phase == SplashPhase.Done
-            ? (ui.AllPassed ? (Element)HStack(6,
+            ? (ui.AllPassed ? HStack(6,
                 ZalraDex.Components.VIcon.Glyph("\uE73E", 13, "#10B981"),
                 TextBlock(I18n.T("splash.footer.starting")).FontSize(11).Foreground(Col.Tt("#059669")).VAlign(VerticalAlignment.Center)
             ) : TextBlock(I18n.T("splash.footer.failed")).FontSize(11).Foreground(Col.Tt("#64748B")).VAlign(VerticalAlignment.Center))
