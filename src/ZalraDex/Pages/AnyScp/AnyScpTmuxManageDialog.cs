@@ -62,13 +62,13 @@ public sealed class AnyScpTmuxManageDialog
 	public event Action? Dismissed;
 	public AnyScpTmuxManageDialog(SavedHost host, string subtitle)
 	{
-		TextBox textBox = new TextBox();
-		textBox.Height = 40.0;
-		textBox.MinWidth = 0.0;
-		textBox.PlaceholderText = "输入新的 Tmux 会话名";
-		textBox.FontWeight = FontWeights.SemiBold;
-		textBox.Foreground = Slate700Brush;
-		_newNameBox = textBox;
+		TextBox newNameBox = new TextBox();
+		newNameBox.Height = 40.0;
+		newNameBox.MinWidth = 0.0;
+		newNameBox.PlaceholderText = "输入新的 Tmux 会话名";
+		newNameBox.FontWeight = FontWeights.SemiBold;
+		newNameBox.Foreground = Slate700Brush;
+		_newNameBox = newNameBox;
 		_noticeArea = new StackPanel
 		{
 			Spacing = 0.0
@@ -95,19 +95,19 @@ public sealed class AnyScpTmuxManageDialog
 				_ = OpenNewAsync();
 			}
 		};
-		Button button = new Button();
-		button.Height = 40.0;
-		button.Padding = new Thickness(12.0, 0.0, 12.0, 0.0);
-		button.CornerRadius = new CornerRadius(6.0);
-		button.Background = Sky700Brush;
-		button.BorderThickness = new Thickness(0.0);
-		button.FontWeight = FontWeights.Bold;
-		button.Foreground = WhiteBrush;
-		button.Content = new TextBlock
+		Button createButton = new Button();
+		createButton.Height = 40.0;
+		createButton.Padding = new Thickness(12.0, 0.0, 12.0, 0.0);
+		createButton.CornerRadius = new CornerRadius(6.0);
+		createButton.Background = Sky700Brush;
+		createButton.BorderThickness = new Thickness(0.0);
+		createButton.FontWeight = FontWeights.Bold;
+		createButton.Foreground = WhiteBrush;
+		createButton.Content = new TextBlock
 		{
 			Text = "新建并打开"
 		};
-		_createButton = button;
+		_createButton = createButton;
 		_createButton.PointerEntered += delegate(object _, PointerRoutedEventArgs _)
 		{
 			if (_createButton.IsEnabled)
@@ -123,75 +123,73 @@ public sealed class AnyScpTmuxManageDialog
 		{
 			_ = OpenNewAsync();
 		};
-		Button button2 = new Button();
-		button2.Height = 40.0;
-		button2.Padding = new Thickness(12.0, 0.0, 12.0, 0.0);
-		button2.CornerRadius = new CornerRadius(6.0);
-		button2.Background = WhiteBrush;
-		button2.BorderBrush = Slate300Brush;
-		button2.BorderThickness = new Thickness(1.0);
-		button2.FontWeight = FontWeights.Bold;
-		button2.Foreground = Slate600Brush;
-		button2.Content = new TextBlock
+		Button refreshButton = new Button();
+		refreshButton.Height = 40.0;
+		refreshButton.Padding = new Thickness(12.0, 0.0, 12.0, 0.0);
+		refreshButton.CornerRadius = new CornerRadius(6.0);
+		refreshButton.Background = WhiteBrush;
+		refreshButton.BorderBrush = Slate300Brush;
+		refreshButton.BorderThickness = new Thickness(1.0);
+		refreshButton.FontWeight = FontWeights.Bold;
+		refreshButton.Foreground = Slate600Brush;
+		refreshButton.Content = new TextBlock
 		{
 			Text = "刷新"
 		};
-		Button refreshButton = button2;
 		refreshButton.Click += delegate
 		{
 			this.RefreshRequested?.Invoke();
 		};
-		Grid grid = new Grid
+		Grid inputRow = new Grid
 		{
 			ColumnSpacing = 8.0
 		};
-		grid.ColumnDefinitions.Add(new ColumnDefinition
+		inputRow.ColumnDefinitions.Add(new ColumnDefinition
 		{
 			Width = new GridLength(1.0, GridUnitType.Star)
 		});
-		grid.ColumnDefinitions.Add(new ColumnDefinition
+		inputRow.ColumnDefinitions.Add(new ColumnDefinition
 		{
 			Width = GridLength.Auto
 		});
-		grid.ColumnDefinitions.Add(new ColumnDefinition
+		inputRow.ColumnDefinitions.Add(new ColumnDefinition
 		{
 			Width = GridLength.Auto
 		});
-		PaneButtonExtensions.AddColumnChild(grid, 0, _newNameBox, VerticalAlignment.Stretch);
-		PaneButtonExtensions.AddColumnChild(grid, 1, _createButton, VerticalAlignment.Stretch);
-		PaneButtonExtensions.AddColumnChild(grid, 2, refreshButton, VerticalAlignment.Stretch);
-		Grid grid2 = new Grid();
-		grid2.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
-		Grid grid3 = grid2;
-		grid3.ColumnDefinitions.Add(new ColumnDefinition
+		PaneButtonExtensions.AddColumnChild(inputRow, 0, _newNameBox, VerticalAlignment.Stretch);
+		PaneButtonExtensions.AddColumnChild(inputRow, 1, _createButton, VerticalAlignment.Stretch);
+		PaneButtonExtensions.AddColumnChild(inputRow, 2, refreshButton, VerticalAlignment.Stretch);
+		Grid listHeader = new Grid();
+		listHeader.Margin = new Thickness(0.0, 0.0, 0.0, 8.0);
+		listHeader.ColumnDefinitions.Add(new ColumnDefinition
 		{
 			Width = new GridLength(1.0, GridUnitType.Star)
 		});
-		grid3.ColumnDefinitions.Add(new ColumnDefinition
+		listHeader.ColumnDefinitions.Add(new ColumnDefinition
 		{
 			Width = GridLength.Auto
 		});
-		PaneButtonExtensions.AddColumnChild(grid3, 0, new TextBlock
+		PaneButtonExtensions.AddColumnChild(listHeader, 0, new TextBlock
 		{
 			Text = "已有会话",
 			FontSize = 15.0,
 			FontWeight = FontWeights.ExtraBold,
 			Foreground = Slate600Brush
 		}, VerticalAlignment.Stretch);
-		PaneButtonExtensions.AddColumnChild(grid3, 1, _countText, VerticalAlignment.Stretch);
-		StackPanel stackPanel = new StackPanel
+		PaneButtonExtensions.AddColumnChild(listHeader, 1, _countText, VerticalAlignment.Stretch);
+		StackPanel body = new StackPanel
 		{
 			Spacing = 16.0
 		};
-		stackPanel.Children.Add(grid);
-		stackPanel.Children.Add(_noticeArea);
-		StackPanel stackPanel2 = new StackPanel();
-		stackPanel2.Children.Add(grid2);
-		stackPanel2.Children.Add(_listArea);
-		stackPanel.Children.Add(stackPanel2);
+		body.Children.Add(inputRow);
+		body.Children.Add(_noticeArea);
+		StackPanel listSection = new StackPanel();
+		listSection.Children.Add(listHeader);
+		listSection.Children.Add(_listArea);
+		body.Children.Add(listSection);
 		_panel = new AnyScpDialogPanel("Tmux 会话", subtitle, "\uE823", 736.0)
 		{
-			BodyContent = stackPanel
+			BodyContent = body
 		};
 		_panel.CloseRequested += delegate
 		{
@@ -273,9 +271,9 @@ public sealed class AnyScpTmuxManageDialog
 
 	private void RefreshNewNameState()
 	{
-		bool flag = IsDuplicated(_newNameBox.Text.Trim());
-		_newNameBox.BorderBrush = (flag ? Red300Brush : Slate300Brush);
-		_createButton.IsEnabled = !_loading && _newNameBox.Text.Trim().Length > 0 && !flag;
+		bool duplicated = IsDuplicated(_newNameBox.Text.Trim());
+		_newNameBox.BorderBrush = (duplicated ? Red300Brush : Slate300Brush);
+		_createButton.IsEnabled = !_loading && _newNameBox.Text.Trim().Length > 0 && !duplicated;
 		RenderNotice();
 	}
 
@@ -302,7 +300,7 @@ public sealed class AnyScpTmuxManageDialog
 
 	private static Border NoticeBar(string text, Brush border, Brush background, Brush foreground)
 	{
-		Border obj = new Border
+		Border bar = new Border
 		{
 			CornerRadius = new CornerRadius(6.0),
 			BorderBrush = border,
@@ -316,8 +314,8 @@ public sealed class AnyScpTmuxManageDialog
 		textBlock.FontWeight = FontWeights.SemiBold;
 		textBlock.Foreground = foreground;
 		textBlock.TextWrapping = TextWrapping.Wrap;
-		obj.Child = textBlock;
-		return obj;
+		bar.Child = textBlock;
+		return bar;
 	}
 
 	private void RenderList()
@@ -385,24 +383,22 @@ public sealed class AnyScpTmuxManageDialog
 			Padding = new Thickness(12.0, 8.0, 12.0, 8.0)
 		};
 		ToolTipService.SetToolTip(border, "切换到 " + AnyScpTmux.DisplayName(session.Name, _host));
-		StackPanel stackPanel = new StackPanel
+		StackPanel infoPanel = new StackPanel
 		{
 			Spacing = 2.0
 		};
-		stackPanel.VerticalAlignment = VerticalAlignment.Center;
-		StackPanel stackPanel2 = stackPanel;
+		infoPanel.VerticalAlignment = VerticalAlignment.Center;
 		if (editing)
 		{
-			TextBox obj = new TextBox
+			TextBox editBox = new TextBox
 			{
 				Text = _editingValue ?? session.Name,
 				Height = 40.0,
 				MinWidth = 0.0
 			};
-			obj.FontWeight = FontWeights.SemiBold;
-			obj.Foreground = Slate700Brush;
-			obj.BorderBrush = Sky300Brush;
-			TextBox editBox = obj;
+			editBox.FontWeight = FontWeights.SemiBold;
+			editBox.Foreground = Slate700Brush;
+			editBox.BorderBrush = Sky300Brush;
 			editBox.TextChanged += delegate
 			{
 				_editingValue = editBox.Text;
@@ -422,7 +418,7 @@ public sealed class AnyScpTmuxManageDialog
 					Render();
 				}
 			};
-			stackPanel2.Children.Add(editBox);
+			infoPanel.Children.Add(editBox);
 			editBox.Loaded += delegate
 			{
 				editBox.Focus(FocusState.Programmatic);
@@ -430,12 +426,12 @@ public sealed class AnyScpTmuxManageDialog
 		}
 		else
 		{
-			StackPanel stackPanel3 = new StackPanel
+			StackPanel titleLine = new StackPanel
 			{
 				Orientation = Orientation.Horizontal,
 				Spacing = 8.0
 			};
-			stackPanel3.Children.Add(new TextBlock
+			titleLine.Children.Add(new TextBlock
 			{
 				Text = AnyScpTmux.DisplayName(session.Name, _host),
 				FontSize = 15.0,
@@ -446,7 +442,7 @@ public sealed class AnyScpTmuxManageDialog
 			});
 			if (IsCurrent(session.Name))
 			{
-				Border obj2 = new Border
+				Border currentBadge = new Border
 				{
 					CornerRadius = new CornerRadius(999.0),
 					BorderBrush = Sky200Brush,
@@ -455,16 +451,16 @@ public sealed class AnyScpTmuxManageDialog
 					Padding = new Thickness(8.0, 2.0, 8.0, 2.0),
 					VerticalAlignment = VerticalAlignment.Center
 				};
-				TextBlock textBlock = new TextBlock();
-				textBlock.Text = "当前";
-				textBlock.FontSize = 12.0;
-				textBlock.FontWeight = FontWeights.ExtraBold;
-				textBlock.Foreground = Sky700Brush;
-				obj2.Child = textBlock;
-				stackPanel3.Children.Add(obj2);
+				TextBlock badgeText = new TextBlock();
+				badgeText.Text = "当前";
+				badgeText.FontSize = 12.0;
+				badgeText.FontWeight = FontWeights.ExtraBold;
+				badgeText.Foreground = Sky700Brush;
+				currentBadge.Child = badgeText;
+				titleLine.Children.Add(currentBadge);
 			}
-			stackPanel2.Children.Add(stackPanel3);
-			stackPanel2.Children.Add(new TextBlock
+			infoPanel.Children.Add(titleLine);
+			infoPanel.Children.Add(new TextBlock
 			{
 				Text = $"{session.Windows} window · {session.Attached} attached",
 				FontSize = 15.0,
@@ -472,20 +468,19 @@ public sealed class AnyScpTmuxManageDialog
 				Foreground = Slate400Brush
 			});
 		}
-		StackPanel stackPanel4 = new StackPanel
+		StackPanel actionPanel = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Spacing = 4.0
 		};
-		stackPanel4.VerticalAlignment = VerticalAlignment.Center;
-		StackPanel stackPanel5 = stackPanel4;
+		actionPanel.VerticalAlignment = VerticalAlignment.Center;
 		if (editing)
 		{
-			stackPanel5.Children.Add(IconAction("\uE73E", "保存名称", Emerald700Brush, Emerald50Brush, disabled, delegate
+			actionPanel.Children.Add(IconAction("\uE73E", "保存名称", Emerald700Brush, Emerald50Brush, disabled, delegate
 			{
 				RenameRequested?.Invoke(session.Name, _editingValue ?? "");
 			}));
-			stackPanel5.Children.Add(IconAction("\uE711", "取消", Slate500Brush, null, disabled: false, delegate
+			actionPanel.Children.Add(IconAction("\uE711", "取消", Slate500Brush, null, disabled: false, delegate
 			{
 				_editingName = null;
 				_editingValue = null;
@@ -494,14 +489,14 @@ public sealed class AnyScpTmuxManageDialog
 		}
 		else
 		{
-			stackPanel5.Children.Add(IconAction("\uE70F", "重命名", Slate500Brush, null, disabled, delegate
+			actionPanel.Children.Add(IconAction("\uE70F", "重命名", Slate500Brush, null, disabled, delegate
 			{
 				_editingName = session.Name;
 				_editingValue = session.Name;
 				Render();
 			}));
 		}
-		stackPanel5.Children.Add(IconAction("\uE74D", "删除会话", Slate500Brush, Red50Brush, disabled, delegate
+		actionPanel.Children.Add(IconAction("\uE74D", "删除会话", Slate500Brush, Red50Brush, disabled, delegate
 		{
 			_ = ConfirmDeleteAsync(session.Name);
 		}));
@@ -517,8 +512,8 @@ public sealed class AnyScpTmuxManageDialog
 		{
 			Width = GridLength.Auto
 		});
-		PaneButtonExtensions.AddColumnChild(grid, 0, stackPanel2, VerticalAlignment.Stretch);
-		PaneButtonExtensions.AddColumnChild(grid, 1, stackPanel5, VerticalAlignment.Stretch);
+		PaneButtonExtensions.AddColumnChild(grid, 0, infoPanel, VerticalAlignment.Stretch);
+		PaneButtonExtensions.AddColumnChild(grid, 1, actionPanel, VerticalAlignment.Stretch);
 		border.Child = grid;
 		if (!editing)
 		{
@@ -541,7 +536,7 @@ public sealed class AnyScpTmuxManageDialog
 			{
 				return true;
 			}
-			source = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(source);
+			source = VisualTreeHelper.GetParent(source);
 		}
 		return false;
 	}
@@ -569,25 +564,23 @@ public sealed class AnyScpTmuxManageDialog
 
 	private static Button IconAction(string glyph, string tooltip, Brush foreground, Brush? hoverBackground, bool disabled, Action onClick)
 	{
-		Button obj = new Button
+		Button button = new Button
 		{
 			Width = 36.0,
 			Height = 36.0
 		};
-		obj.Padding = new Thickness(0.0);
-		obj.CornerRadius = new CornerRadius(6.0);
-		obj.Background = BrushHelper.ToBrush(Microsoft.UI.Colors.Transparent);
-		obj.BorderThickness = new Thickness(0.0);
-		obj.IsEnabled = !disabled;
-		Button obj2 = obj;
-		FontIcon obj3 = new FontIcon
+		button.Padding = new Thickness(0.0);
+		button.CornerRadius = new CornerRadius(6.0);
+		button.Background = BrushHelper.ToBrush(Microsoft.UI.Colors.Transparent);
+		button.BorderThickness = new Thickness(0.0);
+		button.IsEnabled = !disabled;
+		FontIcon icon = new FontIcon
 		{
 			Glyph = glyph,
 			FontSize = 14.0
 		};
-		obj3.Foreground = foreground;
-		obj2.Content = obj3;
-		Button button = obj;
+		icon.Foreground = foreground;
+		button.Content = icon;
 		ToolTipService.SetToolTip(button, tooltip);
 		button.Click += delegate
 		{
