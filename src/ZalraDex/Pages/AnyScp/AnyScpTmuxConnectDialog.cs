@@ -89,8 +89,8 @@ public sealed class AnyScpTmuxConnectDialog
     {
         var card = new Button
         {
-            HorizontalAlignment = global::Microsoft.UI.Xaml.HorizontalAlignment.Stretch,
-            HorizontalContentAlignment = global::Microsoft.UI.Xaml.HorizontalAlignment.Stretch,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
             Padding = new Thickness(12, 10, 12, 10),
             CornerRadius = new CornerRadius(8),
             BorderThickness = new Thickness(1),
@@ -121,7 +121,7 @@ public sealed class AnyScpTmuxConnectDialog
             radio.Background = selected ? Sky600Brush : WhiteBrush;
             radio.BorderBrush = selected ? Sky600Brush : Slate300Brush;
             radio.BorderThickness = new Thickness(1);
-            check.Foreground = selected ? WhiteBrush : Microsoft.UI.Colors.Transparent.ToBrush();
+            check.Foreground = selected ? WhiteBrush : Colors.Transparent.ToBrush();
             radio.Child = check;
             card.BorderBrush = selected ? Sky300Brush : Slate200Brush;
             card.Background = selected ? Sky50Brush : WhiteBrush;
@@ -135,7 +135,7 @@ public sealed class AnyScpTmuxConnectDialog
             UpdateSelected?.Invoke();
         };
 
-        var copy = new StackPanel { Spacing = 4, HorizontalAlignment = global::Microsoft.UI.Xaml.HorizontalAlignment.Stretch };
+        var copy = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Stretch };
         copy.Children.Add(new TextBlock { Text = title, FontSize = 15, FontWeight = FontWeights.Bold, Foreground = Slate800Brush, TextTrimming = TextTrimming.CharacterEllipsis });
         copy.Children.Add(new TextBlock { Text = subtitle, FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = isDefaultCard ? Slate500Brush : Slate400Brush, TextTrimming = TextTrimming.CharacterEllipsis });
 
@@ -153,7 +153,7 @@ public sealed class AnyScpTmuxConnectDialog
 
     private UIElement BuildFooter()
     {
-        var panel = new StackPanel { Orientation = global::Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8, HorizontalAlignment = global::Microsoft.UI.Xaml.HorizontalAlignment.Right };
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         var cancel = new Button
         {
             Height = 40,
@@ -205,17 +205,17 @@ public sealed class AnyScpTmuxConnectDialog
         _tcs.TrySetResult(choice);
     }
 
-    private static readonly Brush Slate200Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 226, 232, 240));
-    private static readonly Brush Slate300Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 203, 213, 225));
-    private static readonly Brush Slate400Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 148, 163, 184));
-    private static readonly Brush Slate500Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 100, 116, 139));
-    private static readonly Brush Slate600Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 71, 85, 105));
-    private static readonly Brush Slate800Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 30, 41, 59));
-    private static readonly Brush Sky200Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 186, 230, 253));
-    private static readonly Brush Sky300Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 125, 211, 252));
-    private static readonly Brush Sky600Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 2, 132, 199));
-    private static readonly Brush Sky700Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 3, 105, 161));
-    private static readonly Brush Sky800HoverBrush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 7, 89, 133));
-    private static readonly Brush Sky50Brush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 240, 249, 255));
-    private static readonly Brush WhiteBrush = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, 255, 255, 255));
+    private static readonly Brush Slate200Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 226, 232, 240));
+    private static readonly Brush Slate300Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 203, 213, 225));
+    private static readonly Brush Slate400Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 148, 163, 184));
+    private static readonly Brush Slate500Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 100, 116, 139));
+    private static readonly Brush Slate600Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 71, 85, 105));
+    private static readonly Brush Slate800Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 30, 41, 59));
+    private static readonly Brush Sky200Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 186, 230, 253));
+    private static readonly Brush Sky300Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 125, 211, 252));
+    private static readonly Brush Sky600Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 2, 132, 199));
+    private static readonly Brush Sky700Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 3, 105, 161));
+    private static readonly Brush Sky800HoverBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 7, 89, 133));
+    private static readonly Brush Sky50Brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 240, 249, 255));
+    private static readonly Brush WhiteBrush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255));
 }
