@@ -12,7 +12,7 @@ internal sealed partial class PaymentModal : global::Microsoft.UI.Reactor.Core.C
 {
     private sealed partial class aax
     {
-        internal global::Microsoft.UI.Reactor.Core.Element gbk()
+        internal global::Microsoft.UI.Reactor.Core.Element InventoryPanel()
         {
             global::Microsoft.UI.Reactor.Core.ButtonElement RefreshBtn =
                 global::Microsoft.UI.Reactor.ElementExtensions.Resources<global::Microsoft.UI.Reactor.Core.ButtonElement>(
@@ -185,7 +185,7 @@ internal sealed partial class PaymentModal : global::Microsoft.UI.Reactor.Core.C
             );
         }
 
-        internal global::Microsoft.UI.Reactor.Core.Element gbm()
+        internal global::Microsoft.UI.Reactor.Core.Element DevicePanel()
         {
             global::System.Boolean Loading = s.RechargeDevicesLoading;
             global::System.Boolean Errored = s.RechargeDevicesError.Length > 0;
