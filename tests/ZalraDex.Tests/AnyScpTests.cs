@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Renci.SshNet.Common;
 using ZalraDex.Models;
 using ZalraDex.Pages.AnyScp;
 using ZalraDex.Stores;
@@ -12,7 +13,7 @@ namespace ZalraDex.Tests;
 /// <summary>An sshd on a free 127.0.0.1 port, with a host key and a user key made for the run, as the current user.</summary>
 public sealed class SshdFixture : IDisposable
 {
-    private readonly Process _sshd;
+    private Process _sshd = null!;
     public string Dir { get; } = Directory.CreateTempSubdirectory("anyscp-sshd-").FullName;
     public SavedHost Host { get; }
 
@@ -39,6 +40,16 @@ public sealed class SshdFixture : IDisposable
             SetEnv TMUX_TMPDIR={Dir}
             Subsystem sftp internal-sftp
             """);
+        Start(port);
+        Host = new SavedHost
+        {
+            Id = "h1", Host = "127.0.0.1", Port = port, Username = Environment.UserName,
+            AuthType = "privateKey", KeyPath = $"{Dir}/user_key",
+        };
+    }
+
+    private void Start(int port)
+    {
         _sshd = Process.Start(new ProcessStartInfo("/usr/sbin/sshd", $"-D -e -f {Dir}/sshd_config")
         { RedirectStandardError = true, RedirectStandardOutput = true })!;
         _sshd.ErrorDataReceived += (_, _) => { };
@@ -48,11 +59,16 @@ public sealed class SshdFixture : IDisposable
             try { using var c = new TcpClient("127.0.0.1", port); break; }
             catch (SocketException) when (i < 100 && !_sshd.HasExited) { Thread.Sleep(50); }
         }
-        Host = new SavedHost
-        {
-            Id = "h1", Host = "127.0.0.1", Port = port, Username = Environment.UserName,
-            AuthType = "privateKey", KeyPath = $"{Dir}/user_key",
-        };
+    }
+
+    /// <summary>The server at the same address comes back with a new host key.</summary>
+    public void ReplaceHostKey()
+    {
+        _sshd.Kill(true);
+        _sshd.WaitForExit();
+        File.Delete($"{Dir}/host_key");
+        Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {Dir}/host_key");
+        Start(Host.Port);
     }
 
     public static void Run(string file, string args, IDictionary<string, string>? env = null)
@@ -101,6 +117,17 @@ public sealed class AnyScpSshTests(SshdFixture sshd) : IClassFixture<SshdFixture
             if (sid != null) Ssh.Disconnect(sid);
         }
         Assert.False(Ssh.HasSession(sid!));
+    }
+
+    [Fact]
+    public async Task AServerKeyOtherThanTheFirstSeenIsRefused()
+    {
+        using var server = new SshdFixture();
+        Ssh.Disconnect(await Ssh.ConnectNoPtyAsync(server.Host, null, null));
+        Sftp.Close(await Sftp.OpenAsync(server.Host, null, null));
+        server.ReplaceHostKey();
+        await Assert.ThrowsAsync<SshConnectionException>(() => Ssh.ConnectNoPtyAsync(server.Host, null, null));
+        await Assert.ThrowsAsync<SshConnectionException>(() => Sftp.OpenAsync(server.Host, null, null));
     }
 
     [Fact]

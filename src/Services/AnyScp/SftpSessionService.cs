@@ -677,6 +677,7 @@ public sealed class SftpSessionService
             KeepAliveInterval = TimeSpan.FromSeconds(
                 host.KeepAliveInterval is > 0 and var i ? i : 30),
         };
+        KnownHostStore.Verify(sftp, host);
         sftp.ErrorOccurred += (_, e) => Log.Warn("anySCP SFTP 错误：" + e.Exception.Message);
         return sftp;
     }

@@ -10,6 +10,7 @@ public static class AppPaths
     public static string NodeSelectionFile => Path.Combine(Root, "node-selection.json");
     public static string AnyScpFile => Path.Combine(Root, "anyscp.json");
     public static string TmuxPrefsFile => Path.Combine(Root, "tmux-prefs.json");
+    public static string KnownHostsFile => Path.Combine(Root, "anyscp-known-hosts.json");
 
     public static string EnsureDir(string dir)
     {

@@ -291,6 +291,7 @@ public sealed class SshSessionService
         }
 
         var client = new SshClient(info);
+        KnownHostStore.Verify(client, host);
         client.KeepAliveInterval = TimeSpan.FromSeconds(host.KeepAliveInterval is > 0 ? host.KeepAliveInterval!.Value : 30);
         client.ErrorOccurred += (_, e) => ZalraDex.App.Services.Log.Warn($"anySCP SSH 错误：{e.Exception.Message}");
         return client;
@@ -311,4 +312,25 @@ public sealed class SshSessionService
     private static string NewSessionId() => "ssh-" + Guid.NewGuid().ToString("N")[..12];
 
     private sealed record Session(string SessionId, string HostId, SshClient Client, ShellStream Shell);
+}
+
+/// <summary>Server host keys by host:port, kept on the first connect; a later connect must present the same key.</summary>
+public static class KnownHostStore
+{
+    private static readonly object Gate = new();
+
+    public static void Verify(BaseClient client, SavedHost host) =>
+        client.HostKeyReceived += (_, e) => e.CanTrust = Trust($"{host.Host}:{host.Port}", e.FingerPrintSHA256);
+
+    private static bool Trust(string hostPort, string fingerprint)
+    {
+        lock (Gate)
+        {
+            var known = Storage.JsonFileStore.Load<Dictionary<string, string>>(AppPaths.KnownHostsFile);
+            if (known.TryGetValue(hostPort, out var saved)) return saved == fingerprint;
+            known[hostPort] = fingerprint;
+            Storage.JsonFileStore.Save(AppPaths.KnownHostsFile, known);
+            return true;
+        }
+    }
 }
