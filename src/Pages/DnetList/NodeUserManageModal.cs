@@ -257,7 +257,15 @@ internal sealed class NodeUserManageModal : Component<NodeUserManageProps>
                 await App.Services.Home.InviteUsersAsync(Props.GroupId, [confirmedUsername]);
                 App.Services.Toasts.Success($"{confirmedUsername} 已加入当前组", "邀请成功", 2500, false);
                 Props.OnChanged();
-                HandleBackToCurrentUser();
+                if (inviteMode)
+                {
+                    HandleBackToCurrentUser();
+                }
+                else
+                {
+                    setJustInvited(true);
+                    setMStatus("member");
+                }
             }
             catch (Exception ex)
             {
