@@ -136,6 +136,52 @@ public sealed class DiagnosticsTests
         Assert.True(changes >= 3);
     }
 
+    /// <summary>A UI context that counts the work handed to it and runs it at once.</summary>
+    private sealed class CountingContext : SynchronizationContext
+    {
+        public int Posts;
+
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            Interlocked.Increment(ref Posts);
+            d(state);
+        }
+    }
+
+    [Fact]
+    public void SettingsPagesHandBackgroundResultsToTheUiContext()
+    {
+        Answer("netsh", "");
+        (Element Page, Action? Raise)[] pages =
+        [
+            (Microsoft.UI.Reactor.Factories.Component<EngineSettingsPage>(), null),
+            (Microsoft.UI.Reactor.Factories.Component<CheckPage>(), null),
+            (Microsoft.UI.Reactor.Factories.Component<ReconnectPage>(), () => ReconnectDiagnosticsService.Step("ui-test", "step")),
+            (Microsoft.UI.Reactor.Factories.Component<EdgeMonitorPage>(), () => ZalraDex.App.Services.EdgeMonitor.Clear()),
+        ];
+        var ui = new CountingContext();
+        var old = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(ui);
+        try
+        {
+            foreach (var (page, raise) in pages)
+            {
+                var before = ui.Posts;
+                var host = ReactorTestHost.Mount(page);
+                if (raise != null)
+                {
+                    var service = new Thread(() => raise());
+                    service.Start();
+                    service.Join();
+                }
+                for (var i = 0; i < 100 && ui.Posts == before; i++) Thread.Sleep(50);
+                host.Unmount();
+                Assert.True(ui.Posts > before, ((ComponentElement)page).Type.Name);
+            }
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(old); }
+    }
+
     [Fact]
     public async Task EdgeMonitorReportsACrashWhenTheEdgeStandInGoesAway()
     {

@@ -35,10 +35,10 @@ internal sealed class EngineSettingsPage : Component
             // 异步探测本地内核版本是否支持（避免首屏同步调用卡顿）。
             ctx.UseEffect(() =>
             {
+                var sync = SynchronizationContext.Current;
                 _ = Task.Run(() =>
                 {
                     var ok = EdgeQuic.Supported(EdgeUpdateApi.GetLocalVersion());
-                    var sync = SynchronizationContext.Current;
                     if (sync != null) sync.Post(_ => setSupport(ok), null);
                     else setSupport(ok);
                 });

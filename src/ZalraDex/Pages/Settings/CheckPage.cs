@@ -193,10 +193,10 @@ internal sealed class CheckPage : Component
             ctx.UseEffect(() =>
             {
                 setEdgeVersion(GetEdgeVersion());
+                var sync = SynchronizationContext.Current;
                 _ = Task.Run(async () =>
                 {
                     var state = await CheckAdapterStateAsync();
-                    var sync = SynchronizationContext.Current;
                     if (sync != null) sync.Post(_ => setAdapterState(state), null);
                     else setAdapterState(state);
                 });

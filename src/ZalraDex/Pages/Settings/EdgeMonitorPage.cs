@@ -26,6 +26,7 @@ sealed class EdgeMonitorPage : Component
         {
             ReactiveHooks.UseTheme(ctx);
 
+            var syncCtx = System.Threading.SynchronizationContext.Current;
             // Subscribe to events on mount and cleanup on unmount.
             ctx.UseEffect(() =>
             {
@@ -40,7 +41,6 @@ sealed class EdgeMonitorPage : Component
 
             void OnChanged()
             {
-                var syncCtx = System.Threading.SynchronizationContext.Current;
                 if (syncCtx is not null)
                 {
                     syncCtx.Post(_ => Refresh(), null);

@@ -23,9 +23,9 @@ internal sealed class ReconnectPage : Component
             ReactiveHooks.UseTheme(ctx);
             ctx.UseEffect(() =>
             {
+                var sync = System.Threading.SynchronizationContext.Current;
                 Action onChanged = () =>
                 {
-                    var sync = System.Threading.SynchronizationContext.Current;
                     if (sync is not null)
                         sync.Post(_ => setSteps(ReconnectDiagnosticsService.Snapshot()), null);
                     else
