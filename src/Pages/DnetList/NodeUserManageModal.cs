@@ -298,9 +298,12 @@ internal sealed class NodeUserManageModal : Component<NodeUserManageProps>
             setInviteMode(false);
             setUserQuery(string.Empty);
             ResetUserLookupState();
-            setConfirmedUsername(Props.CurrentUserName);
             setCurrentSelected(!currentNodeAlreadyInGroup);
-            setMStatus("member");
+            if (checkMember)
+            {
+                setConfirmedUsername(Props.CurrentUserName);
+                setMStatus("member");
+            }
         }
 
         void HandleRetryLookup()
