@@ -200,6 +200,30 @@ public sealed class AnyScpSshTests(SshdFixture sshd) : IClassFixture<SshdFixture
 
             await Sftp.DeleteAsync(sid, $"{root}/sub");
             Assert.Empty(await Sftp.ListDirectoryAsync(sid, root));
+
+            // An upload that fails before it opens anything leaves the remote file as it was.
+            File.WriteAllText($"{root}/keep.txt", "old");
+            File.WriteAllText($"{local}/keep.txt", "new");
+            lock (seen) seen.Clear();
+            using (new FileStream($"{local}/keep.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                await Sftp.EnqueueUploadAsync(sid, [$"{local}/keep.txt"], root);
+                await Until(() => { lock (seen) return seen.Any(t => t.Status == "Failed"); }, "upload failed");
+            }
+            Assert.Equal("old", File.ReadAllText($"{root}/keep.txt"));
+
+            await Sftp.MkdirPAsync(sid, $"{root}/c");
+            await Assert.ThrowsAsync<IOException>(() => Sftp.CopyEntriesAsync(sid, [$"{root}/c"], $"{root}/c").WaitAsync(TimeSpan.FromSeconds(20)));
+
+            // Two files of one name edited one after the other each go back to their own path.
+            foreach (var d in new[] { "x", "y" })
+            {
+                await Sftp.MkdirPAsync(sid, $"{root}/{d}");
+                File.WriteAllText($"{root}/{d}/conf.txt", d);
+                Sftp.EditExternal(sid, $"{root}/{d}/conf.txt", "true");
+                await Task.Delay(1000);
+            }
+            Assert.Equal("x", File.ReadAllText($"{root}/x/conf.txt"));
         }
         finally
         {

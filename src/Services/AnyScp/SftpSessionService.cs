@@ -160,6 +160,8 @@ public sealed class SftpSessionService
             {
                 var name = PosixName(src);
                 var target = PosixJoin(targetDir, DeduplicateName(sftp, targetDir, name));
+                if (target.StartsWith(src.TrimEnd('/') + "/"))
+                    throw new IOException("不能把目录复制到自身内部");
                 CopyRemote(sftp, src, target);
             }
             return (object?)null;
@@ -267,7 +269,7 @@ public sealed class SftpSessionService
     public void EditExternal(string sftpSessionId, string remotePath, string? editor = null)
     {
         var name = PosixName(remotePath);
-        var editDir = Path.Combine(Path.GetTempPath(), "anyscp-edit");
+        var editDir = Path.Combine(Path.GetTempPath(), "anyscp-edit", Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(editDir);
         var localPath = Path.Combine(editDir, name);
         _ = Task.Run(() =>
@@ -388,6 +390,7 @@ public sealed class SftpSessionService
 
     private void CleanupPartial(Job job)
     {
+        if (job.BytesTransferred == 0) return;
         try
         {
             if (job.Kind == "UploadFile"
